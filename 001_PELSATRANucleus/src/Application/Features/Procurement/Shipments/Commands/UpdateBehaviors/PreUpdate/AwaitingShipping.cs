@@ -1,0 +1,50 @@
+using PELSATRA.Nucleus.Authorization;
+using PELSATRA.Nucleus.Features.Generic.Commands.Behaviors.Pre;
+using PELSATRA.Nucleus.Services;
+using PELSATRA.Repositories;
+using System.Security.Claims;
+
+namespace PELSATRA.Nucleus.Features.Procurement.Shipments.Commands.UpdateBehaviors.PreUpdate
+{
+    internal class AwaitingShipping : UpdatePreProcessor<Shipment, ShipmentInput, ShipmentViewModel>
+    {
+        public AwaitingShipping(IHttpContextAccessor accessor, IUnitOfWork unitOfWork) : base(accessor, unitOfWork)
+        {
+        }
+
+        protected override ValueTask CheckPermissions(ClaimsPrincipal user, ShipmentInput request)
+        {
+            if (user.HasPermission(Permissions.CanShipShipment) == false)
+            {
+                throw new PermissionsException();
+            }
+
+            return ValueTask.CompletedTask;
+        }
+
+        protected override async ValueTask ShouldUpdate(ClaimsPrincipal user, ShipmentInput request, Shipment oldItem, User currentUser)
+        {
+            if (request.StatusId == (int)SYSTEM_STATUS.SUBMITTED)
+            {
+                if (oldItem.StatusId != request.StatusId)
+                {
+                    switch (request.StatusId)
+                    {
+                        case (int)SYSTEM_STATUS.DRAFT:
+                        case (int)SYSTEM_STATUS.DENIED:
+                        case (int)SYSTEM_STATUS.AWAITING_SHIPMENT:
+                            await CheckPermissions(user, request);
+                            break;
+                        default:
+                            throw new StatusChangeException<ShipmentStatus>(oldItem.StatusId, request.StatusId);
+
+                    }
+                }
+                else
+                {
+                    throw new PermissionsException("User doesn't have the correct permissions.");
+                }
+            }
+        }
+    }
+}

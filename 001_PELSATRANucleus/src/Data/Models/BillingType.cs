@@ -1,0 +1,7 @@
+namespace PELSATRA.Nucleus.Data.Models;
+
+public enum BillingType
+{
+    TimeAndMaterials,
+    Fixed
+}

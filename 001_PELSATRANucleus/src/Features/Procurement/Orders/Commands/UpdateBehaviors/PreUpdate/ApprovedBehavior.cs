@@ -1,0 +1,45 @@
+using System;
+using System.Security.Claims;
+using Humanizer;
+using Microsoft.AspNetCore.Http;
+using PELSATRA.Nucleus.Features.Generic.Commands.Behaviors.Pre;
+
+
+namespace PELSATRA.Nucleus.Features.Procurement.Orders.Commands.UpdateBehaviors.PreUpdate
+{
+    internal class Approved : UpdatePreProcessor<Order, OrderInput, OrderViewModel>
+    {
+        public Approved(IHttpContextAccessor accessor, IUnitOfWork unitOfWork) : base(accessor, unitOfWork)
+        {
+        }
+
+        protected override ValueTask CheckPermissions(ClaimsPrincipal user, OrderInput request)
+        {
+            if (!user.HasPermission(Permissions.CanPurchaseOrder))
+            {
+                throw new PermissionsException(Permissions.CanPurchaseOrder);
+            }
+            return ValueTask.CompletedTask;
+        }
+
+        protected override async ValueTask ShouldUpdate(ClaimsPrincipal user,
+            OrderInput request,
+            Order oldItem,
+            User currentUser)
+        {
+            if (oldItem.StatusId == (int)OrderStatus.Approved && oldItem.StatusId != request.StatusId)
+            {
+                await CheckPermissions(user, request);
+                if (request.StatusId == (int)OrderStatus.CheckedOut)
+                {
+                    request.PurchaserId = currentUser.Id;
+                    request.PurchasedOn = null;
+                }
+                else
+                {
+                    throw new StatusChangeException<OrderStatus>(oldItem.StatusId, request.StatusId);
+                }
+            }
+        }
+    }
+}

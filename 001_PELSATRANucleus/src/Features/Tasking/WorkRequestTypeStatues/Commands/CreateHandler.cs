@@ -1,0 +1,55 @@
+using MediatR;
+using AutoMapper;
+using PELSATRA.Repositories;
+using PELSATRA.Nucleus.Utilities;
+using Microsoft.AspNetCore.Http;
+using PELSATRA.Nucleus.Features.Generic.Commands;
+using PELSATRA.Nucleus.Services.TaskingTypeService;
+using PELSATRA.Nucleus.Data;
+using PELSATRA.Nucleus.Data.Models;
+using PELSATRA.Nucleus.Data.DTOs;
+using PELSATRA.Nucleus.Data.ViewModels;
+
+namespace PELSATRA.Nucleus.Features.Tasking.WorkRequestTypeStatues.Commands;
+
+/// <summary>
+/// <para>
+/// Contains the logic implementation for the <see cref="CreateCommand{TArguments, TResult}"/>
+/// request and the entity of type <see cref="WorkRequestTypeStatus"/>.
+/// </para>
+/// <para>
+/// In other words, handles POST requests that have the Test payload.
+/// It will return a <see cref="ServiceResponse{T}"/>
+/// payload that contains an object of its view model, <see cref="WorkRequestTypeStatusViewModel"/>
+/// of the new row created.
+/// </para>
+/// </summary>
+internal class CreateHandler : CreateCommandHandler<WorkRequestTypeStatus, WorkRequestTypeStatusInput, WorkRequestTypeStatusViewModel> {
+    private readonly ITaskingTypeService _taskingTypeService;
+
+    /// <summary>
+    /// Parameterized constructor. Every <see cref="IRequestHandler{TRequest, TResponse}"/> implementation
+    /// should include the Unit of Work interface, and auto mapper configuration instance.
+    /// </summary>
+    /// <param name="unitOfWork">Unit of work design pattern implementation. Abstraction over Entity Framework.</param>
+    /// <param name="mapper">The auto mapper configuration instance.</param>
+    public CreateHandler(IUnitOfWork unitOfWork, IMapper mapper, IZipper zipper, IHttpContextAccessor accessor, ITaskingTypeService taskingTypeService, IApplicationDbContext context)
+        : base(unitOfWork, mapper, zipper, accessor, context) {
+        _taskingTypeService = taskingTypeService;
+    }
+
+    /// <inheritdoc/>
+    public override async Task<IServiceResponse<WorkRequestTypeStatusViewModel>> Handle(CreateCommand<WorkRequestTypeStatusInput, WorkRequestTypeStatusViewModel> command, CancellationToken cancellationToken) {
+        try {
+            var statuses = await _taskingTypeService.GetWorkRequestTypeStatuses();
+            statuses = statuses.OrderBy(s => s.Id);
+            command.Value.Id = (statuses.LastOrDefault()?.Id ?? 0) + 1;
+            var entity = _mapper.Map<WorkRequestTypeStatus>(command.Value);
+            await _taskingTypeService.UpsertWorkRequestTypeStatuses(entity);
+            return ServiceResponse<WorkRequestTypeStatusViewModel>.Created<WorkRequestTypeStatus>(_mapper.Map<WorkRequestTypeStatusViewModel>(entity));
+        }
+        catch (Exception e) {
+            return ServiceResponse<WorkRequestTypeStatusViewModel>.Failure(e);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using AutoMapper;
+using PELSATRA.Nucleus.Data.Models;
+
+namespace PELSATRA.Nucleus.Data.ViewModels
+{
+    [AutoMapAttribute(typeof(ProjectTag), ReverseMap = true)]
+    public class ProjectTagViewModel : TagViewModel
+    {
+    }
+}

@@ -1,0 +1,10 @@
+using AutoMapper;
+using PELSATRA.Nucleus.Data.Models;
+
+namespace PELSATRA.Nucleus.Data.ViewModels
+{
+    [AutoMapAttribute(typeof(WorkOrderTaskTag), ReverseMap = true)]
+    public class WorkOrderTaskTagViewModel : TagViewModel
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace PELSATRA.Nucleus.Data.Models
+{
+    [GraphQLObject]
+    public class WorkOrderDependency : Dependency<WorkOrder>
+    {
+    }
+}

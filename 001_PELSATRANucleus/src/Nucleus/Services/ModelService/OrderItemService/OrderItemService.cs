@@ -1,0 +1,11 @@
+using MediatR;
+using PELSATRA.Nucleus.Data.Models;
+using PELSATRA.Nucleus.Services.Interfaces;
+
+namespace PELSATRA.Nucleus.Services.ModelService.OrderItemService;
+
+public class OrderItemService : ModelService<OrderItem>, IOrderItemService
+{
+    public OrderItemService(IMediator mediator) : base(mediator)
+    { }
+}

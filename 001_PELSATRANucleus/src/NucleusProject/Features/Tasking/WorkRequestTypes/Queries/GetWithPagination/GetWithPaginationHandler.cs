@@ -1,0 +1,43 @@
+using AutoMapper;
+using AutoMapper.QueryableExtensions;
+using PELSATRA.Nucleus.Data.Models;
+using PELSATRA.Nucleus.Data.ViewModels;
+using PELSATRA.Nucleus.Features.Generic.Queries;
+using PELSATRA.Nucleus.Services.TaskingTypeService;
+using PELSATRA.Repositories;
+
+namespace PELSATRA.Nucleus.Features.Tasking.WorkRequestTypes.Queries;
+
+internal class GetWithPaginationHandler :
+  GetWithPaginationQueryHandler<WorkRequestType, WorkRequestTypeViewModel>
+{
+  private readonly ITaskingTypeService _taskingTypeService;
+
+  public GetWithPaginationHandler(
+    IUnitOfWork unitOfWork,
+    IMapper mapper,
+    ITaskingTypeService taskingTypeService) : base(
+    unitOfWork,
+    mapper)
+  {
+    _taskingTypeService = taskingTypeService;
+  }
+
+  public override async Task<IServiceResponse<IEnumerable<WorkRequestTypeViewModel>>> Handle(
+    GetWithPaginationQuery<WorkRequestTypeViewModel> request,
+    CancellationToken cancellationToken)
+  {
+    try
+    {
+      return ServiceResponse<IEnumerable<WorkRequestTypeViewModel>>
+        .Success((await _taskingTypeService.GetTypes<WorkRequestType>())
+        .AsQueryable()
+        .ProjectTo<WorkRequestTypeViewModel>(_mapper.ConfigurationProvider)
+        .ToPaginatedList(request.CurrentPage, request.PageSize ?? 0));
+    }
+    catch (Exception e)
+    {
+      return ServiceResponse<IEnumerable<WorkRequestTypeViewModel>>.Failure(e);
+    }
+  }
+}

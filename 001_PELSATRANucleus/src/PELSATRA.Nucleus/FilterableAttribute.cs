@@ -1,0 +1,8 @@
+using System;
+
+namespace PELSATRA.Nucleus;
+
+public class FilterableAttribute : Attribute
+{
+    public FilterableAttribute() { }
+}

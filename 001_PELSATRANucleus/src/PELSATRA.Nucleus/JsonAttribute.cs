@@ -1,0 +1,8 @@
+using System;
+
+namespace PELSATRA.Nucleus;
+
+public class JsonAttribute : Attribute
+{
+    public JsonAttribute() { }
+}

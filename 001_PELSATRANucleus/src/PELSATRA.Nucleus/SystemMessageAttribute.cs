@@ -1,0 +1,6 @@
+namespace PELSATRA.Nucleus;
+
+public class SystemMessageAttribute : Attribute
+{
+    public SystemMessageAttribute() { }
+}

@@ -1,0 +1,8 @@
+namespace PELSATRA.Nucleus.Data.Models.Constants
+{
+  public class ProjectConstants
+  {
+    public const string Siemens = "Siemens";
+    public const string Viable = "Contoso";
+  }
+}

@@ -1,0 +1,9 @@
+namespace PELSATRA.Nucleus.Services
+{
+    public class PaginationRequest : ModelRequest
+    {
+        public int CurrentPage { get; set; }
+        public int? PagePadding { get; set; }
+        public int? PageSize { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+
+namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
+{
+    [Authorize]
+    public class ApproveOrder : ComponentBase
+    {
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.AddMarkupContent(0, "<h3>ApproveOrder</h3>");
+        }
+    }
+}
