@@ -13,48 +13,48 @@ public class WorkOrderTaskViewModel : BaseViewModel
     [Json]
     public string AdditionalData { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
-    [PELSATRA.Client.CardView]
+    [CardView]
     [PELSATRA.Client.Display(Name = "Assigned To", Order = 4)]
     public string AssigneesFullNames => string.Join(", ", Assignees.Select(a => a.FirstName + " " + a.LastName));
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 12, GridSize = 4, Editable = false)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public DateTime? CompletedOn { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.Display(Name = "Submitted On", Order = 10, GridSize = 6, Editable = false)]
     public DateTime CreatedOn { get; set; }
     [Json]
     public string DepreciatedData { get; set; }
 
     [PELSATRA.Client.Display(Order = 13, GroupName = "Description")]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public string Description { get; set; }
 
-    [PELSATRA.Client.Filterable]
-    [PELSATRA.Client.CardView]
+    [Filterable]
+    [CardView]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 6, GridSize = 6)]
     [Required]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public DateTime DueDate { get; set; }
 
     [PELSATRA.Client.Display(Order = 9, GridSize = 6)]
     [PELSATRA.Client.DataGridView]
-    [PELSATRA.Client.SystemMessage]
-    [PELSATRA.Client.CardView]
+    [SystemMessage]
+    [CardView]
     public DateTime? EstimatedCompletionDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 7, GridSize = 6, Format = "N2")]
     [Range(0d, 1.7976931348623157E+308)]
     [Required]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public decimal EstimatedHours { get; set; }
 
     public ICollection<MessageViewModel> Messages
@@ -63,16 +63,16 @@ public class WorkOrderTaskViewModel : BaseViewModel
         set => _messages = value;
     }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Task Name", Order = 2, GridSize = 6)]
     [Required]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public string Name { get; set; }
 
     public string OwnerFirstName { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.Display(Name = "Requestor", Order = 8, GridSize = 6, Editable = false)]
     public string OwnerFullName => OwnerFirstName + " " + OwnerLastName;
 
@@ -84,28 +84,28 @@ public class WorkOrderTaskViewModel : BaseViewModel
     [Required]
     public int ProjectId { get; set; }
 
-    [PELSATRA.Client.Filterable]
-    [PELSATRA.Client.CardView]
+    [Filterable]
+    [CardView]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6, Editable = false)]
     public string ProjectName { get; set; }
 
     public int ProjectProjectManagerId { get; set; }
 
-    [PELSATRA.Client.Filterable]
-    [PELSATRA.Client.CardView]
+    [Filterable]
+    [CardView]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 5, GridSize = 6)]
     [Required]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public DateTime? StartDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
-    [PELSATRA.Client.CardView]
+    [Filterable]
+    [CardView]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Input(typeof(WorkOrderStatus))]
     [PELSATRA.Client.Display(Name = "Status", Order = 3, GridSize = 6)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public int StatusId { get; set; }
 
     [PELSATRA.Client.Display(Order = 11, GridSize = 6, Editable = false)]
@@ -116,7 +116,7 @@ public class WorkOrderTaskViewModel : BaseViewModel
     [Required]
     public int WorkOrderId { get; set; }
 
-    [PELSATRA.Client.CardView]
+    [CardView]
     [PELSATRA.Client.Display(Name = "Work Request", Order = 1, GridSize = 6)]
     public string WorkOrderName { get; set; }
 
@@ -142,10 +142,10 @@ public class WorkOrderTaskViewModel : BaseViewModel
 
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
 
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public ICollection<UserViewModel> Assignees { get; set; } = new List<UserViewModel>();
 
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public ICollection<WorkOrderTaskCheckListItemViewModel> CheckList { get; set; } = new List<WorkOrderTaskCheckListItemViewModel>(); 
 
     private ICollection<MessageViewModel> _messages = new List<MessageViewModel>();
@@ -153,7 +153,7 @@ public class WorkOrderTaskViewModel : BaseViewModel
     public ICollection<TimesheetRecordViewModel> Records { get; set; } = new List<TimesheetRecordViewModel>();
 
     [PELSATRA.Client.Display(Order = 15, GroupName = "Lan Links")]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public ICollection<string> LanLinks { get; set; } = new List<string>();
 
     public ICollection<WorkOrderTaskTagViewModel> Tags { get; set; } = new List<WorkOrderTaskTagViewModel>();

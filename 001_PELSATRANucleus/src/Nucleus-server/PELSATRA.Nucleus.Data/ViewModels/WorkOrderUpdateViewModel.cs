@@ -16,7 +16,7 @@ public class WorkOrderUpdateViewModel : BaseViewModel
     [Json]
     public string AdditionalData { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Submitted On", Order = 9, GridSize = 4, Editable = false)]
     public DateTime CreatedOn { get; set; }
@@ -24,33 +24,33 @@ public class WorkOrderUpdateViewModel : BaseViewModel
     public string DepreciatedData { get; set; }
 
     [PELSATRA.Client.Display(Order = 13, GroupName = "Description")]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public string Description { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 8, GridSize = 4)]
-    [PELSATRA.Client.SystemMessage]
-    [PELSATRA.Client.CardView]
+    [SystemMessage]
+    [CardView]
     public DateTime? DueDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 11, GridSize = 4)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public DateTime? EstimatedCompletionDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 12, GridSize = 4, Editable = false)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public DateTime? CompletedOn { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 5, GridSize = 4, Format = "N2")]
     [Range(0d, 1.7976931348623157E+308)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public decimal EstimatedHours { get; set; }
 
     public ICollection<MessageViewModel> Messages
@@ -59,17 +59,17 @@ public class WorkOrderUpdateViewModel : BaseViewModel
         set => messages = value;
     }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Request Name", Order = 2, GridSize = 8)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     [Required]
     public string Name { get; set; }
     public UserViewModel Owner { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
-    [PELSATRA.Client.CardView]
+    [CardView]
     [AutoMapper.Configuration.Annotations.Ignore]
     [PELSATRA.Client.Display(Name = "Requestor", Order = 14, GridSize = 4, Editable = false)]
     public string? OwnerFullName => Owner?.LastName + ", " + Owner?.FirstName;
@@ -97,27 +97,27 @@ public class WorkOrderUpdateViewModel : BaseViewModel
 
     public int ProjectProjectManagerId { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 7, GridSize = 4)]
-    [PELSATRA.Client.CardView]
-    [PELSATRA.Client.SystemMessage]
+    [CardView]
+    [SystemMessage]
     public DateTime? StartDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Status", Order = 3, GridSize = 4)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     [PELSATRA.Client.Input(typeof(WorkRequestTypeStatus))]
     [Required]
-    [PELSATRA.Client.CardView]
+    [CardView]
     public int StatusId { get; set; }
 
     [PELSATRA.Client.Display(Name = "Task Links", Editable = false, Order = 16, GroupName = "Lan Links")]
     [AutoMapper.Configuration.Annotations.Ignore]
     public ICollection<string> TaskLanLinks => Tasks.Where(t => t.IsArchived == false).SelectMany(t => t.LanLinks).ToList();
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 10, GridSize = 4, Editable = false)]
     public DateTime UpdatedOn { get; set; }
@@ -152,12 +152,12 @@ public class WorkOrderUpdateViewModel : BaseViewModel
 
     public ICollection<UserViewModel> Assignees { get; set; } = new List<UserViewModel>();
 
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     [PELSATRA.Client.Input(typeof(Models.User))]
     [PELSATRA.Client.Display(Name = "Assignees", Order = 4, GridSize = 12)]
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
 
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     [PELSATRA.Client.Display(Name = "Request Links", Order = 15, GroupName = "Lan Links")]
     public ICollection<string> LanLinks { get; set; } = new List<string>();
     

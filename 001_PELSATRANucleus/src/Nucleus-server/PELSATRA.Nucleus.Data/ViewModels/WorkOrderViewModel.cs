@@ -10,7 +10,7 @@ namespace PELSATRA.Nucleus.Data.ViewModels;
 [AutoMap(typeof(WorkOrderDuplicateViewModel), ReverseMap = true)]
 public class WorkOrderViewModel : BaseViewModel
 {
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.Display(Name = "Assigned To", Order = 4)]
     public string AssigneesFullNames => string.Join(", ", Assignees.Select(a => a.FirstName + " " + a.LastName));
 
@@ -19,50 +19,50 @@ public class WorkOrderViewModel : BaseViewModel
     [Json]
     public string AdditionalData { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Submitted On", Order = 9, GridSize = 4, Editable = false)]
     public DateTime CreatedOn { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 8, GridSize = 4)]
-    [PELSATRA.Client.SystemMessage]
-    [PELSATRA.Client.CardView]
+    [SystemMessage]
+    [CardView]
     public DateTime? DueDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 11, GridSize = 4)]
-    [PELSATRA.Client.CardView]
-    [PELSATRA.Client.SystemMessage]
+    [CardView]
+    [SystemMessage]
     public DateTime? EstimatedCompletionDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 12, GridSize = 4)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public DateTime? CompletedOn { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 5, GridSize = 4, Format = "N2")]
     [Range(0d, 1.7976931348623157E+308)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public decimal EstimatedHours { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Request Name", Order = 2, GridSize = 8)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     [Required]
     public string Name { get; set; }
 
     public UserViewModel Owner { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
-    [PELSATRA.Client.CardView]
+    [CardView]
     [AutoMapper.Configuration.Annotations.Ignore]
     [PELSATRA.Client.Display(Name = "Requestor", Order = 14, GridSize = 4, Editable = false)]
     public string? OwnerFullName => Owner?.LastName + ", " + Owner?.FirstName;
@@ -74,29 +74,29 @@ public class WorkOrderViewModel : BaseViewModel
     public int PriorityId { get; set; }
     public int ProjectId { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Project", Order = 0, Editable = false, GridSize = 6)]
-    [PELSATRA.Client.CardView]
+    [CardView]
     public string ProjectName { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 7, GridSize = 4)]
-    [PELSATRA.Client.CardView]
-    [PELSATRA.Client.SystemMessage]
+    [CardView]
+    [SystemMessage]
     public DateTime? StartDate { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Name = "Status", Order = 3, GridSize = 4)]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     [PELSATRA.Client.Input(typeof(WorkRequestTypeStatus))]
     [Required]
-    [PELSATRA.Client.CardView]
+    [CardView]
     public int StatusId { get; set; }
 
-    [PELSATRA.Client.Filterable]
+    [Filterable]
     [PELSATRA.Client.DataGridView]
     [PELSATRA.Client.Display(Order = 10, GridSize = 4, Editable = false)]
     public DateTime UpdatedOn { get; set; }
@@ -104,7 +104,7 @@ public class WorkOrderViewModel : BaseViewModel
     public int WorkOrderTypeId { get; set; }
 
     [PELSATRA.Client.Display(Order = 13, GroupName = "Description")]
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public string Description { get; set; }
 
     [PELSATRA.Client.Display(Name = "Department", Order = 1, GridSize = 6, Editable = false)]
@@ -122,7 +122,7 @@ public class WorkOrderViewModel : BaseViewModel
 
     public bool? IsArchived { get; set; } = false;
 
-    [PELSATRA.Client.SystemMessage]
+    [SystemMessage]
     public ICollection<UserViewModel> Assignees { get; set; } = new List<UserViewModel>();
 
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();

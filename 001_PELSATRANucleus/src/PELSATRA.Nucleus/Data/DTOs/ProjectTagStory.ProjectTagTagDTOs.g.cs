@@ -5,15 +5,6 @@ using Newtonsoft.Json;
 using AutoMapper.Configuration.Annotations;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
-using PELSATRA.Nucleus.Data.Models.Documents;
-using PELSATRA.Nucleus.Data.Serializers;
-using PELSATRA.Nucleus.Data.Constraints;
-using PELSATRA.Core.EntityFramework.Constraints;
-using PELSATRA.Nucleus.Data.Constants;
-using PELSATRA.Core.EntityFramework.Data.General.DTOs;
-using PELSATRA.Core.Documents;
-using PELSATRA.Core.JSON.Constraints;
-using PELSATRA.Nucleus.Data.AutoMapper;
 using PELSATRA.Nucleus.Data.Models;
 namespace PELSATRA.Nucleus.Data.DTOs
 {

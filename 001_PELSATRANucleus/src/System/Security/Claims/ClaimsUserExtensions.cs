@@ -1,6 +1,7 @@
 using PELSATRA.Nucleus.Authorization;
 
 namespace System.Security.Claims;
+using Permissions = PELSATRA.Nucleus.Authorization.Permissions;
 
 public static class ClaimsPrincipalUserExtensions
 {

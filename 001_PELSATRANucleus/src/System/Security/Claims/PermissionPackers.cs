@@ -2,6 +2,7 @@ using PELSATRA.Nucleus.Authorization;
 using System.Collections.Generic;
 
 namespace System.Security.Claims;
+using Permissions = PELSATRA.Nucleus.Authorization.Permissions;
 
 public static class PermissionExtensions
 {

@@ -2,7 +2,6 @@ using GraphQL;
 using Microsoft.EntityFrameworkCore;
 using PELSATRA.EFCore.Attributes.Relationships;
 using PELSATRA.Nucleus.Data.DTOs;
-using PELSATRA.Nucleus.Data.Models.Attributes;
 using PELSATRA.Nucleus.Data.Models.Scheduling;
 using PELSATRA.Nucleus.Data.ViewModels;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using AutoMapper;
 using AutoMapper.Configuration.Annotations;
 using System.ComponentModel.DataAnnotations;
-using PELSATRA.Nucleus.EFCore;
 using PELSATRA.Nucleus.Data.Models;
 using System.Collections.Generic;
 using System.Linq;

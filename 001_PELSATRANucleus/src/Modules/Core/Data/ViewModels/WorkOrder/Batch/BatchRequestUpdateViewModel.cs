@@ -1,6 +1,5 @@
 using AutoMapper;
 using System.ComponentModel.DataAnnotations;
-using PELSATRA.Nucleus.EFCore;
 using PELSATRA.Nucleus.Data.Models;
 using System.Collections.Generic;
 

@@ -1,0 +1,34 @@
+namespace PELSATRA.Nucleus.Authorization;
+
+/// <summary>
+/// The permissions each role grants. The seeded roles of the same name grant exactly these, so holding
+/// all the permissions of a set means holding the role.
+/// </summary>
+public static class Roles
+{
+    public static readonly IEnumerable<Permissions> Admin = new[] { Permissions.AccessAll };
+
+    public static readonly IEnumerable<Permissions> RequestModifier = new[] { Permissions.CanModifyRequest };
+
+    public static readonly IEnumerable<Permissions> TaskCreator = new[] { Permissions.CanCreateTask };
+
+    public static readonly IEnumerable<Permissions> TaskModifier = new[] { Permissions.CanModifyTask };
+
+    public static readonly IEnumerable<Permissions> BillingModifier = new[] { Permissions.CanModifyBillingSection };
+
+    public static readonly IEnumerable<Permissions> SchedulerApprover = new[] { Permissions.CanApproveScheduling };
+
+    public static readonly IEnumerable<Permissions> ViableEmployee = new[] { Permissions.CanModifyOwnHoursViableProjects };
+
+    public static readonly IEnumerable<Permissions> SiemensEmployee = new[] { Permissions.CanModifyOwnHoursSiemensProjects };
+
+    public static readonly IEnumerable<Permissions> ViableAdmin = new[]
+    {
+        Permissions.CanCreateViableProjects,
+        Permissions.CanModifyViableProjects,
+        Permissions.CanModifyHoursViableProjects,
+        Permissions.CanDeactivateViableProjects,
+        Permissions.CanViewViableProjectRecords,
+        Permissions.CanModifyViableProjectRecords
+    };
+}
