@@ -1,8 +1,58 @@
+using Microsoft.AspNetCore.Authentication;
+using NLog.Web;
+using ObjectStorage;
+using PELSATRA.Nucleus.Controllers;
+using PELSATRA.Nucleus.Data;
+using PELSATRA.Nucleus.Features.Authentication;
+using PELSATRA.Nucleus.Services.EmailService;
+using PELSATRA.Nucleus.Services.TaskingTypeService;
+using PELSATRA.Nucleus.Services.WorkRequestPipelineService;
+using PELSATRA.Nucleus.Utilities;
+using SignIn;
+
 var builder = WebApplication.CreateBuilder(args);
+builder.Logging.ClearProviders();
+builder.Host.UseNLog();
+
+builder.Services.AddDbContext<ApplicationDbContext>(options =>
+    options.UseSqlite(builder.Configuration.GetConnectionString("Nucleus")));
+builder.Services.AddScoped<DbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+builder.Services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+builder.Services.AddScoped<IAuthorizeDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+builder.Services.AddScoped<IUnitOfWork, UnitOfWork<ApplicationDbContext>>();
+builder.Services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
+
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddApplicationLayer();
+builder.Services.AddScoped<ITaskingTypeService, TaskingTypeService>();
+builder.Services.AddScoped<IWorkRequestPipelineService, WorkRequestPipelineService>();
+builder.Services.Configure<EmailSettings>(builder.Configuration.GetSection("Email"));
+builder.Services.AddScoped<IEmailService, EmailService>();
+builder.Services.AddSingleton(new LocalObjectStorage(builder.Configuration.GetSection("ObjectStorage").Get<ObjectStorageSettings>() ?? new ObjectStorageSettings()));
+builder.Services.AddScoped<IZipper, Zipper>();
+
+builder.Services.AddSignInStandIn();
+builder.Services.AddScoped<IClaimsTransformation, PermissionsClaimsTransformation>();
+builder.Services.AddAuthorization();
+builder.Services.AddControllers(options => options.Conventions.Add(new GeneratedControllerRouteConvention()))
+    .ConfigureApplicationPartManager(manager => manager.FeatureProviders.Add(new GeneratedControllerFeatureProvider()));
 
 var app = builder.Build();
+
+using (var scope = app.Services.CreateScope())
+{
+    var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+    context.Database.EnsureCreated();
+    ApplicationDbSeed.Seed(context);
+}
+
 app.UseBlazorFrameworkFiles();
 app.UseStaticFiles();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapSignInStandIn();
+app.Services.GetRequiredService<LocalObjectStorage>().MapEndpoints(app);
+app.MapControllers();
 app.MapFallbackToFile("index.html");
 app.Run();
 

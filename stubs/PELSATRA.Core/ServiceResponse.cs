@@ -13,9 +13,10 @@ public interface IServiceResponse<T> : IServiceResponse
     T Result { get; set; }
 }
 
+/// <summary>A response that succeeded unless it says otherwise (callers build successes as <c>new ServiceResponse&lt;T&gt; { Result = ... }</c>).</summary>
 public class ServiceResponse : IServiceResponse
 {
-    public bool Succeeded { get; set; }
+    public bool Succeeded { get; set; } = true;
     public ICollection<string> Messages { get; set; } = new List<string>();
 
     public static IServiceResponse Success() => new ServiceResponse { Succeeded = true };
@@ -26,7 +27,7 @@ public class ServiceResponse : IServiceResponse
 
 public class ServiceResponse<T> : IServiceResponse<T>
 {
-    public bool Succeeded { get; set; }
+    public bool Succeeded { get; set; } = true;
     public ICollection<string> Messages { get; set; } = new List<string>();
     public T Result { get; set; }
 

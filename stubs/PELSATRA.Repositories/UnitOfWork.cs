@@ -16,18 +16,17 @@ public class Repository<T> : IRepository<T> where T : class
     public async Task<IEnumerable<T>> GetAll(bool asNoTracking = false) =>
         await (asNoTracking ? _context.Set<T>().AsNoTracking() : _context.Set<T>()).ToListAsync();
 
-    public async Task<T?> GetById(int id, bool asNoTracking = false)
+    public async Task<T?> GetById(int id, bool asNoTracking = false) =>
+        asNoTracking
+            ? await _context.Set<T>().AsNoTracking().FirstOrDefaultAsync(e => EF.Property<int>(e, "Id") == id)
+            : await _context.Set<T>().FindAsync(id);
+
+    /// <summary>Adds the entity and stores it at once (a repository used without a unit of work persists its additions too).</summary>
+    public async Task Add(T entity)
     {
-        var entity = await _context.Set<T>().FindAsync(id);
-        if (entity != null && asNoTracking)
-        {
-            _context.Entry(entity).State = EntityState.Detached;
-        }
-
-        return entity;
+        await _context.Set<T>().AddAsync(entity);
+        await _context.SaveChangesAsync();
     }
-
-    public Task Add(T entity) => _context.Set<T>().AddAsync(entity).AsTask();
 
     public Task Insert(T entity) => Add(entity);
 

@@ -69,6 +69,9 @@ public enum Permissions : short
     CanRemoveRoles,
     CanCreateUser = 0b_0000_0010_0101_1000,
     CanUpdateUser,
+    CantRead,
+    CantSetRoles,
+    CantRemoveRoles,
     
     //Work Requests
     [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]

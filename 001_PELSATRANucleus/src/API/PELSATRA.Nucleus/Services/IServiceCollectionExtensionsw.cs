@@ -83,7 +83,7 @@ public static class IServiceCollectionExtensionsw
                              select i).Any() && t.IsSubclassOf(typeof(BaseModel)) && !t.IsAbstract && t.IsClass
                       select t);
 
-        var handlers = (from t in (Assembly.GetAssembly(typeof(User)))?.GetTypes()
+        var handlers = (from t in (Assembly.GetExecutingAssembly())?.GetTypes()
                         where t.IsClass && !t.IsAbstract && t.IsSubclassOfRawGeneric(handlerType)
                         select t);
 
@@ -289,7 +289,7 @@ public static class IServiceCollectionExtensionsw
                              select i).Any() && t.IsSubclassOf(typeof(BaseModel)) && !t.IsAbstract && t.IsClass
                       select t);
 
-        var handlers = (from t in (Assembly.GetAssembly(typeof(User)))?.GetTypes()
+        var handlers = (from t in (Assembly.GetExecutingAssembly())?.GetTypes()
                         where t.IsClass && !t.IsAbstract && t.IsSubclassOfRawGeneric(handlerType)
                         select t);
 
@@ -390,7 +390,7 @@ public static class IServiceCollectionExtensionsw
     {
         services.AddScoped(typeof(IModelService<>), typeof(ModelService<>));
 
-        var modelServices = (from t in (Assembly.GetAssembly(typeof(User)))?.GetTypes()
+        var modelServices = (from t in (Assembly.GetExecutingAssembly())?.GetTypes()
                              where t.IsClass && !t.IsAbstract && (from i in t.GetInterfaces()
                                                                   where i.IsSubclassOfRawGeneric(typeof(IModelService<>))
                                                                   select i).Any()
@@ -425,7 +425,7 @@ public static class IServiceCollectionExtensionsw
 
     private static IServiceCollection AddValidators(this IServiceCollection services)
     {
-        services.AddValidatorsFromAssembly(Assembly.GetAssembly(typeof(User)), ServiceLifetime.Scoped, null, true);
+        services.AddValidatorsFromAssembly(Assembly.GetExecutingAssembly(), ServiceLifetime.Scoped, null, true);
         return services;
     }
 

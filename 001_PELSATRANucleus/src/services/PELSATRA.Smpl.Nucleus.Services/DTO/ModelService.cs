@@ -36,6 +36,16 @@ namespace PELSATRA.Nucleus.Services
             return r;
         }
 
+        public async ValueTask<IServiceResponse<IEnumerable<TResponse>>> DeleteRange<TResponse>(IServiceRequest<IEnumerable<int>> request)
+        {
+            return await _mediator.Send(new DeleteRangeCommand<TResponse>(request.Value));
+        }
+
+        public async ValueTask<IServiceResponse<IEnumerable<TResponse>>> UpsertRange<TRequest, TResponse>(IServiceRequest<IEnumerable<TRequest>> request)
+        {
+            return await _mediator.Send(new UpsertRangeCommand<TRequest, TResponse>(request.Value));
+        }
+
         public async ValueTask<IServiceResponse<IEnumerable<TResponse>>> Get<TResponse>(IModelRequest request)
             where TResponse : class
         {

@@ -1,6 +1,6 @@
 namespace PELSATRA.Nucleus.Services
 {
-    public class PaginationRequest : ModelRequest
+    public class PaginationRequest : ModelRequest, IPagenationRequest
     {
         public int CurrentPage { get; set; }
         public int? PagePadding { get; set; }

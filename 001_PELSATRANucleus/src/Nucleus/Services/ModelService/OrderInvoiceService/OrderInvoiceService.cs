@@ -4,7 +4,6 @@ using PELSATRA.Nucleus.Data.Models;
 using PELSATRA.Nucleus.Data.ViewModels;
 using PELSATRA.Nucleus.Features.Generic.Commands;
 using PELSATRA.Nucleus.Features.Procurement.OrderInvoices.Command;
-using PELSATRA.Nucleus.Services.Interfaces;
 
 namespace PELSATRA.Nucleus.Services.ModelService.OrderInvoiceService;
 

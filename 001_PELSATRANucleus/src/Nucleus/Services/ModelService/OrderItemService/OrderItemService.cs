@@ -1,6 +1,5 @@
 using MediatR;
 using PELSATRA.Nucleus.Data.Models;
-using PELSATRA.Nucleus.Services.Interfaces;
 
 namespace PELSATRA.Nucleus.Services.ModelService.OrderItemService;
 

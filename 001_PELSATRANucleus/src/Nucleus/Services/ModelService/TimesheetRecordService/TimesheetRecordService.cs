@@ -3,7 +3,6 @@ using PELSATRA.Nucleus.Data.DTOs;
 using PELSATRA.Nucleus.Data.Models;
 using PELSATRA.Nucleus.Data.ViewModels;
 using PELSATRA.Nucleus.Features.Generic.Commands;
-using PELSATRA.Nucleus.Services.Interfaces;
 
 namespace PELSATRA.Nucleus.Services.ModelService.TimesheetRecordService;
 

@@ -12,8 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PELSATRA.Nucleus.Features.Tasking.WorkOrders.Queries.Get.New;
-using PELSATRA.Nucleus.Services.ModelService.StatusService;
 using PELSATRA.Nucleus.Services.ModelService.UserService;
 using PELSATRA.Nucleus.Services.TaskingTypeService;
 

@@ -11,8 +11,6 @@ using System.Collections.Generic;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
-using PELSATRA.Nucleus.Features.Tasking.WorkOrders.Queries.Get.New;
-using PELSATRA.Nucleus.Services.ModelService.StatusService;
 using UserService = PELSATRA.Nucleus.Services.ModelService.UserService.UserService;
 using PELSATRA.Nucleus.Services.ModelService.UserService;
 using PELSATRA.Nucleus.Services.TaskingTypeService;

@@ -8,7 +8,7 @@ namespace PELSATRA.Nucleus.Features.Procurement.ProjectRecords;
 
 public static class ProjectRecordUtilities
 {
-    internal static bool CanViewProjectRecord(ProjectRecord record, User user, ClaimsPrincipal claimsPrincipal)
+    internal static bool CanViewProjectRecord(this ProjectRecord record, User user, ClaimsPrincipal claimsPrincipal)
     {
         // Permissions:
         //  1 - is project manager

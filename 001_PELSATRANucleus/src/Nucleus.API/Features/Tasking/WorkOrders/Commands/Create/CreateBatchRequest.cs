@@ -4,21 +4,14 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using PELSATRA.Nucleus.Data;
 using PELSATRA.Nucleus.Data.DTOs;
-using PELSATRA.Nucleus.Data.Mapping.MappingActions;
 using PELSATRA.Nucleus.Data.Models;
 using PELSATRA.Nucleus.Data.ViewModels;
-using PELSATRA.Nucleus.Exceptions;
 using PELSATRA.Nucleus.Features.Generic.Commands;
-using PELSATRA.Nucleus.Features.Tasking.WorkOrders.Queries.Get.New;
 using PELSATRA.Nucleus.Utilities;
 using PELSATRA.Repositories;
 using System.Security.Claims;
-using SCaseQuery =
-    PELSATRA.Nucleus.Features.Tasking.StatusCases.Queries.Get.Base.StatusCasesQueryBase<
-        PELSATRA.Nucleus.Data.ViewModels.WorkRequestUpdateViewModel>;
 namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Create
 {
-    using Services.Interface;
     using Services.TaskingTypeService;
 
     class CreateBatchRequest :

@@ -1,0 +1,131 @@
+using System.Reflection;
+using FluentValidation;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ApplicationModels;
+using Microsoft.AspNetCore.Mvc.ApplicationParts;
+using Microsoft.AspNetCore.Mvc.Controllers;
+using PELSATRA.Nucleus.Data.Controllers;
+
+namespace PELSATRA.Nucleus.Controllers;
+
+/// <summary>
+/// The routes of one model marked with <see cref="GenerateControllerAttribute"/>, each through the model's
+/// <see cref="IModelService{TObj}"/>: GET all (or a page, given CurrentPage), GET by id, POST to create,
+/// PUT to update, DELETE by id, and POST DeleteRange/UpsertRange for several items at once.
+/// </summary>
+[Authorize]
+[ApiController]
+public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBase
+    where TModel : BaseModel, IModel
+    where TCreate : class
+    where TUpdate : class
+    where TResponse : class
+{
+    private readonly IModelService<TModel> _service;
+
+    public ModelController(IModelService<TModel> service) => _service = service;
+
+    [HttpGet]
+    public Task<IActionResult> Get([FromQuery] PaginationRequest request) =>
+        Answer(() => Request.Query.ContainsKey(nameof(PaginationRequest.CurrentPage))
+            ? _service.Get<TResponse>((IPagenationRequest)request).AsTask()
+            : _service.Get<TResponse>(new ModelRequest()).AsTask());
+
+    [HttpGet("{id:int}")]
+    public Task<IActionResult> Get(int id) =>
+        Answer(() => _service.Get<TResponse>(new ModelRequest<int> { Value = id }).AsTask());
+
+    [HttpPost]
+    public Task<IActionResult> Create(ModelRequest<TCreate> request) =>
+        Answer(() => _service.Create<TCreate, TResponse>(request).AsTask(), typeof(PostPermissionAttribute));
+
+    [HttpPut]
+    public Task<IActionResult> Update(ModelRequest<TUpdate> request) =>
+        Answer(() => _service.Update<TUpdate, TResponse>(request).AsTask(), typeof(PutPermissionAttribute));
+
+    [HttpDelete("{id:int}")]
+    public Task<IActionResult> Delete(int id) =>
+        Answer(() => _service.Delete<TResponse>(new ModelRequest<int> { Value = id }).AsTask(), typeof(DeletePermissionAttribute));
+
+    [HttpPost(nameof(ModelService<TModel>.DeleteRange))]
+    public Task<IActionResult> DeleteRange(ServiceRequest<IEnumerable<int>> request) =>
+        Answer(() => RangeService().DeleteRange<TResponse>(request).AsTask(), typeof(DeletePermissionAttribute));
+
+    [HttpPost(nameof(ModelService<TModel>.UpsertRange))]
+    public Task<IActionResult> UpsertRange(ServiceRequest<IEnumerable<TUpdate>> request) =>
+        Answer(() => RangeService().UpsertRange<TUpdate, TResponse>(request).AsTask(), typeof(PostPermissionAttribute));
+
+    private ModelService<TModel> RangeService() =>
+        _service as ModelService<TModel> ?? throw new NotSupportedException($"{typeof(TModel).Name} has no range commands.");
+
+    /// <summary>Runs the call once the model's permission attribute for the verb is met, and answers its service response.</summary>
+    private async Task<IActionResult> Answer(Func<Task<IServiceResponse>> call, Type? permissionAttribute = null)
+    {
+        try
+        {
+            var permission = permissionAttribute == null ? null : typeof(TModel).GetCustomAttribute(permissionAttribute)?.GetType()
+                .GetProperty("Permission")!.GetValue(typeof(TModel).GetCustomAttribute(permissionAttribute)) as string;
+            if (permission != null && !User.HasPermission(Enum.Parse<Permissions>(permission)))
+            {
+                throw new PermissionsException(Enum.Parse<Permissions>(permission));
+            }
+
+            return ServiceResult(await call());
+        }
+        catch (Exception e)
+        {
+            return ServiceResult(ServiceResponse.Failure(e is ValidationException validation
+                ? new Exception(string.Join(" ", validation.Errors.Select(f => f.ErrorMessage)), e)
+                : e));
+        }
+    }
+
+    private IActionResult ServiceResult(IServiceResponse response) => StatusCode(response switch
+    {
+        { Succeeded: true } => StatusCodes.Status200OK,
+        _ when response.Messages.Any(m => m.StartsWith("User doesn't have")) => StatusCodes.Status403Forbidden,
+        _ => StatusCodes.Status400BadRequest
+    }, (object)response);
+}
+
+/// <summary>Adds a <see cref="ModelController{TModel,TCreate,TUpdate,TResponse}"/> for each model marked with <see cref="GenerateControllerAttribute"/>.</summary>
+public class GeneratedControllerFeatureProvider : IApplicationFeatureProvider<ControllerFeature>
+{
+    public static IEnumerable<(Type Model, GenerateControllerAttribute Attribute)> Models() =>
+        typeof(User).Assembly.GetTypes()
+            .Where(t => t.IsClass && !t.IsAbstract)
+            .SelectMany(t => t.GetCustomAttributes<GenerateControllerAttribute>(false).Select(a => (t, a)));
+
+    public void PopulateFeature(IEnumerable<ApplicationPart> parts, ControllerFeature feature)
+    {
+        foreach (var (model, attribute) in Models())
+        {
+            var controller = typeof(ModelController<,,,>)
+                .MakeGenericType(model, attribute.CreateInput, attribute.UpdateInput, attribute.Response ?? model)
+                .GetTypeInfo();
+            if (!feature.Controllers.Contains(controller))
+            {
+                feature.Controllers.Add(controller);
+            }
+        }
+    }
+}
+
+/// <summary>Routes each generated controller at the route its model's attribute names.</summary>
+public class GeneratedControllerRouteConvention : IControllerModelConvention
+{
+    public void Apply(ControllerModel controller)
+    {
+        if (!controller.ControllerType.IsGenericType || controller.ControllerType.GetGenericTypeDefinition() != typeof(ModelController<,,,>))
+        {
+            return;
+        }
+
+        var model = controller.ControllerType.GetGenericArguments()[0];
+        var attribute = model.GetCustomAttributes<GenerateControllerAttribute>(false).First();
+        controller.ControllerName = model.Name;
+        controller.Selectors.Clear();
+        controller.Selectors.Add(new SelectorModel { AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(attribute.Route)) });
+    }
+}
