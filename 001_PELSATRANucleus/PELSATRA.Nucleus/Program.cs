@@ -1,9 +1,12 @@
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Authentication;
 using NLog.Web;
 using ObjectStorage;
 using PELSATRA.Nucleus.Controllers;
 using PELSATRA.Nucleus.Data;
 using PELSATRA.Nucleus.Features.Authentication;
+using PELSATRA.Nucleus.Features.Generic;
 using PELSATRA.Nucleus.Services.EmailService;
 using PELSATRA.Nucleus.Services.TaskingTypeService;
 using PELSATRA.Nucleus.Services.WorkRequestPipelineService;
@@ -15,7 +18,8 @@ builder.Logging.ClearProviders();
 builder.Host.UseNLog();
 
 builder.Services.AddDbContext<ApplicationDbContext>(options =>
-    options.UseSqlite(builder.Configuration.GetConnectionString("Nucleus")));
+    options.UseSqlite(builder.Configuration.GetConnectionString("Nucleus"))
+        .ConfigureWarnings(warnings => warnings.Ignore(CoreEventId.NavigationBaseIncludeIgnored)));
 builder.Services.AddScoped<DbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
 builder.Services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
 builder.Services.AddScoped<IAuthorizeDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
@@ -24,6 +28,7 @@ builder.Services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
 
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddApplicationLayer();
+SharedResponseHandlers.Register(builder.Services, GeneratedControllerFeatureProvider.Models());
 builder.Services.AddScoped<ITaskingTypeService, TaskingTypeService>();
 builder.Services.AddScoped<IWorkRequestPipelineService, WorkRequestPipelineService>();
 builder.Services.Configure<EmailSettings>(builder.Configuration.GetSection("Email"));
@@ -39,6 +44,7 @@ builder.Services.AddControllers(options => options.Conventions.Add(new Generated
 
 var app = builder.Build();
 
+Directory.CreateDirectory(Path.Combine(app.Environment.ContentRootPath, "data"));
 using (var scope = app.Services.CreateScope())
 {
     var context = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();

@@ -22,7 +22,7 @@ public class ServiceResponse : IServiceResponse
     public static IServiceResponse Success() => new ServiceResponse { Succeeded = true };
 
     public static IServiceResponse Failure(Exception e) =>
-        new ServiceResponse { Succeeded = false, Messages = new List<string> { e.Message } };
+        new ServiceResponse { Succeeded = false, Messages = new List<string> { e.GetBaseException().Message } };
 }
 
 public class ServiceResponse<T> : IServiceResponse<T>
@@ -33,7 +33,7 @@ public class ServiceResponse<T> : IServiceResponse<T>
 
     public static IServiceResponse<T> Success(T result) => new ServiceResponse<T> { Succeeded = true, Result = result };
 
-    public static IServiceResponse<T> Failure(Exception e) => Failure(e, e.Message);
+    public static IServiceResponse<T> Failure(Exception e) => Failure(e, e.GetBaseException().Message);
 
     public static IServiceResponse<T> Failure(string message) => Failure(null, message);
 

@@ -72,7 +72,7 @@ public static class SignInStandIn
     /// <summary>"jane.doe@example.com" gives "Jane" and "Doe".</summary>
     private static (string GivenName, string Surname) NamesOf(string email)
     {
-        var parts = email[..email.IndexOf('@')].Split('.', '_', '-', StringSplitOptions.RemoveEmptyEntries)
+        var parts = email[..email.IndexOf('@')].Split(new[] { '.', '_', '-' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(p => char.ToUpperInvariant(p[0]) + p[1..])
             .ToList();
         return (parts.FirstOrDefault() ?? "", string.Join(" ", parts.Skip(1)));

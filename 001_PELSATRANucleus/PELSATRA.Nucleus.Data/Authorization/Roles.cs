@@ -8,6 +8,9 @@ public static class Roles
 {
     public static readonly IEnumerable<Permissions> Admin = new[] { Permissions.AccessAll };
 
+    /// <summary>What every member of staff may do: read (their own permissions and roles, among others).</summary>
+    public static readonly IEnumerable<Permissions> Employee = new[] { Permissions.CanRead };
+
     public static readonly IEnumerable<Permissions> RequestModifier = new[] { Permissions.CanModifyRequest };
 
     public static readonly IEnumerable<Permissions> TaskCreator = new[] { Permissions.CanCreateTask };

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using PELSATRA.Nucleus.Data.Controllers;
+using PELSATRA.Nucleus.Features.Generic;
 
 namespace PELSATRA.Nucleus.Controllers;
 
@@ -15,7 +16,6 @@ namespace PELSATRA.Nucleus.Controllers;
 /// PUT to update, DELETE by id, and POST DeleteRange/UpsertRange for several items at once.
 /// </summary>
 [Authorize]
-[ApiController]
 public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBase
     where TModel : BaseModel, IModel
     where TCreate : class
@@ -28,33 +28,33 @@ public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBa
 
     [HttpGet]
     public Task<IActionResult> Get([FromQuery] PaginationRequest request) =>
-        Answer(() => Request.Query.ContainsKey(nameof(PaginationRequest.CurrentPage))
-            ? _service.Get<TResponse>((IPagenationRequest)request).AsTask()
-            : _service.Get<TResponse>(new ModelRequest()).AsTask());
+        Answer(async () => Request.Query.ContainsKey(nameof(PaginationRequest.CurrentPage))
+            ? await _service.Get<TResponse>((IPagenationRequest)request)
+            : await _service.Get<TResponse>(new ModelRequest()));
 
     [HttpGet("{id:int}")]
     public Task<IActionResult> Get(int id) =>
-        Answer(() => _service.Get<TResponse>(new ModelRequest<int> { Value = id }).AsTask());
+        Answer(async () => await _service.Get<TResponse>(new ModelRequest<int> { Value = id }));
 
     [HttpPost]
-    public Task<IActionResult> Create(ModelRequest<TCreate> request) =>
-        Answer(() => _service.Create<TCreate, TResponse>(request).AsTask(), typeof(PostPermissionAttribute));
+    public Task<IActionResult> Create([FromBody] ModelRequest<TCreate> request) =>
+        Answer(async () => await _service.Create<TCreate, TResponse>(request), typeof(PostPermissionAttribute));
 
     [HttpPut]
-    public Task<IActionResult> Update(ModelRequest<TUpdate> request) =>
-        Answer(() => _service.Update<TUpdate, TResponse>(request).AsTask(), typeof(PutPermissionAttribute));
+    public Task<IActionResult> Update([FromBody] ModelRequest<TUpdate> request) =>
+        Answer(async () => await _service.Update<TUpdate, TResponse>(request), typeof(PutPermissionAttribute));
 
     [HttpDelete("{id:int}")]
     public Task<IActionResult> Delete(int id) =>
-        Answer(() => _service.Delete<TResponse>(new ModelRequest<int> { Value = id }).AsTask(), typeof(DeletePermissionAttribute));
+        Answer(async () => await _service.Delete<TResponse>(new ModelRequest<int> { Value = id }), typeof(DeletePermissionAttribute));
 
     [HttpPost(nameof(ModelService<TModel>.DeleteRange))]
-    public Task<IActionResult> DeleteRange(ServiceRequest<IEnumerable<int>> request) =>
-        Answer(() => RangeService().DeleteRange<TResponse>(request).AsTask(), typeof(DeletePermissionAttribute));
+    public Task<IActionResult> DeleteRange([FromBody] ServiceRequest<IEnumerable<int>> request) =>
+        Answer(async () => await RangeService().DeleteRange<TResponse>(request), typeof(DeletePermissionAttribute));
 
     [HttpPost(nameof(ModelService<TModel>.UpsertRange))]
-    public Task<IActionResult> UpsertRange(ServiceRequest<IEnumerable<TUpdate>> request) =>
-        Answer(() => RangeService().UpsertRange<TUpdate, TResponse>(request).AsTask(), typeof(PostPermissionAttribute));
+    public Task<IActionResult> UpsertRange([FromBody] ServiceRequest<IEnumerable<TUpdate>> request) =>
+        Answer(async () => await RangeService().UpsertRange<TUpdate, TResponse>(request), typeof(PostPermissionAttribute));
 
     private ModelService<TModel> RangeService() =>
         _service as ModelService<TModel> ?? throw new NotSupportedException($"{typeof(TModel).Name} has no range commands.");
@@ -64,6 +64,7 @@ public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBa
     {
         try
         {
+            RequestedModel.Set(HttpContext, typeof(TModel));
             var permission = permissionAttribute == null ? null : typeof(TModel).GetCustomAttribute(permissionAttribute)?.GetType()
                 .GetProperty("Permission")!.GetValue(typeof(TModel).GetCustomAttribute(permissionAttribute)) as string;
             if (permission != null && !User.HasPermission(Enum.Parse<Permissions>(permission)))
@@ -75,9 +76,9 @@ public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBa
         }
         catch (Exception e)
         {
-            return ServiceResult(ServiceResponse.Failure(e is ValidationException validation
-                ? new Exception(string.Join(" ", validation.Errors.Select(f => f.ErrorMessage)), e)
-                : e));
+            return ServiceResult(e is ValidationException validation
+                ? new ServiceResponse { Succeeded = false, Messages = validation.Errors.Select(f => f.ErrorMessage).ToList() }
+                : ServiceResponse.Failure(e));
         }
     }
 
@@ -125,7 +126,9 @@ public class GeneratedControllerRouteConvention : IControllerModelConvention
         var model = controller.ControllerType.GetGenericArguments()[0];
         var attribute = model.GetCustomAttributes<GenerateControllerAttribute>(false).First();
         controller.ControllerName = model.Name;
-        controller.Selectors.Clear();
-        controller.Selectors.Add(new SelectorModel { AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(attribute.Route)) });
+        foreach (var selector in controller.Selectors)
+        {
+            selector.AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(attribute.Route));
+        }
     }
 }

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using IAuthorizationService = PELSATRA.Nucleus.Services.IAuthorizationService;
 using Microsoft.AspNetCore.Mvc;
 
 namespace PELSATRA.Nucleus.Controllers;

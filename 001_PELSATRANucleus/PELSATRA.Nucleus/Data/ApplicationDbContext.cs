@@ -104,6 +104,18 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         ConfigureRelationships(modelBuilder);
         ConfigureUserReferences(modelBuilder);
         ConfigureSoftDelete(modelBuilder);
+        ConfigureAlwaysLoaded(modelBuilder);
+    }
+
+    /// <summary>
+    /// The related rows the models' own members read (AssigneesIds, the assignee checks of the rules) and the
+    /// update handlers replace as a whole (Assignees, Files): loaded with the model wherever it is read.
+    /// </summary>
+    private static void ConfigureAlwaysLoaded(ModelBuilder modelBuilder)
+    {
+        modelBuilder.Entity<WorkOrder>().Navigation(w => w.Assignees).AutoInclude();
+        modelBuilder.Entity<WorkOrder>().Navigation(w => w.Files).AutoInclude();
+        modelBuilder.Entity<WorkOrderTask>().Navigation(t => t.Assignees).AutoInclude();
     }
 
     public override int SaveChanges(bool acceptAllChangesOnSuccess)

@@ -19,13 +19,13 @@ public static class ApplicationDbSeed
     public const string ManufacturingDepartment = "Manufacturing";
     public const string EngineeringDepartment = "Engineering";
 
-    public const string AdminEmail = "admin@pelsatra.example";
+    public const string AdminEmail = "alex.morgan@pelsatra.example";
     public const int AdminId = 1;
-    public const string LeadEmail = "lead@pelsatra.example";
+    public const string LeadEmail = "lee.carter@pelsatra.example";
     public const int LeadId = 2;
-    public const string EngineerEmail = "engineer@pelsatra.example";
+    public const string EngineerEmail = "erin.walsh@pelsatra.example";
     public const int EngineerId = 3;
-    public const string RequesterEmail = "requester@pelsatra.example";
+    public const string RequesterEmail = "riley.jones@pelsatra.example";
     public const int RequesterId = 4;
 
     public const int ProjectTemplateId = 1;
@@ -205,7 +205,7 @@ public static class ApplicationDbSeed
         });
         context.Add(new UserDataHierarchical(email, tenant));
         context.Add(new FeaturesForUser(email, features));
-        foreach (var role in roles)
+        foreach (var role in roles.Append(nameof(Roles.Employee)))
         {
             context.Add(new UserToRole(email, role));
         }

@@ -5,7 +5,8 @@ namespace PELSATRA.Nucleus.Features.Generic;
 
 /// <summary>
 /// Loads with a model what a response of it is mapped from: the related rows whose names the response's
-/// members use (as themselves, as "…Ids", or flattened as "ProjectName"), and theirs in turn.
+/// members use (as themselves, as "…Ids", or flattened as "ProjectName"), and theirs in turn (read with
+/// tracking, which lets a path come back along its inverse navigation).
 /// </summary>
 public static class ModelIncludes
 {
@@ -21,6 +22,7 @@ public static class ModelIncludes
         return Paths(typeof(TModel), typeof(TResponse), Depth, new HashSet<Type> { typeof(TModel) })
             .Distinct()
             .Aggregate(query, (q, path) => q.Include(path))
+            .AsTracking()
             .AsSplitQuery();
     }
 
@@ -48,6 +50,11 @@ public static class ModelIncludes
                     }
                 }
 
+                continue;
+            }
+
+            if (model.GetProperty(member.Name) != null)
+            {
                 continue;
             }
 

@@ -122,9 +122,10 @@ public class CreateCommandHandler<TModel, TRequest, TResponse> : GenericCommandH
         {
             var item = _mapper.Map<TModel>(command.Value);
             item.Id = 0;
-            if (item is BaseOwnerModel { OwnerId: 0 } owned && await CurrentUser() is { } owner)
+            var ownerId = typeof(TModel).GetProperty(nameof(BaseOwnerModel.OwnerId));
+            if (ownerId?.PropertyType == typeof(int) && (int)ownerId.GetValue(item)! == 0 && await CurrentUser() is { } owner)
             {
-                owned.OwnerId = owner.Id;
+                ownerId.SetValue(item, owner.Id);
             }
 
             await SetRelatedByIds(item, command.Value, cancellationToken);
