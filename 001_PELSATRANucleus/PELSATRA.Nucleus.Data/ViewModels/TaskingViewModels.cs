@@ -95,6 +95,12 @@ public class ScheduledEventViewModel : BaseViewModel
     public bool Approved { get; set; }
     public bool IncludeWeekends { get; set; }
     public ICollection<UserViewModel> Users { get; set; } = new List<UserViewModel>();
-    public ICollection<int> UserIds { get; set; } = new List<int>();
+    /// <summary>The ids of <see cref="Users"/>, unless set otherwise.</summary>
+    public ICollection<int> UserIds
+    {
+        get => _userIds ?? Users.Select(u => u.Id).ToList();
+        set => _userIds = value;
+    }
+    private ICollection<int>? _userIds;
     public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
 }

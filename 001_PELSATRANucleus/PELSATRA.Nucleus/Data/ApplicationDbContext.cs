@@ -116,6 +116,9 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Assignees).AutoInclude();
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Files).AutoInclude();
         modelBuilder.Entity<WorkOrderTask>().Navigation(t => t.Assignees).AutoInclude();
+
+        // The companion task type a new request type gets is stored without a department.
+        modelBuilder.Entity<WorkTaskType>().Property(t => t.Department).IsRequired(false);
     }
 
     public override int SaveChanges(bool acceptAllChangesOnSuccess)
