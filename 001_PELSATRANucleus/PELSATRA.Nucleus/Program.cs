@@ -1,7 +1,9 @@
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Authentication;
+using System.Text.Json.Serialization;
 using NLog.Web;
+using AutoMapper.Internal;
 using ObjectStorage;
 using PELSATRA.Nucleus.Controllers;
 using PELSATRA.Nucleus.Data;
@@ -28,6 +30,7 @@ builder.Services.AddScoped(typeof(IRepository<>), typeof(Repository<>));
 
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddApplicationLayer();
+builder.Services.AddAutoMapper(config => config.Internal().ForAllMaps(MappingPolymorphism.IncludeDerivedMaps));
 SharedResponseHandlers.Register(builder.Services, GeneratedControllerFeatureProvider.Models());
 builder.Services.AddScoped<ITaskingTypeService, TaskingTypeService>();
 builder.Services.AddScoped<IWorkRequestPipelineService, WorkRequestPipelineService>();
@@ -39,8 +42,13 @@ builder.Services.AddScoped<IZipper, Zipper>();
 builder.Services.AddSignInStandIn();
 builder.Services.AddScoped<IClaimsTransformation, PermissionsClaimsTransformation>();
 builder.Services.AddAuthorization();
-builder.Services.AddControllers(options => options.Conventions.Add(new GeneratedControllerRouteConvention()))
-    .ConfigureApplicationPartManager(manager => manager.FeatureProviders.Add(new GeneratedControllerFeatureProvider()));
+builder.Services.AddControllers(options =>
+    {
+        options.Conventions.Add(new GeneratedControllerRouteConvention());
+        options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
+    })
+    .ConfigureApplicationPartManager(manager => manager.FeatureProviders.Add(new GeneratedControllerFeatureProvider()))
+    .AddJsonOptions(options => options.JsonSerializerOptions.ReferenceHandler = ReferenceHandler.IgnoreCycles);
 
 var app = builder.Build();
 

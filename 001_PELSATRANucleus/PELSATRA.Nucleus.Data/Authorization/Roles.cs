@@ -25,6 +25,9 @@ public static class Roles
 
     public static readonly IEnumerable<Permissions> SiemensEmployee = new[] { Permissions.CanModifyOwnHoursSiemensProjects };
 
+    /// <summary>The managers of the company's projects (the role the project-manager list reads).</summary>
+    public static readonly IEnumerable<Permissions> ViableProjectManager = new[] { Permissions.CanApproveProject };
+
     public static readonly IEnumerable<Permissions> ViableAdmin = new[]
     {
         Permissions.CanCreateViableProjects,

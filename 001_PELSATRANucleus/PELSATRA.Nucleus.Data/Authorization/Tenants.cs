@@ -34,7 +34,7 @@ public abstract class TenantBase
     [ForeignKey(nameof(ParentItemId))]
     public TenantBase? Parent { get; set; }
 
-    public ICollection<TenantBase> Children { get; set; } = new List<TenantBase>();
+    public ICollection<TenantBase> Children { get; set; } = new HashSet<TenantBase>();
 
     protected abstract string KeyEnding { get; }
 
@@ -67,6 +67,12 @@ public abstract class TenantBase
 
     protected static TTenant AddWithSaveChanges<TTenant>(TTenant tenant, IAuthorizeDbContext context) where TTenant : TenantBase
     {
+        if (tenant.Parent != null)
+        {
+            tenant.Parent = context.Find<TenantBase>(tenant.Parent.TenantItemId)
+                            ?? throw new InvalidOperationException($"Tenant {tenant.Parent.TenantItemId} was not found.");
+        }
+
         if (tenant.Parent is Department)
         {
             throw new InvalidOperationException("A department cannot hold other tenants.");

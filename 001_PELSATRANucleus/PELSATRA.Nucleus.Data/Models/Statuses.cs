@@ -76,7 +76,8 @@ public class UserStatus : BaseStatus<UserStatus>
 {
     public const int Active = 10;
     public const int TemporarilyDisabled = 20;
-    public const int Disabled = 30;
+    /// <summary>A user provisioned at their first sign-in, not yet made active.</summary>
+    public const int New = 30;
 }
 
 public static class HubStatus

@@ -25,4 +25,11 @@ public class AccountController : ControllerBase
 
         return Ok(await _userService.Get(new ModelRequest<string> { Value = User.GetUserClaims().Email }));
     }
+
+    /// <summary>A user, by email, with their status and DataKey.</summary>
+    [HttpGet("User/{email}")]
+    public Task<IActionResult> GetUser(string email) =>
+        this.Answer(async () => await _userService.Get(new ModelRequest<string> { Value = email }) is { Result: not null } user
+            ? user
+            : ServiceResponse<UserViewModel>.NotFound<User>());
 }

@@ -25,20 +25,35 @@ public class PermissionsController : ControllerBase
     [HttpGet("Roles/{email}")]
     public Task<IActionResult> GetUserRoles(string email) =>
         this.Answer(async () => await _authorizationService.GetUserRoles(new ServiceRequest<string>(email)));
-}
 
-[Authorize]
-[ApiController]
-[Route("api/[controller]")]
-public class TenantController : ControllerBase
-{
-    private readonly IAuthorizationService _authorizationService;
+    [HttpPost("Roles/Add")]
+    public Task<IActionResult> AddUserRoles([FromBody] RolesRequest request) =>
+        this.Answer(async () =>
+        {
+            await _authorizationService.AddUserRoles(request);
+            return ServiceResponse.Success();
+        });
 
-    public TenantController(IAuthorizationService authorizationService) => _authorizationService = authorizationService;
+    [HttpPost("Roles/Remove")]
+    public Task<IActionResult> RemoveUserRoles([FromBody] RolesRequest request) =>
+        this.Answer(async () =>
+        {
+            await _authorizationService.RemoveUserRoles(request);
+            return ServiceResponse.Success();
+        });
 
-    [HttpGet]
-    public Task<IActionResult> GetTenants() =>
-        this.Answer(async () => await _authorizationService.GetTenants());
+    /// <summary>Gives the user exactly the roles named.</summary>
+    [HttpPut("Roles")]
+    public Task<IActionResult> SetUserRoles([FromBody] RolesRequest request) =>
+        this.Answer(async () =>
+        {
+            await _authorizationService.SetUserRoles(request);
+            return ServiceResponse.Success();
+        });
+
+    [HttpGet("ProjectManagers")]
+    public Task<IActionResult> GetProjectManagers() =>
+        this.Answer(async () => await _authorizationService.GetProjectManagers());
 }
 
 public static class ControllerAnswers

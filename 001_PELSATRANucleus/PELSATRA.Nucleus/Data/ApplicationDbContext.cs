@@ -105,6 +105,23 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         ConfigureUserReferences(modelBuilder);
         ConfigureSoftDelete(modelBuilder);
         ConfigureAlwaysLoaded(modelBuilder);
+        ConfigureDefaultValues(modelBuilder);
+    }
+
+    /// <summary>A property marked [DefaultValue] gets that value in the database when a new row leaves it unset.</summary>
+    private static void ConfigureDefaultValues(ModelBuilder modelBuilder)
+    {
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.ClrType.IsSubclassOf(typeof(BaseModel)) && !e.IsOwned()))
+        {
+            foreach (var property in entityType.GetDeclaredProperties().Where(p => p.PropertyInfo != null))
+            {
+                var defaultValue = property.PropertyInfo!.GetCustomAttribute<System.ComponentModel.DefaultValueAttribute>();
+                if (defaultValue?.Value != null)
+                {
+                    property.SetDefaultValue(defaultValue.Value);
+                }
+            }
+        }
     }
 
     /// <summary>
