@@ -17,6 +17,9 @@ public static class Roles
 
     public static readonly IEnumerable<Permissions> TaskModifier = new[] { Permissions.CanModifyTask };
 
+    /// <summary>Accepts and approves jobs (batch requests) in their workflow.</summary>
+    public static readonly IEnumerable<Permissions> JobApprover = new[] { Permissions.CanAcceptBatchRequest, Permissions.CanApproveBatchRequest };
+
     public static readonly IEnumerable<Permissions> BillingModifier = new[] { Permissions.CanModifyBillingSection };
 
     public static readonly IEnumerable<Permissions> SchedulerApprover = new[] { Permissions.CanApproveScheduling };

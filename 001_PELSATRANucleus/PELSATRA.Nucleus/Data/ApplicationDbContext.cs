@@ -125,13 +125,15 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
     }
 
     /// <summary>
-    /// The related rows the models' own members read (AssigneesIds, the assignee checks of the rules) and the
-    /// update handlers replace as a whole (Assignees, Files): loaded with the model wherever it is read.
+    /// The related rows the models' own members and the rules read (AssigneesIds, the assignee checks, the
+    /// project's manager) and the update handlers replace as a whole (Assignees, Files): loaded with the model
+    /// wherever it is read.
     /// </summary>
     private static void ConfigureAlwaysLoaded(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Assignees).AutoInclude();
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Files).AutoInclude();
+        modelBuilder.Entity<WorkOrder>().Navigation(w => w.Project).AutoInclude();
         modelBuilder.Entity<WorkOrderTask>().Navigation(t => t.Assignees).AutoInclude();
 
         // The companion task type a new request type gets is stored without a department.

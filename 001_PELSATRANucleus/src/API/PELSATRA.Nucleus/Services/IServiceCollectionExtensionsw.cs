@@ -60,7 +60,9 @@ public static class IServiceCollectionExtensionsw
         services.AddMediatR(config =>
         {
             config.RegisterServicesFromAssembly(Assembly.GetExecutingAssembly());
+            config.AutoRegisterRequestProcessors = true;
             config.AddBehavior(typeof(IPipelineBehavior<,>), typeof(ValidationBehavior<,>), ServiceLifetime.Transient);
+            config.AddOpenBehavior(typeof(RequestPreProcessorBehavior<,>), ServiceLifetime.Transient);
         });
 
 

@@ -52,7 +52,7 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Update
 
                 var principal = _accessor.HttpContext?.User;
                 var user = await principal.GetCurrentUserFromUnitOfWork(_unitOfWork);
-                var hasPermissionToModifyWorkOrder = requestType.NeedsRequestModifierPermission ? true : principal?.HasPermission(CanModifyRequest) ?? false;
+                var hasPermissionToModifyWorkOrder = requestType.NeedsRequestModifierPermission ? principal?.HasPermission(CanModifyRequest) ?? false : true;
 
                 switch (item.StatusId)
                 {
