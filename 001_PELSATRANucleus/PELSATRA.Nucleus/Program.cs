@@ -8,6 +8,8 @@ using PELSATRA.Nucleus.Data;
 using PELSATRA.Nucleus.Features.Authentication;
 using PELSATRA.Nucleus.Features.Generic;
 using PELSATRA.Nucleus.Services.EmailService;
+using PELSATRA.Nucleus.Services.FileService;
+using PELSATRA.Nucleus.Services.PdfService;
 using PELSATRA.Nucleus.Services.TaskingTypeService;
 using PELSATRA.Nucleus.Services.WorkRequestPipelineService;
 using PELSATRA.Nucleus.Utilities;
@@ -35,6 +37,8 @@ builder.Services.Configure<EmailSettings>(builder.Configuration.GetSection("Emai
 builder.Services.AddScoped<IEmailService, EmailService>();
 builder.Services.AddSingleton(new LocalObjectStorage(builder.Configuration.GetSection("ObjectStorage").Get<ObjectStorageSettings>() ?? new ObjectStorageSettings()));
 builder.Services.AddScoped<IZipper, Zipper>();
+builder.Services.AddScoped<IFileService, FileService>();
+builder.Services.AddScoped<IPdfService, PdfService>();
 
 builder.Services.AddSignInStandIn();
 builder.Services.AddScoped<IClaimsTransformation, PermissionsClaimsTransformation>();
