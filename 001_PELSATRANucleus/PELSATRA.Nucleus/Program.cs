@@ -1,3 +1,6 @@
+using GraphQL;
+using GraphQL.Execution;
+using GraphQLParser.AST;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Authentication;
@@ -7,6 +10,7 @@ using PELSATRA.Nucleus.Controllers;
 using PELSATRA.Nucleus.Data;
 using PELSATRA.Nucleus.Features.Authentication;
 using PELSATRA.Nucleus.Features.Generic;
+using PELSATRA.Nucleus.Features.GraphQL;
 using PELSATRA.Nucleus.Services.EmailService;
 using PELSATRA.Nucleus.Services.FileService;
 using PELSATRA.Nucleus.Services.PdfService;
@@ -45,6 +49,10 @@ builder.Services.AddScoped<IClaimsTransformation, PermissionsClaimsTransformatio
 builder.Services.AddAuthorization();
 builder.Services.AddControllers(options => options.Conventions.Add(new GeneratedControllerRouteConvention()))
     .ConfigureApplicationPartManager(manager => manager.FeatureProviders.Add(new GeneratedControllerFeatureProvider()));
+builder.Services.AddGraphQL(graphQL => graphQL
+    .AddSchema<NucleusSchema>()
+    .AddSystemTextJson()
+    .AddExecutionStrategy<SerialExecutionStrategy>(OperationType.Query));
 
 var app = builder.Build();
 
@@ -63,6 +71,7 @@ app.UseAuthorization();
 app.MapSignInStandIn();
 app.Services.GetRequiredService<LocalObjectStorage>().MapEndpoints(app);
 app.MapControllers();
+app.MapGraphQL<NucleusSchema>("/graphql", options => options.AuthorizationRequired = true);
 app.MapFallbackToFile("index.html");
 app.Run();
 

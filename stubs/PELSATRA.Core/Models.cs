@@ -22,6 +22,7 @@ public abstract class BaseModel : IModel
     public int Id { get; set; }
 
     [NotMapped]
+    [System.Text.Json.Serialization.JsonIgnore]
     public IReadOnlyCollection<INotification> DomainEvents => _domainEvents;
 
     public void AddDomainEvent(INotification domainEvent) => _domainEvents.Add(domainEvent);
