@@ -105,16 +105,35 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         ConfigureUserReferences(modelBuilder);
         ConfigureSoftDelete(modelBuilder);
         ConfigureAlwaysLoaded(modelBuilder);
+        ConfigureDefaultValues(modelBuilder);
+    }
+
+    /// <summary>A property marked [DefaultValue] gets that value in the database when a new row leaves it unset.</summary>
+    private static void ConfigureDefaultValues(ModelBuilder modelBuilder)
+    {
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.ClrType.IsSubclassOf(typeof(BaseModel)) && !e.IsOwned()))
+        {
+            foreach (var property in entityType.GetDeclaredProperties().Where(p => p.PropertyInfo != null))
+            {
+                var defaultValue = property.PropertyInfo!.GetCustomAttribute<System.ComponentModel.DefaultValueAttribute>();
+                if (defaultValue?.Value != null)
+                {
+                    property.SetDefaultValue(defaultValue.Value);
+                }
+            }
+        }
     }
 
     /// <summary>
-    /// The related rows the models' own members read (AssigneesIds, the assignee checks of the rules) and the
-    /// update handlers replace as a whole (Assignees, Files): loaded with the model wherever it is read.
+    /// The related rows the models' own members and the rules read (AssigneesIds, the assignee checks, the
+    /// project's manager) and the update handlers replace as a whole (Assignees, Files): loaded with the model
+    /// wherever it is read.
     /// </summary>
     private static void ConfigureAlwaysLoaded(ModelBuilder modelBuilder)
     {
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Assignees).AutoInclude();
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Files).AutoInclude();
+        modelBuilder.Entity<WorkOrder>().Navigation(w => w.Project).AutoInclude();
         modelBuilder.Entity<WorkOrderTask>().Navigation(t => t.Assignees).AutoInclude();
 
         // The companion task type a new request type gets is stored without a department.
