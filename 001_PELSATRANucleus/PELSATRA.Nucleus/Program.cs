@@ -1,3 +1,6 @@
+using GraphQL;
+using GraphQL.Execution;
+using GraphQLParser.AST;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Authentication;
@@ -9,7 +12,10 @@ using PELSATRA.Nucleus.Controllers;
 using PELSATRA.Nucleus.Data;
 using PELSATRA.Nucleus.Features.Authentication;
 using PELSATRA.Nucleus.Features.Generic;
+using PELSATRA.Nucleus.Features.GraphQL;
 using PELSATRA.Nucleus.Services.EmailService;
+using PELSATRA.Nucleus.Services.FileService;
+using PELSATRA.Nucleus.Services.PdfService;
 using PELSATRA.Nucleus.Services.TaskingTypeService;
 using PELSATRA.Nucleus.Services.WorkRequestPipelineService;
 using PELSATRA.Nucleus.Utilities;
@@ -38,6 +44,8 @@ builder.Services.Configure<EmailSettings>(builder.Configuration.GetSection("Emai
 builder.Services.AddScoped<IEmailService, EmailService>();
 builder.Services.AddSingleton(new LocalObjectStorage(builder.Configuration.GetSection("ObjectStorage").Get<ObjectStorageSettings>() ?? new ObjectStorageSettings()));
 builder.Services.AddScoped<IZipper, Zipper>();
+builder.Services.AddScoped<IFileService, FileService>();
+builder.Services.AddScoped<IPdfService, PdfService>();
 
 builder.Services.AddSignInStandIn();
 builder.Services.AddScoped<IClaimsTransformation, PermissionsClaimsTransformation>();
@@ -49,6 +57,10 @@ builder.Services.AddControllers(options =>
     })
     .ConfigureApplicationPartManager(manager => manager.FeatureProviders.Add(new GeneratedControllerFeatureProvider()))
     .AddJsonOptions(options => options.JsonSerializerOptions.ReferenceHandler = ReferenceHandler.IgnoreCycles);
+builder.Services.AddGraphQL(graphQL => graphQL
+    .AddSchema<NucleusSchema>()
+    .AddSystemTextJson()
+    .AddExecutionStrategy<SerialExecutionStrategy>(OperationType.Query));
 
 var app = builder.Build();
 
@@ -67,6 +79,7 @@ app.UseAuthorization();
 app.MapSignInStandIn();
 app.Services.GetRequiredService<LocalObjectStorage>().MapEndpoints(app);
 app.MapControllers();
+app.MapGraphQL<NucleusSchema>("/graphql", options => options.AuthorizationRequired = true);
 app.MapFallbackToFile("index.html");
 app.Run();
 
