@@ -61,6 +61,12 @@ public static class IServiceCollectionExtensionsw
         {
             config.RegisterServicesFromAssembly(Assembly.GetExecutingAssembly());
             config.AddBehavior(typeof(IPipelineBehavior<,>), typeof(ValidationBehavior<,>), ServiceLifetime.Transient);
+            // MediatR 12.1 and later no longer take the pre-processors (the rules) with the handlers, nor run them unless added here.
+            foreach (var preProcessor in Assembly.GetExecutingAssembly().GetTypes().Where(t => t.IsClass && !t.IsAbstract && !t.ContainsGenericParameters
+                         && t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IRequestPreProcessor<>))))
+            {
+                config.AddRequestPreProcessor(preProcessor);
+            }
         });
 
 
