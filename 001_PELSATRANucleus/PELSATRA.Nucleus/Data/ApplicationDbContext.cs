@@ -108,10 +108,14 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         ConfigureDefaultValues(modelBuilder);
     }
 
-    /// <summary>A property marked [DefaultValue] gets that value in the database when a new row leaves it unset.</summary>
+    /// <summary>
+    /// A property marked [DefaultValue] gets that value in the database when a new row leaves it unset. Not the members of
+    /// a derived class of a hierarchy: its column is shared, and the rows of the other classes (a timesheet task beside the
+    /// work order tasks) would get the value too.
+    /// </summary>
     private static void ConfigureDefaultValues(ModelBuilder modelBuilder)
     {
-        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.ClrType.IsSubclassOf(typeof(BaseModel)) && !e.IsOwned()))
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.ClrType.IsSubclassOf(typeof(BaseModel)) && !e.IsOwned() && e.BaseType == null))
         {
             foreach (var property in entityType.GetDeclaredProperties().Where(p => p.PropertyInfo != null))
             {
@@ -333,7 +337,7 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
     private static string? ForeignKeyName(Type type, string navigation) =>
         type.GetProperty(navigation)?.GetCustomAttribute<ForeignKeyAttribute>()?.Name;
 
-    /// <summary>Stamps the auditable models and keeps the stored value of every [UpdateNotAllowed] member of a modified model.</summary>
+    /// <summary>Stamps the auditable models, keys a new timesheet to its owner, and keeps the stored value of every [UpdateNotAllowed] member of a modified model.</summary>
     private void PrepareSave()
     {
         var now = DateTime.UtcNow;
@@ -354,6 +358,11 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
                 case EntityState.Added:
                     entry.Property(nameof(BaseAuditableModel.CreatedOn)).CurrentValue = now;
                     entry.Property(nameof(BaseAuditableModel.UpdatedOn)).CurrentValue = now;
+                    if (entry.Entity is IBottomLevelDataKey keyed and BaseOwnerModel owned)
+                    {
+                        keyed.SetBottomLevelDataKey(OwnerDataKey(owned.OwnerId));
+                    }
+
                     break;
                 case EntityState.Modified:
                     Keep(entry.Property(nameof(BaseAuditableModel.CreatedOn)));
@@ -362,6 +371,10 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
             }
         }
     }
+
+    /// <summary>The DataKey of the tenant the owner is in: a new timesheet is keyed to its owner's tenant (and re-keyed when they move).</summary>
+    private string OwnerDataKey(int ownerId) =>
+        new CalcDataKey(this).CalcDataKeyForUser(Users.AsNoTracking().Where(u => u.Id == ownerId).Select(u => u.Email).FirstOrDefault() ?? "");
 
     private static void KeepUpdateNotAllowed(EntityEntry entry)
     {
