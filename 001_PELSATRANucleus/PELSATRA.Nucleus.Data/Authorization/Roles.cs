@@ -25,6 +25,14 @@ public static class Roles
 
     public static readonly IEnumerable<Permissions> SiemensEmployee = new[] { Permissions.CanModifyOwnHoursSiemensProjects };
 
+    /// <summary>Reads, approves and locks the timesheets of their tenant; mailed when a timesheet under it is submitted or locked.</summary>
+    public static readonly IEnumerable<Permissions> TimesheetApprover = new[]
+    {
+        Permissions.CanReadTimesheet,
+        Permissions.CanApproveTimesheet,
+        Permissions.CanLockTimesheet
+    };
+
     /// <summary>The managers of the company's projects (the role the project-manager list reads).</summary>
     public static readonly IEnumerable<Permissions> ViableProjectManager = new[] { Permissions.CanApproveProject };
 

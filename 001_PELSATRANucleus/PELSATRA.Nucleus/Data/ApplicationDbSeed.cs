@@ -114,9 +114,9 @@ public static class ApplicationDbSeed
         var manufacturing = Department.AddTenantToDatabaseWithSaveChanges(ManufacturingDepartment, company, context);
         var engineering = Department.AddTenantToDatabaseWithSaveChanges(EngineeringDepartment, company, context);
 
-        AddUser(context, AdminId, AdminEmail, "Alex", "Morgan", company, features, nameof(Roles.Admin));
+        AddUser(context, AdminId, AdminEmail, "Alex", "Morgan", company, features, nameof(Roles.Admin), nameof(Roles.TimesheetApprover));
         AddUser(context, LeadId, LeadEmail, "Lee", "Carter", manufacturing, features,
-            nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager));
+            nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager), nameof(Roles.TimesheetApprover));
         AddUser(context, EngineerId, EngineerEmail, "Erin", "Walsh", engineering, features, nameof(Roles.TaskCreator), nameof(Roles.ViableEmployee));
         AddUser(context, RequesterId, RequesterEmail, "Riley", "Jones", company, features, nameof(Roles.ViableEmployee));
         context.SaveChanges();

@@ -45,7 +45,7 @@ internal class GetAllHandler : GetAllQueryHandler<Timesheet, TimesheetViewModel>
             {
                 if (datakeyClaim != null)
                 {
-                    viewModels = await entities.Where(x => x.DataKey == datakeyClaim.Value)
+                    viewModels = await entities.Where(x => x.DataKey.StartsWith(datakeyClaim.Value))
                         .ProjectTo<TimesheetViewModel>(_mapper.ConfigurationProvider).ToListAsync();
                 }
             }

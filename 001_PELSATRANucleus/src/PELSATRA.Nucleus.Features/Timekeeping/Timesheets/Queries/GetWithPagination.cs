@@ -43,7 +43,7 @@ internal class GetWithPaginationHandler : GetWithPaginationQueryHandler<Timeshee
             {
                 if (datakeyClaim is not null)
                 {
-                    viewModels = entities.Where(x => x.DataKey == datakeyClaim.Value).ProjectTo<TimesheetViewModel>(_mapper.ConfigurationProvider).ToPaginatedList(request.CurrentPage, request.PageSize.GetValueOrDefault());
+                    viewModels = entities.Where(x => x.DataKey.StartsWith(datakeyClaim.Value)).ProjectTo<TimesheetViewModel>(_mapper.ConfigurationProvider).ToPaginatedList(request.CurrentPage, request.PageSize.GetValueOrDefault());
                 }
             }
             else

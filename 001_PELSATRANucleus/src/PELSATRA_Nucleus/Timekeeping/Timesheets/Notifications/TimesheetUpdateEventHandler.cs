@@ -42,7 +42,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.Timesheets.Notifications
         {
             var ownerResponse = await _userService.Get<User>(new ModelRequest<int>() { Value = notification.NewItem.OwnerId });
             var owner = ownerResponse.Result;
-            var toAddresses = new List<string>();
+            var toAddresses = new List<string> { owner.Email };
 
             if (notification.NewItem.StatusId == 30 || notification.NewItem.StatusId == 50)
             {

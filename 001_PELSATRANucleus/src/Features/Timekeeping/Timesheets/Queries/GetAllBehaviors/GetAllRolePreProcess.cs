@@ -16,7 +16,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.Timesheets.Queries.GetAllBehavio
 
         protected override ValueTask CheckPermissions(ClaimsPrincipal user)
         {
-            if (!user.HasPermission(Nucleus.Authorization.Permissions.CanReadTimesheet))
+            if (!user.HasPermission(Nucleus.Authorization.Permissions.CanReadTimesheet) && !user.HasPermission(Nucleus.Authorization.Permissions.CanRead))
             {
                 throw new PermissionsException(Nucleus.Authorization.Permissions.CanReadTimesheet);
             }

@@ -18,7 +18,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.Timesheets.Queries.GetByIdBehavi
 
         protected override ValueTask CheckPermissions(ClaimsPrincipal user)
         {
-            if (!user.HasPermission(Authorization.Permissions.CanReadTimesheet))
+            if (!user.HasPermission(Authorization.Permissions.CanReadTimesheet) && !user.HasPermission(Authorization.Permissions.CanRead))
             {
                 throw new PermissionsException(Authorization.Permissions.CanReadTimesheet);
             }
