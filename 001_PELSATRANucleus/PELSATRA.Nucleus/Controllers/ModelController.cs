@@ -48,13 +48,17 @@ public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBa
     public Task<IActionResult> Delete(int id) =>
         Answer(async () => await _service.Delete<TResponse>(new ModelRequest<int> { Value = id }), typeof(DeletePermissionAttribute));
 
+    /// <summary>
+    /// The range commands check each item by their own rules (the hours one may change on which timesheet...):
+    /// the model's verb permissions are those of its single create and delete.
+    /// </summary>
     [HttpPost(nameof(ModelService<TModel>.DeleteRange))]
     public Task<IActionResult> DeleteRange([FromBody] ServiceRequest<IEnumerable<int>> request) =>
-        Answer(async () => await RangeService().DeleteRange<TResponse>(request), typeof(DeletePermissionAttribute));
+        Answer(async () => await RangeService().DeleteRange<TResponse>(request));
 
     [HttpPost(nameof(ModelService<TModel>.UpsertRange))]
     public Task<IActionResult> UpsertRange([FromBody] ServiceRequest<IEnumerable<TUpdate>> request) =>
-        Answer(async () => await RangeService().UpsertRange<TUpdate, TResponse>(request), typeof(PostPermissionAttribute));
+        Answer(async () => await RangeService().UpsertRange<TUpdate, TResponse>(request));
 
     private ModelService<TModel> RangeService() =>
         _service as ModelService<TModel> ?? throw new NotSupportedException($"{typeof(TModel).Name} has no range commands.");

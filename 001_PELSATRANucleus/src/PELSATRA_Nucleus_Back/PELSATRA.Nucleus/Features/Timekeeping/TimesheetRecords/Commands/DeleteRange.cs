@@ -37,7 +37,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Commands
                 {
                     Timesheet? sheet = await _unitOfWork.Repository<Data.Models.Timesheet>().Entities.AsNoTracking().FirstOrDefaultAsync(t => t.Id == timesheetId);
                     if (sheet.StatusId != (int)Enumerations.TimesheetStatus.New &&
-                        sheet.StatusId != (int)Enumerations.TimesheetStatus.Approved)
+                        sheet.StatusId != (int)Enumerations.TimesheetStatus.NeedsAttention)
                         throw new PermissionsException("User doesn't have the correct permissions.");
                     timesheets.Add(sheet);
                 }
@@ -68,6 +68,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Commands
                         }
                     }
                 }
+                await _unitOfWork.Save(cancellationToken);
                 return ServiceResponse<IEnumerable<Data.ViewModels.TimesheetRecordViewModel>>.Deleted<Data.Models.TimesheetRecord>(deleted);
             }
             catch (Exception ex)

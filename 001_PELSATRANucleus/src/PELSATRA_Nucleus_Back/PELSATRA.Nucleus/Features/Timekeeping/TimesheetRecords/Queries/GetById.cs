@@ -33,7 +33,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Queries
                 if (currentUser is null) { throw new Exception("User not found"); }
                 Data.Models.TimesheetRecord? record = await _unitOfWork
                     .Repository<Data.Models.TimesheetRecord>()
-                    .GetById(request.Id, true);
+                    .GetById(request.Id);
                 Data.Models.TimesheetTask? task = await _unitOfWork
                     .Repository<Data.Models.TimesheetTask>()
                     .GetById(record?.TaskId ?? 0, true);
@@ -46,7 +46,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Queries
                     {
                         await _unitOfWork
                             .Repository<Data.Models.Timesheet>()
-                            .GetById(record?.TimesheetId ?? 0, true);
+                            .GetById(record?.TimesheetId ?? 0);
                         var permission = Permissions.CanReadTimesheet;
                         if (user.HasPermission(permission) ||
                             record?.Timesheet?.OwnerId == currentUser.Id)
