@@ -19,8 +19,8 @@ internal class GetWithPaginationHandler : GetWithPaginationQueryHandler<Timeshee
         try
         {
             return ServiceResponse<IEnumerable<TimesheetTaskViewModel>>.Success(
-                _unitOfWork.Repository<TimesheetTask>().Entities
-                    .Where(t => TimesheetTaskUtilities.CanShowTask(t.ProjectTemplate, t.Project))
+                _unitOfWork.Repository<TimesheetTask>().Entities.Include(t => t.ProjectTemplate).Include(t => t.Project).ToList()
+                    .Where(t => TimesheetTaskUtilities.CanShowTask(t.ProjectTemplate, t.Project)).AsQueryable()
                     .ProjectTo<TimesheetTaskViewModel>(_mapper.ConfigurationProvider).ToPaginatedList(request.CurrentPage,
                         request.PageSize.GetValueOrDefault()));
         }

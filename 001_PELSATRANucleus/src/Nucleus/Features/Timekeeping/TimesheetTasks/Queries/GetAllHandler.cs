@@ -17,7 +17,7 @@ internal class GetAllHandler : GetAllQueryHandler<TimesheetTask, TimesheetTaskVi
     {
         try
         {
-            var timesheetTasks = await _unitOfWork.Repository<TimesheetTask>().Entities.Where(t => TimesheetTaskUtilities.CanShowTask(t.ProjectTemplate, t.Project)).ProjectTo<TimesheetTaskViewModel>(_mapper.ConfigurationProvider).ToListAsync();
+            var timesheetTasks = (await _unitOfWork.Repository<TimesheetTask>().Entities.Include(t => t.ProjectTemplate).Include(t => t.Project).ToListAsync()).Where(t => TimesheetTaskUtilities.CanShowTask(t.ProjectTemplate, t.Project)).AsQueryable().ProjectTo<TimesheetTaskViewModel>(_mapper.ConfigurationProvider).ToList();
             return ServiceResponse<IEnumerable<TimesheetTaskViewModel>>.Success(timesheetTasks);
         }
         catch (Exception e)

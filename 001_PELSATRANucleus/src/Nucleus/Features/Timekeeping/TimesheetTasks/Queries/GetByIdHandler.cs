@@ -17,7 +17,7 @@ internal class GetByIdHandler : GetByIdQueryHandler<TimesheetTask, TimesheetTask
     {
         try
         {
-            TimesheetTask? timesheetTask = (await _unitOfWork.Repository<TimesheetTask>().GetById(request.Id, true));
+            TimesheetTask? timesheetTask = await _unitOfWork.Repository<TimesheetTask>().Entities.Include(t => t.ProjectTemplate).Include(t => t.Project).AsNoTracking().FirstOrDefaultAsync(t => t.Id == request.Id);
             if (timesheetTask is not null && TimesheetTaskUtilities.CanShowTask(timesheetTask.ProjectTemplate, timesheetTask.Project))
                 return ServiceResponse<TimesheetTaskViewModel>.Success(_mapper.Map<TimesheetTaskViewModel>(timesheetTask));
             return ServiceResponse<TimesheetTaskViewModel>.NotFound<TimesheetTask>();
