@@ -30,6 +30,12 @@ public class WorkOrderStatus : BaseStatus<WorkOrderStatus>
     public const int CancelledId = 6001;
 }
 
+/// <summary>
+/// An order is drafted in NeedsAttention (its [DefaultValue]; only there may the requestor add items), sent for
+/// approval (Pending), Approved or Denied, checked out by a purchaser, Purchased, then Invoiced.
+/// AwaitingApproval, AwaitingPurchase and Rejected are the earlier names of Pending, CheckedOut and Denied,
+/// which the rules still use (Purchased moves an order back to AwaitingApproval or on to AwaitingPurchase).
+/// </summary>
 public class OrderStatus : BaseStatus<OrderStatus>
 {
     public const int Pending = 10;
@@ -39,9 +45,9 @@ public class OrderStatus : BaseStatus<OrderStatus>
     public const int CheckedOut = 50;
     public const int Purchased = 60;
     public const int Invoiced = 70;
-    public const int AwaitingApproval = 80;
-    public const int AwaitingPurchase = 90;
-    public const int Rejected = 100;
+    public const int AwaitingApproval = Pending;
+    public const int AwaitingPurchase = CheckedOut;
+    public const int Rejected = Denied;
 }
 
 public class TimesheetStatus : BaseStatus<TimesheetStatus>
@@ -67,8 +73,12 @@ public class ProjectRecordStatus : BaseStatus<ProjectRecordStatus>
     public const int Approved = 20;
 }
 
+/// <summary>A shipment awaits shipping, then is Shipped, Denied, or sent back to its owner (NeedsAttention).</summary>
 public class ShipmentStatus : BaseStatus<ShipmentStatus>
 {
+    public const int AwaitingShipping = 10;
+    public const int Denied = 20;
+    public const int NeedsAttention = 30;
     public const int Shipped = 40;
 }
 
@@ -85,13 +95,17 @@ public static class HubStatus
     public const int Active = 30;
 }
 
-/// <summary>The statuses the shipment rules move through.</summary>
+/// <summary>
+/// The names the shipment rules give the shipment statuses: each rule class is named after the status it
+/// governs (AwaitingShipping reads SUBMITTED, Denied reads DRAFT, NeedsAttention reads DENIED), and
+/// AWAITING_SHIPMENT is where a shipper sends a submitted shipment on: Shipped.
+/// </summary>
 public enum SYSTEM_STATUS
 {
-    SUBMITTED = 10,
-    DRAFT = 20,
-    DENIED = 30,
-    AWAITING_SHIPMENT = 35
+    SUBMITTED = ShipmentStatus.AwaitingShipping,
+    DRAFT = ShipmentStatus.Denied,
+    DENIED = ShipmentStatus.NeedsAttention,
+    AWAITING_SHIPMENT = ShipmentStatus.Shipped
 }
 
 /// <summary>The kinds of work request, as stored in <see cref="WorkOrder.RequestType"/>.</summary>

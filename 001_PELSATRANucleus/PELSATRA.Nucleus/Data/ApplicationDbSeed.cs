@@ -94,6 +94,7 @@ public static class ApplicationDbSeed
         typeof(TStatus).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Where(f => f.IsLiteral && f.FieldType == typeof(int))
             .Select(f => (int)f.GetRawConstantValue()!)
+            .Distinct()
             .Select(id => new TStatus { Id = id, Name = BaseStatus<TStatus>.StatusIdToName(id).Humanize(LetterCasing.Title) });
 
     private static void SeedWhenEmpty<TModel>(ApplicationDbContext context, params TModel[] rows) where TModel : class
