@@ -121,7 +121,7 @@ public class ProjectRecordInput
     public int StatusId { get; set; }
 }
 
-[AutoMap(typeof(Shipment), ReverseMap = true)]
+/// <summary>Sets only the members it carries (see <see cref="ShipmentInputProfile"/>).</summary>
 public class ShipmentInput
 {
     public int Id { get; set; }
@@ -132,6 +132,22 @@ public class ShipmentInput
     public string TrackingNumber { get; set; }
     public bool? IsArchived { get; set; }
     public bool? IsDeleted { get; set; }
+}
+
+/// <summary>
+/// A shipment input changes only the members it carries (not null, not 0 or false): the Shipped rule clears every
+/// member of the input but the delivery and the tracking number, to keep the rest of a shipped shipment as it is.
+/// </summary>
+public class ShipmentInputProfile : Profile
+{
+    public ShipmentInputProfile()
+    {
+        CreateMap<ShipmentInput, Shipment>().ForAllMembers(member => member.Condition((_, _, value) => !IsUnset(value)));
+        CreateMap<Shipment, ShipmentInput>();
+    }
+
+    private static bool IsUnset(object? value) =>
+        value == null || value.GetType().IsValueType && value.Equals(Activator.CreateInstance(value.GetType()));
 }
 
 [AutoMap(typeof(Supplier), ReverseMap = true)]

@@ -60,11 +60,18 @@ public class UpdatePreProcessor<TModel, TRequest, TResponse> : CommandPreProcess
         }
 
         await ShouldUpdate(user, request.Value, oldItem, await CurrentUser(user));
+
+        // A rule may clear the request's members to keep them as they are (Shipped): it still updates the item it named.
+        if (IdOf(request.Value) != id)
+        {
+            typeof(TRequest).GetProperty(nameof(BaseModel.Id))!.SetValue(request.Value, id);
+        }
     }
 
     protected virtual ValueTask CheckPermissions(ClaimsPrincipal user, TRequest request) => ValueTask.CompletedTask;
 
-    protected virtual ValueTask ShouldUpdate(ClaimsPrincipal user, TRequest request, TModel oldItem, User currentUser) => ValueTask.CompletedTask;
+    /// <summary>Unless a rule decides by the stored item, every update needs what <see cref="CheckPermissions"/> asks.</summary>
+    protected virtual ValueTask ShouldUpdate(ClaimsPrincipal user, TRequest request, TModel oldItem, User currentUser) => CheckPermissions(user, request);
 }
 
 public class DeletePreProcessor<TModel, TResponse> : CommandPreProcessor, IRequestPreProcessor<DeleteCommand<TResponse>>

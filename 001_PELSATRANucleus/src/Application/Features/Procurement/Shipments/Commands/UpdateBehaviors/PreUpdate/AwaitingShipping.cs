@@ -24,7 +24,7 @@ namespace PELSATRA.Nucleus.Features.Procurement.Shipments.Commands.UpdateBehavio
 
         protected override async ValueTask ShouldUpdate(ClaimsPrincipal user, ShipmentInput request, Shipment oldItem, User currentUser)
         {
-            if (request.StatusId == (int)SYSTEM_STATUS.SUBMITTED)
+            if (oldItem.StatusId == (int)SYSTEM_STATUS.SUBMITTED)
             {
                 if (oldItem.StatusId != request.StatusId)
                 {

@@ -13,7 +13,7 @@ namespace PELSATRA.Nucleus.Features.Procurement.Shipments.Commands.UpdateBehavio
 
         protected override ValueTask ShouldUpdate(ClaimsPrincipal user, ShipmentInput request, Shipment oldItem, User currentUser)
         {
-            if (request.StatusId == (int)SYSTEM_STATUS.DRAFT)
+            if (oldItem.StatusId == (int)SYSTEM_STATUS.DRAFT)
             {
                 if (oldItem.StatusId != request.StatusId)
                 {

@@ -18,7 +18,7 @@ class Shipped : UpdatePreProcessor<Shipment, ShipmentInput, ShipmentViewModel>
 
     protected override ValueTask ShouldUpdate(ClaimsPrincipal user, ShipmentInput request, Shipment oldItem, User currentUser)
     {
-        if (request.StatusId == ShipmentStatus.Shipped)
+        if (oldItem.StatusId == ShipmentStatus.Shipped)
         {
             if(oldItem.StatusId != request.StatusId)
             {
@@ -49,7 +49,7 @@ class Shipped : UpdatePreProcessor<Shipment, ShipmentInput, ShipmentViewModel>
                     request.TrackingNumber = trackingNumber;
                 }
             }
-            else if (!user.IsSameUserId(oldItem.OwnerId, currentUser?.Id))
+            else if (user.IsSameUserId(oldItem.OwnerId, currentUser?.Id))
             {
                 bool isDelivered = request.IsDelivered;
 
