@@ -20,6 +20,9 @@ public static class Roles
     /// <summary>Accepts and approves jobs (batch requests) in their workflow.</summary>
     public static readonly IEnumerable<Permissions> JobApprover = new[] { Permissions.CanAcceptBatchRequest, Permissions.CanApproveBatchRequest };
 
+    /// <summary>Approves, denies or sends back the orders awaiting approval.</summary>
+    public static readonly IEnumerable<Permissions> OrderApprover = new[] { Permissions.CanApproveOrder };
+
     public static readonly IEnumerable<Permissions> BillingModifier = new[] { Permissions.CanModifyBillingSection };
 
     public static readonly IEnumerable<Permissions> SchedulerApprover = new[] { Permissions.CanApproveScheduling };

@@ -135,6 +135,8 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Files).AutoInclude();
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Project).AutoInclude();
         modelBuilder.Entity<WorkOrderTask>().Navigation(t => t.Assignees).AutoInclude();
+        // An order's invoices go with it: clearing them (ClearOrderInvoicesCommand) removes them.
+        modelBuilder.Entity<Order>().HasMany(o => o.Invoices).WithOne(i => i.Order).OnDelete(DeleteBehavior.Cascade);
 
         // The companion task type a new request type gets is stored without a department.
         modelBuilder.Entity<WorkTaskType>().Property(t => t.Department).IsRequired(false);

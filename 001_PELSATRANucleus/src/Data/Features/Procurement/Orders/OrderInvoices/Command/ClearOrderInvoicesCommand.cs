@@ -10,7 +10,7 @@ internal class ClearOrderInvoicesCommandHandler : IRequestHandler<ClearOrderInvo
 
     public async Task<IServiceResponse> Handle(ClearOrderInvoicesCommand request, CancellationToken cancellationToken) {
         try {
-            var order = await _unitOfWork.Repository<Order>().GetById(request.OrderId, true);
+            var order = await _unitOfWork.Repository<Order>().Entities.Include(o => o.Invoices).FirstOrDefaultAsync(o => o.Id == request.OrderId, cancellationToken);
             if (order != null) {
                 if (order.Invoices !=  null && order.Invoices.Count > 0) {
                     order.Invoices.Clear();
