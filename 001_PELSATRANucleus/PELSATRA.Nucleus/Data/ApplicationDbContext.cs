@@ -108,10 +108,13 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         ConfigureDefaultValues(modelBuilder);
     }
 
-    /// <summary>A property marked [DefaultValue] gets that value in the database when a new row leaves it unset.</summary>
+    /// <summary>
+    /// A property marked [DefaultValue] gets that value in the database when a new row leaves it unset; not those of a
+    /// derived type, whose column the other types of its hierarchy share (a timesheet task has no work task status).
+    /// </summary>
     private static void ConfigureDefaultValues(ModelBuilder modelBuilder)
     {
-        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.ClrType.IsSubclassOf(typeof(BaseModel)) && !e.IsOwned()))
+        foreach (var entityType in modelBuilder.Model.GetEntityTypes().Where(e => e.ClrType.IsSubclassOf(typeof(BaseModel)) && !e.IsOwned() && e.BaseType == null))
         {
             foreach (var property in entityType.GetDeclaredProperties().Where(p => p.PropertyInfo != null))
             {
@@ -135,6 +138,10 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Files).AutoInclude();
         modelBuilder.Entity<WorkOrder>().Navigation(w => w.Project).AutoInclude();
         modelBuilder.Entity<WorkOrderTask>().Navigation(t => t.Assignees).AutoInclude();
+        // The project records are shown to whom their task's project names (CanViewProjectRecord), dated by their timesheet record.
+        modelBuilder.Entity<ProjectRecord>().Navigation(r => r.Task).AutoInclude();
+        modelBuilder.Entity<ProjectRecord>().Navigation(r => r.TimesheetRecord).AutoInclude();
+        modelBuilder.Entity<BaseTask>().Navigation(t => t.Project).AutoInclude();
         // An order's invoices go with it: clearing them (ClearOrderInvoicesCommand) removes them.
         modelBuilder.Entity<Order>().HasMany(o => o.Invoices).WithOne(i => i.Order).OnDelete(DeleteBehavior.Cascade);
 

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Data.Models;
+using PELSATRA.Nucleus.Data.Models.Constants;
 using PELSATRA.Repositories;
 using System.Security.Claims;
 
@@ -18,7 +19,7 @@ public static class ProjectRecordUtilities
         if (user.Id == record.Task?.Project?.ProjectManagerId
             || user.Id == record.Task?.Project?.EngineeringLeadId
             || (record.Task?.Project?.CompanyType == "Siemens" && claimsPrincipal.HasPermission(Permissions.CanViewSiemensProjectRecords))
-            || (record.Task?.Project?.CompanyType == "Viable" && claimsPrincipal.HasPermission(Permissions.CanViewViableProjectRecords)))
+            || (record.Task?.Project?.CompanyType == ProjectConstants.Viable && claimsPrincipal.HasPermission(Permissions.CanViewViableProjectRecords)))
         {
             return true;
         }

@@ -1,5 +1,6 @@
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Data.Models;
+using PELSATRA.Nucleus.Data.Models.Constants;
 using PELSATRA.Nucleus.Data.ViewModels;
 using System.Linq.Expressions;
 using System.Security.Claims;
@@ -16,7 +17,7 @@ public static class ProjectUtilities
     {
         bool isViableEmployee = user.HasAllPermissions(Roles.ViableEmployee);
         bool isSiemensEmployee = user.HasAllPermissions(Roles.SiemensEmployee);
-        return project => (project.CompanyType == "Viable" && isViableEmployee) ||
+        return project => (project.CompanyType == ProjectConstants.Viable && isViableEmployee) ||
             (project.CompanyType == "Siemens" && (isSiemensEmployee || isViableEmployee));
     }
 
@@ -24,7 +25,7 @@ public static class ProjectUtilities
     {
         return projectType switch
         {
-            "Viable" => false,
+            ProjectConstants.Viable => false,
             "Siemens" => true,
             _ => throw new Exception("Unsupported project type: (" + projectType + ") submitted.")
         };
