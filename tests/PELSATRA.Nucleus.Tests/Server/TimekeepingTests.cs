@@ -26,11 +26,11 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
     private static Task<HttpResponseMessage> Move(HttpClient client, TimesheetViewModel sheet, int statusId, bool isDeleted = false) =>
         client.PutValue("api/Timesheet", new { sheet.Id, sheet.OwnerId, sheet.PayPeriodStartDate, sheet.PayPeriodEndDate, StatusId = statusId, IsDeleted = isDeleted });
 
-    /// <summary>A new project of the company (the project rules know the company as "Viable").</summary>
+    /// <summary>A new project of the company.</summary>
     private async Task<int> NewProject()
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
-        return (await admin.PostValue("api/Project", new { Name = "Line 2", CompanyType = "Viable", CustomerName = "Contoso", ProjectTemplateId = ApplicationDbSeed.ProjectTemplateId, LaborChargeNumberId = ApplicationDbSeed.LaborChargeNumberId, PriorityId = 10, StatusId = ProjectStatus.Open, ProjectManagerId = Lead, EngineeringLeadId = Engineer }).Read<ProjectViewModel>()).Result.Id;
+        return (await admin.PostValue("api/Project", new { Name = "Line 2", CompanyType = PELSATRA.Nucleus.Data.Models.Constants.ProjectConstants.Viable, CustomerName = "Contoso", ProjectTemplateId = ApplicationDbSeed.ProjectTemplateId, LaborChargeNumberId = ApplicationDbSeed.LaborChargeNumberId, PriorityId = 10, StatusId = ProjectStatus.Open, ProjectManagerId = Lead, EngineeringLeadId = Engineer }).Read<ProjectViewModel>()).Result.Id;
     }
 
     private async Task<int> NewTask(int templateId = ApplicationDbSeed.ProjectTemplateId)
