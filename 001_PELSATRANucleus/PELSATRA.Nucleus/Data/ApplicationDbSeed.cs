@@ -117,7 +117,7 @@ public static class ApplicationDbSeed
 
         AddUser(context, AdminId, AdminEmail, "Alex", "Morgan", company, features, nameof(Roles.Admin), nameof(Roles.TimesheetApprover));
         AddUser(context, LeadId, LeadEmail, "Lee", "Carter", manufacturing, features,
-            nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager), nameof(Roles.JobApprover), nameof(Roles.TimesheetApprover));
+            nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager), nameof(Roles.JobApprover), nameof(Roles.TimesheetApprover), nameof(Roles.ViableEmployee));
         AddUser(context, EngineerId, EngineerEmail, "Erin", "Walsh", engineering, features, nameof(Roles.TaskCreator), nameof(Roles.ViableEmployee));
         AddUser(context, RequesterId, RequesterEmail, "Riley", "Jones", company, features, nameof(Roles.ViableEmployee));
         context.SaveChanges();

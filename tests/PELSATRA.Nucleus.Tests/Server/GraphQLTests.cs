@@ -65,7 +65,7 @@ public class GraphQLTests : IClassFixture<NucleusFactory>
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
         var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
-        var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
+        var outsider = await _factory.SignedIn("sam.outside@pelsatra.example");
         Assert.True((await admin.PostValue("api/Project", new
         {
             Name = "Siemens Retrofit", CompanyType = "Siemens", OwnerId = ApplicationDbSeed.AdminId, ProjectManagerId = ApplicationDbSeed.LeadId,
@@ -74,7 +74,7 @@ public class GraphQLTests : IClassFixture<NucleusFactory>
         Assert.True((await admin.PostValue("api/ChargeNumber", new { Name = "Viable R&D 7", SiemensPurchaseOrderTypeId = PurchaseOrderTypeConstants.ProductionId, ViablePurchaseOrderTypeId = PurchaseOrderTypeConstants.RDId }).Read<object>()).Succeeded);
 
         Assert.Contains("Siemens Retrofit", Names(await Send(engineer, Projects), "projects"));
-        Assert.DoesNotContain("Siemens Retrofit", Names(await Send(lead, Projects), "projects"));
+        Assert.DoesNotContain("Siemens Retrofit", Names(await Send(outsider, Projects), "projects"));
         Assert.Contains("Viable R&D 7", Names(await Send(admin, ChargeNumbers), "chargeNumbers"));
         Assert.DoesNotContain("Viable R&D 7", Names(await Send(engineer, ChargeNumbers), "chargeNumbers"));
 

@@ -299,14 +299,15 @@ public class ProcurementRouteTests : IClassFixture<NucleusFactory>
         var lead = await Lead;
         var admin = await Admin;
 
+        var outsider = await _factory.SignedIn("sam.outside@pelsatra.example");
         Assert.Equal("User doesn't have CanCreateViableProjects access.", (await requester.PostValue("api/Project", Project("Pump retrofit")).Read<ProjectViewModel>()).Messages.Single());
         var project = (await admin.PostValue("api/Project", Project("Pump retrofit")).Read<ProjectViewModel>()).Result;
         Assert.Contains((await requester.GetAsync("api/Project").Read<List<ProjectViewModel>>()).Result, p => p.Id == project.Id);
         Assert.Equal(project.Name, (await requester.GetAsync($"api/Project/{project.Id}").Read<ProjectViewModel>()).Result.Name);
         Assert.Single((await requester.GetAsync("api/Project?CurrentPage=2&PageSize=1").Read<List<ProjectViewModel>>()).Result);
-        Assert.Empty((await lead.GetAsync("api/Project").Read<List<ProjectViewModel>>()).Result);
-        Assert.Null((await lead.GetAsync($"api/Project/{project.Id}").Read<ProjectViewModel>()).Result);
-        Assert.Empty((await lead.GetAsync("api/Project?CurrentPage=1&PageSize=5").Read<List<ProjectViewModel>>()).Result);
+        Assert.Empty((await outsider.GetAsync("api/Project").Read<List<ProjectViewModel>>()).Result);
+        Assert.Null((await outsider.GetAsync($"api/Project/{project.Id}").Read<ProjectViewModel>()).Result);
+        Assert.Empty((await outsider.GetAsync("api/Project?CurrentPage=1&PageSize=5").Read<List<ProjectViewModel>>()).Result);
 
         Assert.Equal("User doesn't have CanModifyViableProjects access.", (await (await Engineer).PutValue("api/Project", Project("Renamed", project.Id)).Read<ProjectViewModel>()).Messages.Single());
         var notManager = await admin.PutValue("api/Project", Project("Contoso Line Upgrade", ApplicationDbSeed.ProjectId, ProjectStatus.Cancelled, ApplicationDbSeed.LeadId)).Read<ProjectViewModel>();
