@@ -10,9 +10,10 @@ public interface IModel
     int Id { get; set; }
 }
 
-public interface IViewModel
+/// <summary>A view model is addressed by its id like a model, so the generic components take either.</summary>
+public interface IViewModel : IModel
 {
-    int Id { get; set; }
+    new int Id { get; set; }
 }
 
 public abstract class BaseModel : IModel

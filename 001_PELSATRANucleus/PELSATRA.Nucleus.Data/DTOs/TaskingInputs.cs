@@ -5,7 +5,7 @@ using PELSATRA.Nucleus.Data.ViewModels;
 namespace PELSATRA.Nucleus.Data.DTOs;
 
 [AutoMap(typeof(WorkOrder), ReverseMap = true)]
-public class WorkOrderInput
+public class WorkOrderInput : IModel
 {
     public int Id { get; set; }
     public string Name { get; set; }
@@ -58,7 +58,7 @@ public class RequestInput
 }
 
 [AutoMap(typeof(WorkOrderTask), ReverseMap = true)]
-public class WorkOrderTaskInput
+public class WorkOrderTaskInput : IModel
 {
     public int Id { get; set; }
     public string Name { get; set; }
@@ -79,7 +79,7 @@ public class WorkOrderTaskInput
     public bool? IsDeleted { get; set; } = false;
     public ICollection<string> LanLinks { get; set; } = new List<string>();
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
-    public ICollection<WorkOrderTaskCheckListItemInput> CheckList { get; set; } = new List<WorkOrderTaskCheckListItemInput>();
+    public ICollection<WorkOrderTaskCheckListItemViewModel> CheckList { get; set; } = new List<WorkOrderTaskCheckListItemViewModel>();
     public ICollection<WorkOrderTaskTagInput> Tags { get; set; } = new List<WorkOrderTaskTagInput>();
 }
 

@@ -70,8 +70,11 @@ public class WorkOrderDuplicateViewModel : BaseViewModel
     public string ProjectName { get; set; }
     public int StatusId { get; set; }
     public int WorkOrderTypeId { get; set; }
+    public DateTime? CompletedOn { get; set; }
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
     public ICollection<string> LanLinks { get; set; } = new List<string>();
+    public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
+    public ICollection<DTOs.HubFileInput> Files { get; set; } = new List<DTOs.HubFileInput>();
 }
 
 /// <summary>A task as its detail page edits it.</summary>

@@ -97,6 +97,22 @@ public enum Permissions : short
     CanModifyBillingSection,
     [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
     CanAcceptBatchRequest,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    WorkRequests,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    PrivilegedAccess,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    ProjectTeam,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    CreateWorkRequest,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    ViewTasks,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    ReadTasks,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    Manufacturing,
+    [LinkedToFeatureAttribute(CompanyFeatures.WorkRequests)]
+    CreateWorkOrder,
 
     //How To Permissions are named. There are several naming schemes currently. If adding to one of the sets below, please utilize the naming scheme within the set, 
     //If adding a new set, please preface your permissions with CanRead and CanModify.

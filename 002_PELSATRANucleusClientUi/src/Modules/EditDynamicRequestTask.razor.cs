@@ -439,7 +439,7 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
             builder.AddAttribute(1, "Row", true);
             builder.AddAttribute(2, "Justify", (Justify?)Justify.FlexEnd);
             builder.AddAttribute(3, "Spacing", 0);
-            builder.AddAttribute(4, "Style", "background-color: " + Colors.Grey.Lighten3);
+            builder.AddAttribute(4, "Style", "background-color: " + Colors.Gray.Lighten3);
             builder.AddAttribute(5, "ChildContent", (RenderFragment)(stack =>
             {
                 stack.OpenComponent<MudIconButton>(0);
@@ -458,7 +458,7 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
         private void BuildActions(RenderTreeBuilder builder)
         {
             builder.OpenComponent<MudButton>(0);
-            builder.AddAttribute(1, "DisableElevation", true);
+            builder.AddAttribute(1, "DropShadow", false);
             builder.AddAttribute(2, "Class", "mx-1");
             builder.AddAttribute(3, "FullWidth", true);
             builder.AddAttribute(4, "Variant", Variant.Filled);
@@ -467,7 +467,7 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
             builder.CloseComponent();
 
             builder.OpenComponent<MudButton>(7);
-            builder.AddAttribute(8, "DisableElevation", true);
+            builder.AddAttribute(8, "DropShadow", false);
             builder.AddAttribute(9, "Class", "mx-1");
             builder.AddAttribute(10, "FullWidth", true);
             builder.AddAttribute(11, "Variant", Variant.Filled);

@@ -13,6 +13,6 @@ using MudBlazor;
 namespace PELSATRA.Nucleus.Client.UI;
 
 [Authorize]
-public class _Imports : ComponentBase
+public partial class _Imports
 {
 }

@@ -17,7 +17,7 @@ public class SessionState
     public bool IsAdmin => HasPermissions(Roles.Admin);
     public IEnumerable<Permissions> UserPermissions { get; protected set; }
 
-    public bool HasPermission(Permissions permission) => UserPermissions?.Any(p => p == permission) == true || UserPermissions?.Any(p => p == Permissions.All) == true;
+    public bool HasPermission(Permissions permission) => UserPermissions?.Any(p => p == permission) == true || UserPermissions?.Any(p => p == Permissions.AccessAll) == true;
 
     public bool HasPermissions(IEnumerable<Permissions> permissions) => permissions.All(p => HasPermission(p));
 

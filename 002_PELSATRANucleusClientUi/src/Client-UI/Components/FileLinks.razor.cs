@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using NLog;
-using PELSATRA.Blazor.UI.Services;
 using PELSATRA.Nucleus.Client.UI.Services;
 
 namespace PELSATRA.Nucleus.Client.UI.Components

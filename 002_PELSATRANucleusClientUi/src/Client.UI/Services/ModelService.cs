@@ -1,7 +1,6 @@
 using AutoMapper;
 using NLog;
 using PELSATRA.Nucleus.Data.Models;
-using PELSATRA.Nucleus.Shared.Models.Generation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

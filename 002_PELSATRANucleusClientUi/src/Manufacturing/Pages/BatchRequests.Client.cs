@@ -25,7 +25,7 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
         private bool _showAdditionalData;
         private System.Threading.Timer? _timer;
         private bool _toggled;
-        private Kanban<BatchRequest, BatchRequestViewModel, BatchRequestInput, WorkRequestTypeStatusViewModel>
+        private Kanban<Data.Models.BatchRequest, BatchRequestViewModel, BatchRequestInput, WorkRequestTypeStatusViewModel>
             _workOrderKanban;
         private readonly NLog.ILogger _logger = NLog.LogManager.GetCurrentClassLogger();
         private IEnumerable<WorkOrderStatus> _defaultStatuses = Enumerable.Empty<WorkOrderStatus>();
@@ -56,7 +56,7 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
         [Inject] public NavigationManager NavigationManager { get; set; }
 
         [Inject] public IModelService<WorkOrder> WorkOrderService { get; set; }
-        [Inject] public IModelService<BatchRequest> BatchRequestService { get; set; }
+        [Inject] public IModelService<Data.Models.BatchRequest> BatchRequestService { get; set; }
         [Inject] public IModelService<WorkOrderTask> WorkOrderTaskService { get; set; }
 
         [Inject]
@@ -723,7 +723,7 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
 
                 if (_toggled)
                 {
-                    authorized.OpenComponent<Kanban<BatchRequest, BatchRequestViewModel, BatchRequestInput, WorkRequestTypeStatusViewModel>>(79);
+                    authorized.OpenComponent<Kanban<Data.Models.BatchRequest, BatchRequestViewModel, BatchRequestInput, WorkRequestTypeStatusViewModel>>(79);
                     authorized.AddAttribute(80, "IsLoading", _isLoading);
                     authorized.AddAttribute(81, "Models", GetViewableBatchModels(true));
                     authorized.AddAttribute(82, "NavigationUrl", "/manufacturing/jobs/archive");
@@ -732,7 +732,7 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
                     authorized.AddAttribute(85, "SetupInput",
                         new Func<BatchRequestViewModel, int, BatchRequestInput>(SetupInputKanban));
                     authorized.AddComponentReferenceCapture(86, kanban =>
-                        _workOrderKanban = (Kanban<BatchRequest, BatchRequestViewModel, BatchRequestInput, WorkRequestTypeStatusViewModel>)kanban);
+                        _workOrderKanban = (Kanban<Data.Models.BatchRequest, BatchRequestViewModel, BatchRequestInput, WorkRequestTypeStatusViewModel>)kanban);
                     authorized.CloseComponent();
                     return;
                 }

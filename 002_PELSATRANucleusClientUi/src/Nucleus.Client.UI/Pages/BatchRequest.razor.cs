@@ -477,9 +477,9 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
             Assignees = r.Assignees,
         }).ToList();
 
-        dto.FixedPrice = dto.BillingType == BillingType.FixedPrice ? dto.FixedPrice : null;
+        dto.FixedPrice = dto.BillingType == BillingType.Fixed ? dto.FixedPrice : null;
 
-        dto.RedirectChargeNumber = dto.BillingType == BillingType.FixedPrice ? _requestType?.FixedPriceChargeNumber : null;
+        dto.RedirectChargeNumber = dto.BillingType == BillingType.Fixed ? _requestType?.FixedPriceChargeNumber : null;
 
         var response = await BatchRequestService.Update<BatchRequestInput, Data.ViewModels.BatchRequestViewModel>(new ModelRequest<BatchRequestInput>() { Value = dto });
 
@@ -517,7 +517,7 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
     {
         if (_deleteMessage != null)
         {
-            var result = await _deleteMessage.Show();
+            var result = await _deleteMessage.ShowAsync();
             if (result != null)
             {
                 await HubFileService.Delete<HubFileViewModel>(new ModelRequest<int>() { Value = file.Id });
@@ -730,8 +730,8 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
             {
                 builder.OpenComponent<MudExpansionPanel>(47);
                 builder.AddAttribute(48, "Dense", true);
-                builder.AddAttribute(49, "IsExpanded", group.IsExpanded);
-                builder.AddAttribute(50, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, value => group.IsExpanded = value));
+                builder.AddAttribute(49, "Expanded", group.IsExpanded);
+                builder.AddAttribute(50, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, value => group.IsExpanded = value));
                 builder.AddAttribute(51, "TitleContent", (RenderFragment)(title => RenderTitle(title, "Parts")));
                 builder.AddAttribute(56, "ChildContent", (RenderFragment)RenderBatchArea);
                 builder.CloseComponent();
@@ -741,8 +741,8 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
         {
             builder.OpenComponent<MudExpansionPanel>(66);
             builder.AddAttribute(67, "Dense", true);
-            builder.AddAttribute(68, "IsExpanded", group.IsExpanded);
-            builder.AddAttribute(69, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, value => group.IsExpanded = value));
+            builder.AddAttribute(68, "Expanded", group.IsExpanded);
+            builder.AddAttribute(69, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, value => group.IsExpanded = value));
             builder.AddAttribute(70, "TitleContent", (RenderFragment)(title =>
             {
                 if (group.Name != "_default")
@@ -902,11 +902,11 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
                 var fileName = file.Name + file.Extension;
                 bool isOwner = file.OwnerId == SessionState.CurrentUser?.Id;
 
-                paper.OpenComponent<MudChip>(117);
+                paper.OpenComponent<MudChip<string>>(117);
                 paper.AddAttribute(118, "Icon", DownloadIcon);
                 paper.AddAttribute(119, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Download(file)));
                 if (isOwner)
-                    paper.AddAttribute(120, "OnClose", EventCallback.Factory.Create<MudChip>(this, _ => RemoveFile(file)));
+                    paper.AddAttribute(120, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, _ => RemoveFile(file)));
                 paper.AddAttribute(121, "Color", Color.Primary);
                 paper.AddAttribute(122, "ChildContent", (RenderFragment)(content => content.AddContent(123, fileName)));
                 paper.CloseComponent();
@@ -934,7 +934,7 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
     {
         builder.OpenComponent<MudExpansionPanel>(153);
         builder.AddAttribute(154, "Dense", true);
-        builder.AddAttribute(155, "IsExpanded", true);
+        builder.AddAttribute(155, "Expanded", true);
         builder.AddAttribute(156, "TitleContent", (RenderFragment)(title => RenderTitle(title, "Billing")));
         builder.AddAttribute(161, "ChildContent", (RenderFragment)(content =>
         {
@@ -962,7 +962,7 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
             item.AddAttribute(175, "ChildContent", (RenderFragment)(select =>
             {
                 RenderSelectItem(select, 176, BillingType.TimeAndMaterials, "Time and Materials");
-                RenderSelectItem(select, 181, BillingType.FixedPrice, "Fixed Price");
+                RenderSelectItem(select, 181, BillingType.Fixed, "Fixed Price");
             }));
             item.CloseComponent();
         }));
@@ -999,7 +999,7 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
         }));
         builder.CloseComponent();
 
-        if (Model.BillingType == BillingType.FixedPrice)
+        if (Model.BillingType == BillingType.Fixed)
         {
             builder.OpenComponent<MudItem>(208);
             builder.AddAttribute(209, "xs", 6);
@@ -1176,26 +1176,26 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
         builder.AddAttribute(382, "AdornmentIcon", SearchIcon);
         builder.AddAttribute(383, "Placeholder", "Search");
         builder.AddAttribute(384, "Variant", Variant.Outlined);
-        builder.AddAttribute(385, "Style", "background: " + Colors.Grey.Lighten3);
+        builder.AddAttribute(385, "Style", "background: " + Colors.Gray.Lighten3);
         builder.AddAttribute(386, "Margin", Margin.Dense);
         builder.AddAttribute(387, "Immediate", true);
         builder.AddAttribute(388, "Value", _requestSearch);
         builder.AddAttribute(389, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _requestSearch = value));
         builder.CloseComponent();
 
-        builder.OpenComponent<MudList>(391);
+        builder.OpenComponent<MudList<string>>(391);
         builder.AddAttribute(392, "Class", "overflow-auto ma-2");
         builder.AddAttribute(393, "Style", "max-height: 80vh;");
         builder.AddAttribute(394, "Dense", true);
-        builder.AddAttribute(395, "Clickable", true);
+        builder.AddAttribute(395, "ReadOnly", false);
         builder.AddAttribute(396, "ChildContent", (RenderFragment)(list =>
         {
             foreach (var request in GetRequests())
             {
-                list.OpenComponent<MudListItem>(397);
+                list.OpenComponent<MudListItem<string>>(397);
                 list.AddAttribute(398, "Class", "my-1");
                 list.AddAttribute(399, "Dense", (bool?)true);
-                list.AddAttribute(400, "Style", "background: " + Colors.Grey.Lighten3 + ";");
+                list.AddAttribute(400, "Style", "background: " + Colors.Gray.Lighten3 + ";");
                 list.AddAttribute(401, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _selectedRequestId = request.Id));
                 list.AddAttribute(402, "ChildContent", (RenderFragment)(item => RenderRequestItem(item, request)));
                 list.CloseComponent();

@@ -180,11 +180,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components
             builder.AddAttribute(18, "OnlyValidateIfDirty", true);
             builder.AddAttribute(19, "ProgressIndicatorInPopoverTemplate", (RenderFragment)(listBuilder =>
             {
-                listBuilder.OpenComponent<MudList>(20);
-                listBuilder.AddAttribute(21, "Clickable", false);
+                listBuilder.OpenComponent<MudList<string>>(20);
+                listBuilder.AddAttribute(21, "ReadOnly", true);
                 listBuilder.AddAttribute(22, "ChildContent", (RenderFragment)(itemBuilder =>
                 {
-                    itemBuilder.OpenComponent<MudListItem>(23);
+                    itemBuilder.OpenComponent<MudListItem<string>>(23);
                     itemBuilder.AddAttribute(24, "ChildContent", (RenderFragment)(progressBuilder =>
                     {
                         progressBuilder.OpenComponent<MudProgressCircular>(25);
@@ -203,10 +203,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components
             foreach (var selectedViewModel in SelectedViewModels)
             {
                 string text = AutoCompleteToString(selectedViewModel);
-                builder.OpenComponent<MudChip>(30);
+                builder.OpenComponent<MudChip<string>>(30);
                 builder.AddAttribute(31, "Text", text);
                 builder.AddAttribute(32, "Variant", Variant.Outlined);
-                builder.AddAttribute(33, "OnClose", EventCallback.Factory.Create<MudChip>(this, new Func<Task>(() => ValueRemoved(selectedViewModel))));
+                builder.AddAttribute(33, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, new Func<Task>(() => ValueRemoved(selectedViewModel))));
                 builder.AddAttribute(34, "Disabled", !Editable);
                 builder.CloseComponent();
             }

@@ -70,7 +70,7 @@ public class ViewModelTable<TModel> : BaseGeneric<TModel>, IMultiGeneric<TModel>
                         {
                             var value = tableField.GetValue(item) as bool?;
                             cellBuilder.OpenComponent<MudCheckBox<bool?>>(9);
-                            cellBuilder.AddAttribute(10, "Checked", value);
+                            cellBuilder.AddAttribute(10, "Value", value);
                             cellBuilder.AddAttribute(11, "ReadOnly", true);
                             cellBuilder.AddAttribute(12, "Color", value == true ? Color.Primary : Color.Default);
                             cellBuilder.CloseComponent();

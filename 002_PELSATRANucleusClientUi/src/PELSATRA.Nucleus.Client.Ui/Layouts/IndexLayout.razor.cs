@@ -7,7 +7,6 @@ using MudBlazor;
 using PELSATRA.Nucleus.Client.UI;
 using PELSATRA.Nucleus.Client.UI.Models;
 using PELSATRA.Nucleus.Data.Models;
-using static MudBlazor.CategoryTypes;
 
 namespace PELSATRA.Nucleus.Client.UI.Layouts;
 

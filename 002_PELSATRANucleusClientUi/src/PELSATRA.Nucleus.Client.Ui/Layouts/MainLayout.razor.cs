@@ -10,7 +10,6 @@ using PELSATRA.Nucleus.Client.UI;
 using PELSATRA.Nucleus.Client.UI.Models;
 using PELSATRA.Nucleus.Client.UI.Shared;
 using PELSATRA.Nucleus.Data.Models;
-using static MudBlazor.CategoryTypes;
 
 namespace PELSATRA.Nucleus.Client.UI.Layouts;
 
@@ -97,7 +96,7 @@ public class MainLayout : LayoutComponentBase
         builder.OpenComponent<MudDialogProvider>(5);
         builder.AddAttribute(6, "FullWidth", (bool?)false);
         builder.AddAttribute(7, "MaxWidth", (MaxWidth?)MaxWidth.ExtraSmall);
-        builder.AddAttribute(8, "DisableBackdropClick", (bool?)false);
+        builder.AddAttribute(8, "BackdropClick", (bool?)true);
         builder.AddAttribute(9, "CloseOnEscapeKey", (bool?)true);
         builder.CloseComponent();
         builder.AddMarkupContent(10, "\n");

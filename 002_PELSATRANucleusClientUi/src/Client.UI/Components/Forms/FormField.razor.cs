@@ -425,10 +425,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                     foreach (var selectedViewModel in _selectedViewModels)
                     {
                         var chipText = AutoCompleteToString(selectedViewModel);
-                        builder.OpenComponent<MudChip>(50);
+                        builder.OpenComponent<MudChip<string>>(50);
                         builder.AddAttribute(51, "Text", chipText);
                         builder.AddAttribute(52, "Variant", Variant.Outlined);
-                        builder.AddAttribute(53, "OnClose", EventCallback.Factory.Create<MudChip>(this, async () => await ValueRemoved(selectedViewModel)));
+                        builder.AddAttribute(53, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, async () => await ValueRemoved(selectedViewModel)));
                         builder.AddAttribute(54, "Disabled", !Editable);
                         builder.CloseComponent();
                     }
@@ -529,11 +529,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 
         private void BuildLoadingIndicator(RenderTreeBuilder builder)
         {
-            builder.OpenComponent<MudList>(40);
-            builder.AddAttribute(41, "Clickable", false);
+            builder.OpenComponent<MudList<string>>(40);
+            builder.AddAttribute(41, "ReadOnly", true);
             builder.AddAttribute(42, "ChildContent", (RenderFragment)(list =>
             {
-                list.OpenComponent<MudListItem>(43);
+                list.OpenComponent<MudListItem<string>>(43);
                 list.AddAttribute(44, "ChildContent", (RenderFragment)(item =>
                 {
                     item.OpenComponent<MudProgressCircular>(45);

@@ -152,7 +152,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
 
             if (Model.WorkOrderTypeId != 0)
             {
-                var statuses = await PipelineService.GetAvailableWorkRequestStatues(domain: 10, Model.WorkOrderTypeId);
+                var statuses = await PipelineService.GetAvailableWorkRequestStatues(currentStatusId: 10, Model.WorkOrderTypeId);
                 _requestStatuses = statuses;
 
                 var response = await RequestTypeService.Get<WorkRequestTypeViewModel>(new ModelRequest<int> { Value = Model.WorkOrderTypeId });
@@ -495,8 +495,8 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                                             {
                                                 groupItem.OpenComponent<MudExpansionPanel>(25);
                                                 groupItem.AddAttribute(26, "Dense", true);
-                                                groupItem.AddAttribute(27, "IsExpanded", group.IsExpanded);
-                                                groupItem.AddAttribute(28, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, value => { group.IsExpanded = value; }));
+                                                groupItem.AddAttribute(27, "Expanded", group.IsExpanded);
+                                                groupItem.AddAttribute(28, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, value => { group.IsExpanded = value; }));
                                                 groupItem.AddAttribute(29, "TitleContent", (RenderFragment)(title =>
                                                 {
                                                     title.OpenComponent<MudText>(30);

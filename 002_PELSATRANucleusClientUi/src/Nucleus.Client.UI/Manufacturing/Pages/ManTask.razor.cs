@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using NLog;
-using PELSATRA.Blazor.UI;
 using PELSATRA.Blazor.UI.Generic;
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Client.UI.Components;

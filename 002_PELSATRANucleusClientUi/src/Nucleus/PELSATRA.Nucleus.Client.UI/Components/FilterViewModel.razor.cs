@@ -162,7 +162,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
             builder.AddAttribute(2, "Anchor", Anchor.End);
             builder.AddAttribute(3, "Variant", DrawerVariant.Mini);
             builder.AddAttribute(4, "Class", "overflow-auto");
-            builder.AddAttribute(5, "Style", $"background: {Colors.Grey.Lighten3}; color: {Colors.Shades.Black};");
+            builder.AddAttribute(5, "Style", $"background: {Colors.Gray.Lighten3}; color: {Colors.Shades.Black};");
             builder.AddAttribute(6, "Width", "400px");
             builder.AddAttribute(7, "Open", _isOpen);
             builder.AddAttribute(8, "OpenChanged", EventCallback.Factory.Create<bool>(this, value => _isOpen = value));
@@ -219,8 +219,8 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 panelsBuilder.OpenComponent<MudExpansionPanel>(36);
                 panelsBuilder.AddAttribute(37, "Class", "ma-0 px-0 pt-0 pb-2");
                 panelsBuilder.AddAttribute(38, "Text", "Filtering");
-                panelsBuilder.AddAttribute(39, "IsExpanded", _isFilteringExpanded);
-                panelsBuilder.AddAttribute(40, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, value => _isFilteringExpanded = value));
+                panelsBuilder.AddAttribute(39, "Expanded", _isFilteringExpanded);
+                panelsBuilder.AddAttribute(40, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, value => _isFilteringExpanded = value));
                 panelsBuilder.AddAttribute(41, "ChildContent", (RenderFragment)BuildFilterList);
                 panelsBuilder.CloseComponent();
             }));
@@ -380,8 +380,8 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 }
 
                 builder.OpenComponent<MudCheckBox<bool?>>(88);
-                builder.AddAttribute(89, "Checked", isChecked);
-                builder.AddAttribute(90, "CheckedChanged", EventCallback.Factory.Create<bool?>(this, v => FilterValueChanged(key, v, 0)));
+                builder.AddAttribute(89, "Value", isChecked);
+                builder.AddAttribute(90, "ValueChanged", EventCallback.Factory.Create<bool?>(this, v => FilterValueChanged(key, v, 0)));
                 builder.AddAttribute(91, "TriState", true);
                 builder.AddAttribute(92, "Dense", true);
                 builder.AddAttribute(93, "Size", Size.Small);
@@ -450,11 +450,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 builder.AddAttribute(130, "class", "d-flex flex-row flex-wrap");
                 foreach (var value in values)
                 {
-                    builder.OpenComponent<MudChip>(131);
+                    builder.OpenComponent<MudChip<string>>(131);
                     builder.AddAttribute(132, "Label", true);
                     builder.AddAttribute(133, "Color", Color.Default);
                     builder.AddAttribute(134, "Size", Size.Small);
-                    builder.AddAttribute(135, "OnClose", EventCallback.Factory.Create<MudChip>(this, () => RemoveFilterValue(key, value)));
+                    builder.AddAttribute(135, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, () => RemoveFilterValue(key, value)));
                     builder.AddAttribute(136, "Text", Convert.ToString(value).Titleize());
                     builder.CloseComponent();
                 }

@@ -120,11 +120,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                             item.AddAttribute(52, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { _event.ProjectId = value; }));
                             item.AddAttribute(53, "ProgressIndicatorInPopoverTemplate", (RenderFragment)(template =>
                             {
-                                template.OpenComponent<MudList>(54);
-                                template.AddAttribute(55, "Clickable", false);
+                                template.OpenComponent<MudList<string>>(54);
+                                template.AddAttribute(55, "ReadOnly", true);
                                 template.AddAttribute(56, "ChildContent", (RenderFragment)(list =>
                                 {
-                                    list.OpenComponent<MudListItem>(57);
+                                    list.OpenComponent<MudListItem<string>>(57);
                                     list.AddAttribute(58, "ChildContent", (RenderFragment)(listItem =>
                                     {
                                         listItem.OpenComponent<MudProgressCircular>(59);
@@ -165,11 +165,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                             item.AddAttribute(83, "ErrorText", "A user has to be selected.");
                             item.AddAttribute(84, "ProgressIndicatorInPopoverTemplate", (RenderFragment)(template =>
                             {
-                                template.OpenComponent<MudList>(85);
-                                template.AddAttribute(86, "Clickable", false);
+                                template.OpenComponent<MudList<string>>(85);
+                                template.AddAttribute(86, "ReadOnly", true);
                                 template.AddAttribute(87, "ChildContent", (RenderFragment)(list =>
                                 {
-                                    list.OpenComponent<MudListItem>(88);
+                                    list.OpenComponent<MudListItem<string>>(88);
                                     list.AddAttribute(89, "ChildContent", (RenderFragment)(listItem =>
                                     {
                                         listItem.OpenComponent<MudProgressCircular>(90);
@@ -188,10 +188,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                             foreach (var selectedUser in _event.UserIds)
                             {
                                 var userName = UserAutoCompleteToString(selectedUser);
-                                item.OpenComponent<MudChip>(95);
+                                item.OpenComponent<MudChip<string>>(95);
                                 item.AddAttribute(96, "Text", userName);
                                 item.AddAttribute(97, "Variant", Variant.Outlined);
-                                item.AddAttribute(98, "OnClose", EventCallback.Factory.Create<MudChip>(this, () => ValueRemoved(selectedUser)));
+                                item.AddAttribute(98, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, () => ValueRemoved(selectedUser)));
                                 item.CloseComponent();
                             }
                         }));
@@ -203,8 +203,8 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                         {
                             item.OpenComponent<MudCheckBox<bool>>(102);
                             item.AddAttribute(103, "Label", "Include weekends");
-                            item.AddAttribute(104, "Checked", _event.IncludeWeekends);
-                            item.AddAttribute(105, "CheckedChanged", EventCallback.Factory.Create<bool>(this, value => { _event.IncludeWeekends = value; }));
+                            item.AddAttribute(104, "Value", _event.IncludeWeekends);
+                            item.AddAttribute(105, "ValueChanged", EventCallback.Factory.Create<bool>(this, value => { _event.IncludeWeekends = value; }));
                             item.CloseComponent();
                         }));
                         grid.CloseComponent();

@@ -88,8 +88,8 @@ public class AdditionalInfoDialog : ComponentBase
         else if (Model.ValueType == typeof(bool))
         {
             builder.OpenComponent<MudCheckBox<bool>>(30);
-            builder.AddAttribute(31, "Checked", GetChecked());
-            builder.AddAttribute(32, "CheckedChanged", EventCallback.Factory.Create<bool>(this, c => Model.Value = c ? "Checked" : "Unchecked"));
+            builder.AddAttribute(31, "Value", GetChecked());
+            builder.AddAttribute(32, "ValueChanged", EventCallback.Factory.Create<bool>(this, c => Model.Value = c ? "Checked" : "Unchecked"));
             builder.AddAttribute(33, "Label", "Default Value");
             builder.CloseComponent();
         }

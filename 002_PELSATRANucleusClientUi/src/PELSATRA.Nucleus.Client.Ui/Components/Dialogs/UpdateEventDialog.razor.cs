@@ -154,10 +154,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                 foreach (int selectedUser in Event.UserIds)
                 {
                     string userName = UserAutoCompleteToString(selectedUser);
-                    itemBuilder.OpenComponent<MudChip>(17);
+                    itemBuilder.OpenComponent<MudChip<string>>(17);
                     itemBuilder.AddAttribute(18, "Text", userName);
                     itemBuilder.AddAttribute(19, "Variant", Variant.Outlined);
-                    itemBuilder.AddAttribute(20, "OnClose", EventCallback.Factory.Create<MudChip>(this, () => ValueRemoved(selectedUser)));
+                    itemBuilder.AddAttribute(20, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, () => ValueRemoved(selectedUser)));
                     itemBuilder.CloseComponent();
                 }
             }));
@@ -166,11 +166,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
 
         private void RenderLoadingIndicator(RenderTreeBuilder builder)
         {
-            builder.OpenComponent<MudList>(0);
-            builder.AddAttribute(1, "Clickable", false);
+            builder.OpenComponent<MudList<string>>(0);
+            builder.AddAttribute(1, "ReadOnly", true);
             builder.AddAttribute(2, "ChildContent", (RenderFragment)(listBuilder =>
             {
-                listBuilder.OpenComponent<MudListItem>(0);
+                listBuilder.OpenComponent<MudListItem<string>>(0);
                 listBuilder.AddAttribute(1, "ChildContent", (RenderFragment)(listItemBuilder =>
                 {
                     listItemBuilder.OpenComponent<MudProgressCircular>(0);

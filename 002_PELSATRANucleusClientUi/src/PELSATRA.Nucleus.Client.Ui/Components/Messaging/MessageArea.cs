@@ -77,7 +77,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 builder.CloseComponent();
             }
 
-            builder.OpenComponent<MudList>(22);
+            builder.OpenComponent<MudList<string>>(22);
             builder.AddAttribute(23, "Class", "overflow-auto");
             builder.AddAttribute(24, "Style", "max-height: 65vh;");
             builder.AddAttribute(25, "ChildContent", (RenderFragment)(list =>
@@ -86,9 +86,9 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 {
                     if (message.IsSystemMessage && ShowSystemMessages)
                     {
-                        list.OpenComponent<MudListItem>(26);
+                        list.OpenComponent<MudListItem<string>>(26);
                         list.AddAttribute(27, "Class", "mb-1 border-r-4 border-l-4 border-solid mud-border-error");
-                        list.AddAttribute(28, "Style", "background: " + Colors.Grey.Lighten3 + ";");
+                        list.AddAttribute(28, "Style", "background: " + Colors.Gray.Lighten3 + ";");
                         list.AddAttribute(29, "Dense", (bool?)true);
                         list.AddAttribute(30, "ChildContent", (RenderFragment)(item =>
                         {
@@ -117,7 +117,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 
                     if (!message.IsSystemMessage && _showUserMessage)
                     {
-                        list.OpenComponent<MudListItem>(50);
+                        list.OpenComponent<MudListItem<string>>(50);
                         list.AddAttribute(51, "Class", "mb-1 border-l-4 mud-border-primary");
                         list.AddAttribute(52, "Dense", (bool?)true);
                         list.AddAttribute(53, "ChildContent", (RenderFragment)(item =>
@@ -135,7 +135,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 
                             item.OpenComponent<MudText>(65);
                             item.AddAttribute(66, "Typo", Typo.body1);
-                            item.AddAttribute(67, "Style", "background: " + Colors.Grey.Lighten3 + "; white-space:pre-wrap; word-break:break-word;");
+                            item.AddAttribute(67, "Style", "background: " + Colors.Gray.Lighten3 + "; white-space:pre-wrap; word-break:break-word;");
                             item.AddAttribute(68, "ChildContent", (RenderFragment)(text => text.AddContent(69, message.Content)));
                             item.CloseComponent();
                         }));
@@ -179,7 +179,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                     input.AddAttribute(93, "FullWidth", true);
                     input.AddAttribute(94, "Lines", 2);
                     input.AddAttribute(95, "Immediate", true);
-                    input.AddAttribute(96, "Style", "background: " + Colors.Grey.Lighten3 + ";");
+                    input.AddAttribute(96, "Style", "background: " + Colors.Gray.Lighten3 + ";");
                     input.AddAttribute(97, "Value", _newMessageContent);
                     input.AddAttribute(98, "ValueChanged", EventCallback.Factory.Create<string>(this, value => _newMessageContent = value));
                     input.CloseComponent();

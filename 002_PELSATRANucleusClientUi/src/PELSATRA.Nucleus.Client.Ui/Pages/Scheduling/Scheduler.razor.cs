@@ -145,7 +145,7 @@ public class Scheduler : ComponentBase, IDisposable
         if (signalEvent is not null)
         {
             var editEvent = Mapper.Map<PELSATRA.Nucleus.Data.DTOs.ScheduledEventInput>(signalEvent);
-            editEvent.UserIds = signalEvent.Users.Select(u => u.Id).ToArray();
+            editEvent.UserIds = signalEvent.Users.Select(u => u.Id).ToList();
             var parameters = new DialogParameters { { "Event", editEvent } };
             var result = (await DialogService.Show<UpdateEventDialog>($"Edit Event", parameters, _options).Result).Data as PELSATRA.Nucleus.Data.DTOs.ScheduledEventInput;
             if (result != null)

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Newtonsoft.Json;
 using NLog;
-using PELSATRA.Blazor.UI.Components;
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Client.UI.Components;
 using PELSATRA.Nucleus.Client.UI.Modules;

@@ -17,7 +17,6 @@ using AutoMapper;
 using static PELSATRA.Nucleus.Client.UI.Shared.AppControlState;
 using PELSATRA.Nucleus.Authorization;
 using Humanizer;
-using PELSATRA.Nucleus.Mapping;
 
 namespace PELSATRA.Nucleus.Client.UI.Modules;
 
@@ -79,7 +78,7 @@ public class NucleusForm<TModel, TInput, TViewModel>: BaseGeneric<TInput>, IGene
     public IEnumerable<MessageViewModel> Messages { get; set; } = Enumerable.Empty<MessageViewModel>();
 
     [Parameter]
-    public IEnumerable<Permissions> PermissionsRequired { get; set; } = new List<Permissions>() { Permissions.ADMIN };
+    public IEnumerable<Permissions> PermissionsRequired { get; set; } = new List<Permissions>() { Permissions.AccessAll };
 
     [Parameter]
     public bool RequireTime { get; set; }
@@ -243,8 +242,8 @@ public class NucleusForm<TModel, TInput, TViewModel>: BaseGeneric<TInput>, IGene
                 {
                     panelsBuilder.OpenComponent<MudExpansionPanel>(6);
                     panelsBuilder.AddAttribute(7, "Dense", true);
-                    panelsBuilder.AddAttribute(8, "IsExpanded", group.IsExpanded);
-                    panelsBuilder.AddAttribute(9, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, value => group.IsExpanded = value));
+                    panelsBuilder.AddAttribute(8, "Expanded", group.IsExpanded);
+                    panelsBuilder.AddAttribute(9, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, value => group.IsExpanded = value));
                     panelsBuilder.AddAttribute(10, "TitleContent", (RenderFragment)(titleBuilder =>
                     {
                         titleBuilder.OpenComponent<MudText>(11);

@@ -2,20 +2,12 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Authorization;
-using PELSATRA.Blazor.UI.Mud;
-using PELSATRA.Blazor.UI.Pages;
 using MudBlazor;
-using PELSATRA.Nucleus.Client.UI.Pages.Shared;
 using PELSATRA.Nucleus.Client.UI.Services;
-using PELSATRA.Nucleus.Client.UI.State;
-using PELSATRA.Nucleus.Client.UI.Utility;
-using PELSATRA.Nucleus.Entities;
-using PELSATRA.Nucleus.Services.GraphQL;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static MudBlazor.CategoryTypes;
 namespace PELSATRA.Nucleus.Client.UI.Pages;
 [Route("/{*pageRoute}")]
 [Authorize]

@@ -320,9 +320,9 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
 
             _logger.Debug("Updates: {0}", updates.Count());
 
-            foreach (var update in updates)
+            foreach (var checkListUpdate in updates)
             {
-                var updateDto = Mapper.Map<WorkOrderTaskCheckListItemInput>(update);
+                var updateDto = Mapper.Map<WorkOrderTaskCheckListItemInput>(checkListUpdate);
                 updateDto.WorkOrderTaskId = Model!.Id;
                 await ChecklistService.Update<WorkOrderTaskCheckListItemInput,
                     WorkOrderTaskCheckListItemViewModel>(

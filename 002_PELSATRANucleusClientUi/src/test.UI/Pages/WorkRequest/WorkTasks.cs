@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Newtonsoft.Json;
-using PELSATRA.Blazor.UI.Common.Services;
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Data.DTOs;
 using PELSATRA.Nucleus.Data.Models;

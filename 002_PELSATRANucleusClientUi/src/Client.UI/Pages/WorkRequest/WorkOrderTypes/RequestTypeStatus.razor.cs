@@ -287,7 +287,7 @@ public class RequestTypeStatus : ComponentBase
 	{
 		if (this.deleteMessageBox != null)
 		{
-			if (!(await this.deleteMessageBox.Show()).HasValue)
+			if (!(await this.deleteMessageBox.ShowAsync()).HasValue)
 			{
 				return;
 			}

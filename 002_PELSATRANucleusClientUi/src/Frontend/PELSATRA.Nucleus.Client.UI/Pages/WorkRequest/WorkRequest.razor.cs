@@ -5,7 +5,6 @@
     using MudBlazor;
     using NavigationManager = Microsoft.AspNetCore.Components.NavigationManager;
     using PELSATRA.Blazor.UI.Generic;
-    using PELSATRA.Blazor.UI.Spreadsheet;
     using PELSATRA.Nucleus.Client.UI.Components;
     using PELSATRA.Nucleus.Client.UI.Models;
     using PELSATRA.Nucleus.Client.UI.Services;
@@ -300,7 +299,7 @@
         {
             if (_deleteMessage is not null)
             {
-                var result = await _deleteMessage.Show();
+                var result = await _deleteMessage.ShowAsync();
                 if (result is not null)
                 {
                     await HubFileService.Delete<HubFileViewModel>(new ModelRequest<int>() { Value = file.Id });

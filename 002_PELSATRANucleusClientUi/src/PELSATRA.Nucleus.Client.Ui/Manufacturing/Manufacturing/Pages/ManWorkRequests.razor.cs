@@ -11,9 +11,7 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Newtonsoft.Json;
 using NLog;
-using PELSATRA.Blazor.UI.Extensions;
 using PELSATRA.Blazor.UI.Models;
-using PELSATRA.Blazor.UI.Services;
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Client.UI.Components;
 using PELSATRA.Nucleus.Client.UI.Modules;
@@ -68,7 +66,7 @@ public partial class ManWorkRequests : ComponentBase, IDisposable {
 
     [Inject] public IModelService<WorkOrder> WorkOrderService { get; set; } = default!;
 
-    [Inject] public IModelService<BatchRequest> BatchRequestService { get; set; } = default!;
+    [Inject] public IModelService<Data.Models.BatchRequest> BatchRequestService { get; set; } = default!;
 
     [Inject] public IModelService<WorkOrderTask> WorkOrderTaskService { get; set; } = default!;
     [Inject] private IModelService<WorkRequestType> RequestTypeService { get; set; } = default!;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using NLog;
-using PELSATRA.Nucleus.Client.UI.Pages.Components;
 using PELSATRA.Nucleus.Client.UI.Shared;
 using PELSATRA.Nucleus.Data.DTOs;
 using PELSATRA.Nucleus.Data.Models;
@@ -146,7 +145,7 @@ public partial class RequestTypePipeline
 
         _deleteMessageBoxTitle = "Are you sure you want to delete this behavior?";
 
-        var confirmation = await _deleteMessageBox.Show();
+        var confirmation = await _deleteMessageBox.ShowAsync();
 
         if (confirmation.HasValue) 
         {
@@ -201,7 +200,7 @@ public partial class RequestTypePipeline
 
         _deleteMessageBoxTitle = "Are you sure you want to delete this behavior?";
 
-        var confirmation = await _deleteMessageBox.Show();
+        var confirmation = await _deleteMessageBox.ShowAsync();
 
         if (confirmation.HasValue) 
         {
@@ -230,7 +229,7 @@ public partial class RequestTypePipeline
 
         _deleteMessageBoxTitle = $"Are you sure you want to delete all behaviors?";
 
-        var confirmation = await _deleteMessageBox.Show();
+        var confirmation = await _deleteMessageBox.ShowAsync();
 
         if (confirmation.HasValue) 
         {

@@ -8,8 +8,6 @@ using MudBlazor.Utilities;
 using PELSATRA.Nucleus.Data.DTOs;
 using PELSATRA.Nucleus.Data.ViewModels;
 using PELSATRA.Nucleus.Services;
-using PELSATRA.Nucleus.Services.Implementation;
-using PELSATRA.Nucleus.Validations;
 using System;
 using System.Collections;
 using System.Collections.Generic;

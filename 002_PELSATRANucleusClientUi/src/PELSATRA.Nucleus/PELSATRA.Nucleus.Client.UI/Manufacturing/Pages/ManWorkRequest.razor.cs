@@ -365,7 +365,7 @@ public partial class ManWorkRequest : BaseGenericForm<WorkOrderUpdateViewModel>
     private async void RemoveFile(HubFileViewModel file)
     {
         if (_deleteMessage is null) return;
-        var result = await _deleteMessage.Show();
+        var result = await _deleteMessage.ShowAsync();
 
         if (result.HasValue)
         {

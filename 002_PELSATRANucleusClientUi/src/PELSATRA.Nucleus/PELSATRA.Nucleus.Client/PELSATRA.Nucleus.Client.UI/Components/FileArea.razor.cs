@@ -157,7 +157,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
         {
             if (this._clearMessage is object)
             {
-                if (await this._clearMessage.Show() is true)
+                if (await this._clearMessage.ShowAsync() is true)
                 {
                     this.Files.Clear();
                     await this.FilesChanged.InvokeAsync(this.Files);

@@ -49,7 +49,7 @@ public class WorkRequestPipelineService : IWorkRequestPipelineService
                 var type = typeResponse.Result.FirstOrDefault(x => x.Id == workOrderResponse.Result.WorkOrderTypeId);
                 if (type != null && type.NeedsTaskCreatorPermissions)
                 {
-                    return _sessionState.HasPermission(Permissions.ModifyWorkTasks);
+                    return _sessionState.HasPermission(Permissions.CanModifyTask);
                 }
             }
         }
@@ -102,14 +102,14 @@ public class WorkRequestPipelineService : IWorkRequestPipelineService
                     return true;
                 }
 
-                return _sessionState.HasPermission(Permissions.ModifyWorkOrders) &&
+                return _sessionState.HasPermission(Permissions.CanModifyRequest) &&
                        _sessionState.CurrentUser?.DataKey?.Contains(requestType.Department) == true;
             }
 
             _logger.Trace("Request type requires request modifier permission: " + requestType.NeedsRequestModifierPermission);
             if (requestType.NeedsRequestModifierPermission)
             {
-                return _sessionState.HasPermission(Permissions.ModifyWorkOrders) &&
+                return _sessionState.HasPermission(Permissions.CanModifyRequest) &&
                        _sessionState.CurrentUser?.DataKey?.Contains(requestType.Department) == true;
             }
         }
@@ -136,7 +136,7 @@ public class WorkRequestPipelineService : IWorkRequestPipelineService
         }
         else
         {
-            can = _sessionState.HasPermission(Permissions.ModifyWorkOrders) &&
+            can = _sessionState.HasPermission(Permissions.CanModifyRequest) &&
                   _sessionState.CurrentUser?.DataKey?.Contains(requestType?.Department ?? "") == true;
         }
 
@@ -182,7 +182,7 @@ public class WorkRequestPipelineService : IWorkRequestPipelineService
                 var displayStatuses = statuses.Where(s => statusUpdateBehavior.NextStatusIds.Contains(s.StatusId) || currentStatusId == s.StatusId);
                 if (statusUpdateBehavior.RequiresRequestModifierPermissions)
                 {
-                    if (_sessionState.HasPermission(Permissions.ModifyWorkOrders) && _sessionState.CurrentUser?.DataKey?.Contains(requestType?.Department ?? "") == true)
+                    if (_sessionState.HasPermission(Permissions.CanModifyRequest) && _sessionState.CurrentUser?.DataKey?.Contains(requestType?.Department ?? "") == true)
                     {
                         statuses = displayStatuses;
                     }
@@ -243,7 +243,7 @@ public class WorkRequestPipelineService : IWorkRequestPipelineService
                     var statusUpdateBehavior = pipeline.StatusUpdateBehaviors.FirstOrDefault(b => b.CurrentStatusId == currentStatusId);
                     if (statusUpdateBehavior != null && statusUpdateBehavior.RequiresRequestModifierPermissions)
                     {
-                        if (_sessionState.HasPermission(Permissions.ModifyWorkOrders) && _sessionState.CurrentUser?.DataKey?.Contains(requestType?.Department ?? "") == true)
+                        if (_sessionState.HasPermission(Permissions.CanModifyRequest) && _sessionState.CurrentUser?.DataKey?.Contains(requestType?.Department ?? "") == true)
                         {
                             return statuses.Any(s => s.StatusId == nextStatusId);
                         }

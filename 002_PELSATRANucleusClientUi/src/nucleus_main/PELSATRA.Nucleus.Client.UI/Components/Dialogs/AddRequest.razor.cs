@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Newtonsoft.Json;
-using PELSATRA.Blazor.UI;
 using PELSATRA.Nucleus.Client.UI.Models;
 using PELSATRA.Nucleus.Client.UI.Services;
 using PELSATRA.Nucleus.Data.ViewModels;
@@ -114,11 +113,11 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                     stack.AddAttribute(30, "OnlyValidateIfDirty", true);
                     stack.AddAttribute(31, "ProgressIndicatorInPopoverTemplate", (RenderFragment)(popover =>
                     {
-                        popover.OpenComponent<MudList>(32);
-                        popover.AddAttribute(33, "Clickable", false);
+                        popover.OpenComponent<MudList<string>>(32);
+                        popover.AddAttribute(33, "ReadOnly", true);
                         popover.AddAttribute(34, "ChildContent", (RenderFragment)(list =>
                         {
-                            list.OpenComponent<MudListItem>(35);
+                            list.OpenComponent<MudListItem<string>>(35);
                             list.AddAttribute(36, "ChildContent", (RenderFragment)(item =>
                             {
                                 item.OpenComponent<MudProgressCircular>(37);
@@ -142,10 +141,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                         foreach (var selectedViewModel in newRequest.Assignees)
                         {
                             string text = AutoCompleteToString(selectedViewModel);
-                            chips.OpenComponent<MudChip>(46);
+                            chips.OpenComponent<MudChip<string>>(46);
                             chips.AddAttribute(47, "Text", text);
                             chips.AddAttribute(48, "Variant", Variant.Outlined);
-                            chips.AddAttribute(49, "OnClose", EventCallback.Factory.Create<MudChip>(this, () =>
+                            chips.AddAttribute(49, "OnClose", EventCallback.Factory.Create<MudChip<string>>(this, () =>
                             {
                                 newRequest.Assignees.Remove(selectedViewModel);
                             }));
@@ -173,7 +172,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
         private void RenderLanLinks(RenderTreeBuilder builder)
         {
             builder.OpenComponent<MudExpansionPanel>(0);
-            builder.AddAttribute(1, "IsExpanded", true);
+            builder.AddAttribute(1, "Expanded", true);
             builder.AddAttribute(2, "Text", "Lan Links");
             builder.AddAttribute(3, "Dense", true);
             builder.AddAttribute(4, "ChildContent", (RenderFragment)(panel =>

@@ -57,7 +57,7 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
     [Parameter]
     public int? WorkOrderTypeId { get; set; }
     
-    [Inject] public IModelService<BatchRequest> BatchJobService { get; set; }
+    [Inject] public IModelService<Data.Models.BatchRequest> BatchJobService { get; set; }
     [Inject] public IModelService<ChargeNumber> ChargeNumberService { get; set; }
     [Inject] public IModelService<HubFile> HubFileService { get; set; }
     [Inject] private IModelService<WorkRequestType> RequestTypeService { get; set; }
@@ -76,7 +76,7 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
     protected override async void OnCancel()
     {
 	    _additionalData.Clear();
-	    _billingType = BillingType.TM;
+	    _billingType = BillingType.TimeAndMaterials;
 	    _uploadedFiles.Clear();
 	    _fileLinks.Clear();
 	    _requests.Clear();
@@ -199,8 +199,8 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 
             BatchRequestInput batchInput = Mapper.Map<BatchRequestInput>(Model);
             batchInput.BillingType = _billingType;
-            batchInput.FixedPrice = _billingType == BillingType.FP ? _fixedPrice : null;
-            batchInput.RedirectChargeNumber = _billingType == BillingType.FP ? _requestType?.FixedPriceChargeNumber : null;
+            batchInput.FixedPrice = _billingType == BillingType.Fixed ? _fixedPrice : null;
+            batchInput.RedirectChargeNumber = _billingType == BillingType.Fixed ? _requestType?.FixedPriceChargeNumber : null;
             batchInput.Requests = _requests.Select(r => new RequestInput
                 {
 	                Name = r.Name,
@@ -402,8 +402,8 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 				    {
 					    item.OpenComponent<MudExpansionPanel>(3);
 					    item.AddAttribute(4, "Dense", true);
-					    item.AddAttribute(5, "IsExpanded", group.IsExpanded);
-					    item.AddAttribute(6, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, new Action<bool>(value => group.IsExpanded = value)));
+					    item.AddAttribute(5, "Expanded", group.IsExpanded);
+					    item.AddAttribute(6, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, new Action<bool>(value => group.IsExpanded = value)));
 					    item.AddAttribute(7, "TitleContent", TitleText("Parts"));
 					    item.AddAttribute(8, "ChildContent", (RenderFragment)(panel =>
 					    {
@@ -426,8 +426,8 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 				    {
 					    item.OpenComponent<MudExpansionPanel>(17);
 					    item.AddAttribute(18, "Dense", true);
-					    item.AddAttribute(19, "IsExpanded", group.IsExpanded);
-					    item.AddAttribute(20, "IsExpandedChanged", EventCallback.Factory.Create<bool>(this, new Action<bool>(value => group.IsExpanded = value)));
+					    item.AddAttribute(19, "Expanded", group.IsExpanded);
+					    item.AddAttribute(20, "ExpandedChanged", EventCallback.Factory.Create<bool>(this, new Action<bool>(value => group.IsExpanded = value)));
 					    item.AddAttribute(21, "TitleContent", TitleText(GetGroupTitle(group.Name)));
 					    item.AddAttribute(22, "ChildContent", (RenderFragment)(panel =>
 					    {
@@ -530,7 +530,7 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
     {
 	    builder.OpenComponent<MudExpansionPanel>(0);
 	    builder.AddAttribute(1, "Dense", true);
-	    builder.AddAttribute(2, "IsExpanded", true);
+	    builder.AddAttribute(2, "Expanded", true);
 	    builder.AddAttribute(3, "TitleContent", TitleText("Billing"));
 	    builder.AddAttribute(4, "ChildContent", (RenderFragment)(panel =>
 	    {
@@ -549,11 +549,11 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 			    stack.AddAttribute(16, "ChildContent", (RenderFragment)(options =>
 			    {
 				    options.OpenComponent<MudSelectItem<BillingType>>(17);
-				    options.AddAttribute(18, "Value", BillingType.TM);
+				    options.AddAttribute(18, "Value", BillingType.TimeAndMaterials);
 				    options.AddAttribute(19, "ChildContent", (RenderFragment)(text => text.AddContent(20, "Time and Materials")));
 				    options.CloseComponent();
 				    options.OpenComponent<MudSelectItem<BillingType>>(21);
-				    options.AddAttribute(22, "Value", BillingType.FP);
+				    options.AddAttribute(22, "Value", BillingType.Fixed);
 				    options.AddAttribute(23, "ChildContent", (RenderFragment)(text => text.AddContent(24, "Fixed Price")));
 				    options.CloseComponent();
 			    }));
