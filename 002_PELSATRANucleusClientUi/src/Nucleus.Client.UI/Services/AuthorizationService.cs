@@ -119,7 +119,7 @@ namespace PELSATRA.Nucleus.Client.UI.Services
                 var response = await _client.GetAsync(uri + "/" + id);
                 if (response != null && response.IsSuccessStatusCode)
                 {
-                    TObj respObj = await response.Content.ReadFromJsonAsync<TObj>();
+                    TObj respObj = (await response.Content.ReadFromJsonAsync<ServiceResponse<TObj>>()).Result;
                     return respObj;
                 }
                 else
@@ -142,7 +142,7 @@ namespace PELSATRA.Nucleus.Client.UI.Services
                 var response = await _client.GetAsync(uri ?? "");
                 if (response!= null && response.IsSuccessStatusCode)
                 {
-                    TObj respObj = await response.Content.ReadFromJsonAsync<TObj>();
+                    TObj respObj = (await response.Content.ReadFromJsonAsync<ServiceResponse<TObj>>()).Result;
                     return respObj;
                 }
                 else
