@@ -37,7 +37,8 @@ public abstract class BaseGeneric<T> : ComponentBase, IGeneric<T>
     public virtual void Refresh() => InvokeAsync(StateHasChanged);
 }
 
-/// <summary>A form over <see cref="Model"/>: its fields are made, in display order, when it starts.</summary>
+/// <summary>A form over <see cref="Model"/>: its fields are made, in display order, when it starts; until the page
+/// sets its model, <see cref="Model"/> is a new, empty <typeparamref name="T"/> (when T can be made so).</summary>
 public abstract class BaseGenericForm<T> : BaseGeneric<T>, IGenericForm<T>
 {
     [Parameter]
@@ -46,6 +47,11 @@ public abstract class BaseGenericForm<T> : BaseGeneric<T>, IGenericForm<T>
     protected override void OnInitialized()
     {
         base.OnInitialized();
+        if (Model == null && typeof(T).GetConstructor(Type.EmptyTypes) != null)
+        {
+            Model = Activator.CreateInstance<T>();
+        }
+
         Fields = IGenericField<T>.Create(this).OrderBy(f => f.DisplayOrder).ToList();
     }
 }

@@ -840,7 +840,7 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
                     item.AddAttribute(145, "Field", formField);
                     item.AddAttribute(146, "Form", this);
                     item.AddAttribute(147, "Editable", isEditable);
-                    item.AddAttribute(148, "RequiresTime", RequiresTime());
+                    item.AddAttribute(148, "AddTime", RequiresTime());
                     item.AddAttribute(149, "IsRequired", formField.IsRequired);
                     item.CloseComponent();
                 }));

@@ -174,7 +174,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
             builder.AddAttribute(12, "MaxItems", (int?)null);
             builder.AddAttribute(13, "Margin", Margin.Dense);
             builder.AddAttribute(14, "ReadOnly", !Editable);
-            builder.AddAttribute(15, "SearchFunc", new Func<string, Task<IEnumerable<TViewModel>>>(AutoCompleteSearch));
+            builder.AddAttribute(15, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<TViewModel>>>((s, _) => AutoCompleteSearch(s)));
             builder.AddAttribute(16, "ItemDisabledFunc", new Func<TViewModel, bool>(AutoCompleteDisabledSearch));
             builder.AddAttribute(17, "ToStringFunc", new Func<TViewModel, string>(AutoCompleteToString));
             builder.AddAttribute(18, "OnlyValidateIfDirty", true);

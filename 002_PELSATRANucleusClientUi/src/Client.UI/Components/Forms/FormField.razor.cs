@@ -415,7 +415,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                     builder.AddAttribute(32, "MaxItems", default(int?));
                     builder.AddAttribute(33, "Margin", Margin.Dense);
                     builder.AddAttribute(34, "ReadOnly", !Editable);
-                    builder.AddAttribute(35, "SearchFunc", new Func<string, Task<IEnumerable<IViewModel>>>(AutoCompleteSearch));
+                    builder.AddAttribute(35, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<IViewModel>>>((s, _) => AutoCompleteSearch(s)));
                     builder.AddAttribute(36, "ItemDisabledFunc", new Func<IViewModel, bool>(AutoCompleteDisabledSearch));
                     builder.AddAttribute(37, "ToStringFunc", new Func<IViewModel, string>(AutoCompleteToString));
                     builder.AddAttribute(38, "OnlyValidateIfDirty", true);
@@ -449,7 +449,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                     builder.AddAttribute(66, "MaxItems", default(int?));
                     builder.AddAttribute(67, "Margin", Margin.Dense);
                     builder.AddAttribute(68, "ReadOnly", !Editable);
-                    builder.AddAttribute(69, "SearchFunc", new Func<string, Task<IEnumerable<IViewModel>>>(AutoCompleteSearch));
+                    builder.AddAttribute(69, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<IViewModel>>>((s, _) => AutoCompleteSearch(s)));
                     builder.AddAttribute(70, "ToStringFunc", new Func<IViewModel, string>(AutoCompleteToString));
                     builder.AddAttribute(71, "OnlyValidateIfDirty", true);
                     builder.AddAttribute(72, "ProgressIndicatorInPopoverTemplate", (RenderFragment)BuildLoadingIndicator);

@@ -674,7 +674,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                     {
                         item.OpenComponent<FormField<WorkOrderDuplicateViewModel>>(65);
                         item.AddAttribute(66, "Form", this);
-                        item.AddAttribute(67, "RequiresTime", RequiresTime());
+                        item.AddAttribute(67, "AddTime", RequiresTime());
                         item.AddAttribute(68, "IsRequired", customCreate.IsRequired);
                         item.AddAttribute(69, "Field", formField);
                         item.AddAttribute(70, "FieldChanged", EventCallback.Factory.Create<IGenericFormField<WorkOrderDuplicateViewModel>>(this, value => { formField = value; }));

@@ -442,7 +442,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 builder.AddAttribute(123, "MaxItems", (int?)null);
                 builder.AddAttribute(124, "Variant", Variant.Filled);
                 builder.AddAttribute(125, "Format", field.Format);
-                builder.AddAttribute(126, "SearchFunc", new Func<string, Task<IEnumerable<string>>>(v => SearchItems(field.DisplayName, v)));
+                builder.AddAttribute(126, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<string>>>((v, _) => SearchItems(field.DisplayName, v)));
                 builder.AddAttribute(127, "ToStringFunc", new Func<string, string>(s => s.Titleize()));
                 builder.CloseComponent();
 

@@ -114,7 +114,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                             item.AddAttribute(46, "MaxItems", (int?)null);
                             item.AddAttribute(47, "Margin", Margin.Dense);
                             item.AddAttribute(48, "ToStringFunc", (Func<int, string>)ProjectAutoCompleteToString);
-                            item.AddAttribute(49, "SearchFunc", (Func<string, Task<IEnumerable<int>>>)ProjectAutoCompleteSearch);
+                            item.AddAttribute(49, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<int>>>((s, _) => ProjectAutoCompleteSearch(s)));
                             item.AddAttribute(50, "ErrorText", "A user has to be selected.");
                             item.AddAttribute(51, "Value", _event.ProjectId);
                             item.AddAttribute(52, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { _event.ProjectId = value; }));
@@ -160,7 +160,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                             item.AddAttribute(78, "MaxItems", (int?)null);
                             item.AddAttribute(79, "Margin", Margin.Dense);
                             item.AddAttribute(80, "Validation", (Func<int, string>)ValidateMultiSelect);
-                            item.AddAttribute(81, "SearchFunc", (Func<string, Task<IEnumerable<int>>>)AutoCompleteSearch);
+                            item.AddAttribute(81, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<int>>>((s, _) => AutoCompleteSearch(s)));
                             item.AddAttribute(82, "ItemDisabledFunc", (Func<int, bool>)AutoCompleteDisabledSearch);
                             item.AddAttribute(83, "ErrorText", "A user has to be selected.");
                             item.AddAttribute(84, "ProgressIndicatorInPopoverTemplate", (RenderFragment)(template =>

@@ -119,7 +119,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                 itemBuilder.AddAttribute(7, "MaxItems", (int?)null);
                 itemBuilder.AddAttribute(8, "Margin", Margin.Dense);
                 itemBuilder.AddAttribute(9, "ToStringFunc", (object)new Func<int, string>(ProjectAutoCompleteToString));
-                itemBuilder.AddAttribute(10, "SearchFunc", (object)new Func<string, Task<IEnumerable<int>>>(ProjectAutoCompleteSearch));
+                itemBuilder.AddAttribute(10, "SearchFunc", (object)new Func<string, CancellationToken, Task<IEnumerable<int>>>((s, _) => ProjectAutoCompleteSearch(s)));
                 itemBuilder.AddAttribute(11, "ErrorText", "A user has to be selected.");
                 itemBuilder.AddAttribute(12, "Value", Event.ProjectId);
                 itemBuilder.AddAttribute(13, "ValueChanged", EventCallback.Factory.Create<int>(this, value => Event.ProjectId = value));
@@ -145,7 +145,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                 itemBuilder.AddAttribute(10, "MaxItems", (int?)null);
                 itemBuilder.AddAttribute(11, "Margin", Margin.Dense);
                 itemBuilder.AddAttribute(12, "Validation", (object)new Func<int, string>(ValidateMultiSelect));
-                itemBuilder.AddAttribute(13, "SearchFunc", (object)new Func<string, Task<IEnumerable<int>>>(UserAutoCompleteSearch));
+                itemBuilder.AddAttribute(13, "SearchFunc", (object)new Func<string, CancellationToken, Task<IEnumerable<int>>>((s, _) => UserAutoCompleteSearch(s)));
                 itemBuilder.AddAttribute(14, "ItemDisabledFunc", (object)new Func<int, bool>(UserAutoCompleteDisabledSearch));
                 itemBuilder.AddAttribute(15, "ErrorText", "A user has to be selected.");
                 itemBuilder.AddAttribute(16, "ProgressIndicatorInPopoverTemplate", (RenderFragment)RenderLoadingIndicator);

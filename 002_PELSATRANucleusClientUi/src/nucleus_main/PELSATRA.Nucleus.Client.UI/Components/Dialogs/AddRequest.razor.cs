@@ -107,7 +107,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                     stack.AddAttribute(24, "ValueChanged", EventCallback.Factory.Create<IViewModel>(this, ValueAdded));
                     stack.AddAttribute(25, "MaxItems", (int?)null);
                     stack.AddAttribute(26, "Margin", Margin.Dense);
-                    stack.AddAttribute(27, "SearchFunc", (Func<string, Task<IEnumerable<IViewModel>>>)AutoCompleteSearch);
+                    stack.AddAttribute(27, "SearchFunc", new Func<string, CancellationToken, Task<IEnumerable<IViewModel>>>((s, _) => AutoCompleteSearch(s)));
                     stack.AddAttribute(28, "ItemDisabledFunc", (Func<IViewModel, bool>)AutoCompleteDisabledSearch);
                     stack.AddAttribute(29, "ToStringFunc", (Func<IViewModel, string>)AutoCompleteToString);
                     stack.AddAttribute(30, "OnlyValidateIfDirty", true);

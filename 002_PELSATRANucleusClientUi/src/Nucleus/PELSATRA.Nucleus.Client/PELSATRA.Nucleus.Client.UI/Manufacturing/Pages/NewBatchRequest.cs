@@ -514,9 +514,9 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 					    return;
 				    }
 				    item.OpenComponent<FormField<WorkOrderInput>>(23);
-				    item.AddAttribute(24, "Parent", this);
-				    item.AddAttribute(25, "RequiresTime", RequiresTime());
-				    item.AddAttribute(26, "Required", customCreate.IsRequired);
+				    item.AddAttribute(24, "Form", this);
+				    item.AddAttribute(25, "AddTime", RequiresTime());
+				    item.AddAttribute(26, "IsRequired", customCreate.IsRequired);
 				    item.AddAttribute(27, "Field", formField);
 				    item.AddAttribute(28, "FieldChanged", EventCallback.Factory.Create<IGenericFormField<WorkOrderInput>>(this, new Action<IGenericFormField<WorkOrderInput>>(value => formField = value)));
 				    item.CloseComponent();
