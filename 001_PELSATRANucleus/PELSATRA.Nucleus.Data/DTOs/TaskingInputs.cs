@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using AutoMapper;
 using PELSATRA.Nucleus.Data.Models;
 using PELSATRA.Nucleus.Data.ViewModels;
@@ -8,26 +9,45 @@ namespace PELSATRA.Nucleus.Data.DTOs;
 public class WorkOrderInput : IModel
 {
     public int Id { get; set; }
+    [PELSATRA.Client.Display(Name = "Request Name", Order = 2, GridSize = 8)]
+    [Required]
     public string Name { get; set; }
+    [PELSATRA.Client.Display(Order = 13, GroupName = "Description")]
     public string Description { get; set; }
+    [PELSATRA.Client.Display(Name = "Request Specifications", Order = 17, GroupName = "Request Specifications")]
+    [Json]
     public string AdditionalData { get; set; }
     public string DepreciatedData { get; set; }
+    [PELSATRA.Client.Display(Order = 8, GridSize = 4)]
     public DateTime? DueDate { get; set; }
+    [PELSATRA.Client.Display(Order = 7, GridSize = 4)]
     public DateTime? StartDate { get; set; }
+    [PELSATRA.Client.Display(Order = 11, GridSize = 4)]
     public DateTime? EstimatedCompletionDate { get; set; }
     public DateTime? CompletedOn { get; set; }
+    [PELSATRA.Client.Display(Order = 5, GridSize = 4, Format = "N2")]
     public decimal? EstimatedHours { get; set; }
     public int OwnerId { get; set; }
     public int? ParentId { get; set; }
     public int PriorityId { get; set; }
+    [PELSATRA.Client.Input(typeof(Project))]
+    [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
+    [Required]
     public int ProjectId { get; set; }
     public int StatusId { get; set; }
+    [PELSATRA.Client.Input(typeof(WorkRequestType))]
+    [PELSATRA.Client.Display(Name = "Department", Order = 1, GridSize = 6)]
+    [Required]
     public int WorkOrderTypeId { get; set; }
     public bool? IsArchived { get; set; } = false;
     public bool? IsDeleted { get; set; } = false;
+    [PELSATRA.Client.Display(Name = "Lan Links", Order = 15, GroupName = "Lan Links")]
     public ICollection<string> LanLinks { get; set; } = new List<string>();
+    [PELSATRA.Client.Input(typeof(User))]
+    [PELSATRA.Client.Display(Name = "Assignees", Order = 4, GridSize = 12)]
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
     [AutoMapper.Configuration.Annotations.Ignore]
+    [PELSATRA.Client.Display(Order = 16, GroupName = "Files")]
     public ICollection<HubFileInput> Files { get; set; } = new List<HubFileInput>();
 }
 
@@ -61,23 +81,44 @@ public class RequestInput
 public class WorkOrderTaskInput : IModel
 {
     public int Id { get; set; }
+    [PELSATRA.Client.Display(Name = "Task Name", Order = 2, GridSize = 6)]
+    [Required]
     public string Name { get; set; }
+    [PELSATRA.Client.Display(Order = 13, GroupName = "Description")]
     public string Description { get; set; }
+    [PELSATRA.Client.Display(Name = "Task Specifications", Order = 14, GroupName = "Task Specifications")]
+    [Json]
     public string AdditionalData { get; set; }
     public string DepreciatedData { get; set; }
+    [PELSATRA.Client.Display(Order = 6, GridSize = 6)]
+    [Required]
     public DateTime? DueDate { get; set; }
+    [PELSATRA.Client.Display(Order = 5, GridSize = 6)]
+    [Required]
     public DateTime StartDate { get; set; }
+    [PELSATRA.Client.Display(Order = 9, GridSize = 6)]
     public DateTime? EstimatedCompletionDate { get; set; }
     public DateTime? CompletedOn { get; set; }
+    [PELSATRA.Client.Display(Order = 7, GridSize = 6, Format = "N2")]
+    [Required]
     public decimal EstimatedHours { get; set; }
     public int OwnerId { get; set; }
+    [PELSATRA.Client.Input(typeof(Project))]
+    [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
+    [Required]
     public int ProjectId { get; set; }
     public int StatusId { get; set; }
+    [PELSATRA.Client.Input(typeof(WorkOrder), FilterByProperty = "ProjectId")]
+    [PELSATRA.Client.Display(Name = "Work Request", Order = 1, GridSize = 6)]
+    [Required]
     public int WorkOrderId { get; set; }
     public int WorkTaskTypeId { get; set; }
     public bool? IsArchived { get; set; } = false;
     public bool? IsDeleted { get; set; } = false;
+    [PELSATRA.Client.Display(Name = "Lan Links", Order = 15, GroupName = "Lan Links")]
     public ICollection<string> LanLinks { get; set; } = new List<string>();
+    [PELSATRA.Client.Input(typeof(User))]
+    [PELSATRA.Client.Display(Name = "Assignees", Order = 4, GridSize = 12)]
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
     public ICollection<WorkOrderTaskCheckListItemViewModel> CheckList { get; set; } = new List<WorkOrderTaskCheckListItemViewModel>();
     public ICollection<WorkOrderTaskTagInput> Tags { get; set; } = new List<WorkOrderTaskTagInput>();

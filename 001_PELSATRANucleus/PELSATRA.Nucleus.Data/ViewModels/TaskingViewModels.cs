@@ -57,23 +57,42 @@ public class WorkOrderTaskCheckListItemViewModel : BaseViewModel
 [AutoMap(typeof(WorkOrderInput), ReverseMap = true)]
 public class WorkOrderDuplicateViewModel : BaseViewModel
 {
+    [PELSATRA.Client.Display(Name = "Request Name", Order = 2, GridSize = 8)]
+    [System.ComponentModel.DataAnnotations.Required]
     public string Name { get; set; }
+    [PELSATRA.Client.Display(Order = 13, GroupName = "Description")]
     public string Description { get; set; }
+    [PELSATRA.Client.Display(Name = "Request Specifications", Order = 17, GroupName = "Request Specifications")]
+    [Json]
     public string AdditionalData { get; set; }
+    [PELSATRA.Client.Display(Order = 8, GridSize = 4)]
     public DateTime? DueDate { get; set; }
+    [PELSATRA.Client.Display(Order = 7, GridSize = 4)]
     public DateTime? StartDate { get; set; }
+    [PELSATRA.Client.Display(Order = 11, GridSize = 4)]
     public DateTime? EstimatedCompletionDate { get; set; }
+    [PELSATRA.Client.Display(Order = 5, GridSize = 4, Format = "N2")]
     public decimal EstimatedHours { get; set; }
     public int? ParentId { get; set; }
     public int PriorityId { get; set; }
+    [PELSATRA.Client.Input(typeof(Project))]
+    [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
+    [System.ComponentModel.DataAnnotations.Required]
     public int ProjectId { get; set; }
     public string ProjectName { get; set; }
     public int StatusId { get; set; }
+    [PELSATRA.Client.Input(typeof(WorkRequestType))]
+    [PELSATRA.Client.Display(Name = "Department", Order = 1, GridSize = 6)]
+    [System.ComponentModel.DataAnnotations.Required]
     public int WorkOrderTypeId { get; set; }
     public DateTime? CompletedOn { get; set; }
+    [PELSATRA.Client.Input(typeof(User))]
+    [PELSATRA.Client.Display(Name = "Assignees", Order = 4, GridSize = 12)]
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
+    [PELSATRA.Client.Display(Name = "Lan Links", Order = 15, GroupName = "Lan Links")]
     public ICollection<string> LanLinks { get; set; } = new List<string>();
     public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
+    [PELSATRA.Client.Display(Order = 16, GroupName = "Files")]
     public ICollection<DTOs.HubFileInput> Files { get; set; } = new List<DTOs.HubFileInput>();
 }
 

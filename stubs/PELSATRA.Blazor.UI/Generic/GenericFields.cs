@@ -32,13 +32,15 @@ public interface IGenericField<T>
 
     string Format { get; }
 
-    /// <summary>The fields of <typeparamref name="T"/> for <paramref name="owner"/>: form fields for a form,
-    /// fields of one item for a singular component, fields that read any item for a multi component.</summary>
+    /// <summary>The fields of <typeparamref name="T"/> for <paramref name="owner"/>, one for each property that carries a
+    /// Display attribute: form fields for a form, fields of one item for a singular component, fields that read any
+    /// item for a multi component.</summary>
     static ICollection<IGenericField<T>> Create(IGeneric<T> owner)
     {
         var properties = typeof(T)
             .GetProperties(BindingFlags.Public | BindingFlags.Instance)
-            .Where(p => p.CanRead && p.GetIndexParameters().Length == 0);
+            .Where(p => p.CanRead && p.GetIndexParameters().Length == 0)
+            .Where(p => p.IsDefined(typeof(DisplayAttribute), true) || p.IsDefined(typeof(System.ComponentModel.DataAnnotations.DisplayAttribute), true));
 
         var fields = new List<IGenericField<T>>();
         foreach (var property in properties)

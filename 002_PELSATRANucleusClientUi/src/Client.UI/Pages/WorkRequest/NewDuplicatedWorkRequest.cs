@@ -241,7 +241,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                     {
                         if (_dialogPage?.TryClose(DialogResult.Ok(Model)) != true)
                         {
-                            NavigationManager.NavigateTo(Routes.Task(response.Result.Id));
+                            NavigationManager.NavigateTo(Routes.WorkRequest(response.Result.Id));
                         }
                     }
                 }

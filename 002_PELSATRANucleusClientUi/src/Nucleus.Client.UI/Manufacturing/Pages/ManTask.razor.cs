@@ -403,7 +403,7 @@ public partial class ManTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
         var parameters = new DialogParameters();
         parameters.Add("TaskId", Model.Id);
         parameters.Add("AvailableTimesheets", _timesheets);
-        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>();
+        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>("Add Record", parameters);
         var dialogResult = await dialog.Result;
         if (dialogResult.Data is TimesheetRecordInput input)
         {

@@ -23,7 +23,7 @@ public class ViewModelService
 
         try
         {
-            var attr = modelType.GetCustomAttribute<ModelAttribute>();
+            var attr = modelType.GetCustomAttribute<GenerateControllerAttribute>();
             if(attr != null)
             {
                 _logger.Trace($"Service: IModelService<{modelType.Name}>");

@@ -468,7 +468,7 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
             {"AvailableTimesheets", _timesheets},
         };
         
-        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>();
+        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>("Add Record", parameters);
         if ((await dialog.Result).Data is TimesheetRecordInput input)
         {
             var response = await TimesheetRecordService.Create<TimesheetRecordInput, TimesheetRecordViewModel>(
