@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using MudBlazor;
 using NLog;
-using PELSATRA.Blazor.UI;
 using PELSATRA.Blazor.UI.Generic;
 using PELSATRA.Nucleus.Authorization;
 using PELSATRA.Nucleus.Client.UI.Components;
@@ -404,7 +403,7 @@ public partial class ManTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
         var parameters = new DialogParameters();
         parameters.Add("TaskId", Model.Id);
         parameters.Add("AvailableTimesheets", _timesheets);
-        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>();
+        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>("Add Record", parameters);
         var dialogResult = await dialog.Result;
         if (dialogResult.Data is TimesheetRecordInput input)
         {

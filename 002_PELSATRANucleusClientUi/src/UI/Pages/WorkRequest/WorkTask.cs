@@ -320,9 +320,9 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
 
             _logger.Debug("Updates: {0}", updates.Count());
 
-            foreach (var update in updates)
+            foreach (var checkListUpdate in updates)
             {
-                var updateDto = Mapper.Map<WorkOrderTaskCheckListItemInput>(update);
+                var updateDto = Mapper.Map<WorkOrderTaskCheckListItemInput>(checkListUpdate);
                 updateDto.WorkOrderTaskId = Model!.Id;
                 await ChecklistService.Update<WorkOrderTaskCheckListItemInput,
                     WorkOrderTaskCheckListItemViewModel>(
@@ -468,7 +468,7 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
             {"AvailableTimesheets", _timesheets},
         };
         
-        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>();
+        var dialog = await DialogService.ShowAsync<AddTimesheetRecord>("Add Record", parameters);
         if ((await dialog.Result).Data is TimesheetRecordInput input)
         {
             var response = await TimesheetRecordService.Create<TimesheetRecordInput, TimesheetRecordViewModel>(
