@@ -22,6 +22,7 @@ using PELSATRA.Nucleus.Utilities;
 using SignIn;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.WebHost.UseStaticWebAssets();
 builder.Logging.ClearProviders();
 builder.Host.UseNLog();
 
@@ -74,10 +75,12 @@ using (var scope = app.Services.CreateScope())
 
 app.UseBlazorFrameworkFiles();
 app.UseStaticFiles();
+app.UseRouting();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapSignInStandIn();
 app.Services.GetRequiredService<LocalObjectStorage>().MapEndpoints(app);
+app.MapStaticAssets();
 app.MapControllers();
 app.MapGraphQL<NucleusSchema>("/graphql", options => options.AuthorizationRequired = true);
 app.MapFallbackToFile("index.html");

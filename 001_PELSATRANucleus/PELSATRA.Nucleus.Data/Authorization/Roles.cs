@@ -8,8 +8,20 @@ public static class Roles
 {
     public static readonly IEnumerable<Permissions> Admin = new[] { Permissions.AccessAll };
 
-    /// <summary>What every member of staff may do: read (their own permissions and roles, among others).</summary>
-    public static readonly IEnumerable<Permissions> Employee = new[] { Permissions.CanRead };
+    /// <summary>What every member of staff may do: read (their own permissions and roles, among others), and see, raise and work on requests and tasks.</summary>
+    public static readonly IEnumerable<Permissions> Employee = new[]
+    {
+        Permissions.CanRead,
+        Permissions.WorkRequests,
+        Permissions.PrivilegedAccess,
+        Permissions.ProjectTeam,
+        Permissions.CreateWorkRequest,
+        Permissions.ViewTasks,
+        Permissions.ReadTasks
+    };
+
+    /// <summary>Works in manufacturing: sees the manufacturing screens and creates jobs.</summary>
+    public static readonly IEnumerable<Permissions> ManufacturingMember = new[] { Permissions.Manufacturing, Permissions.CreateWorkOrder };
 
     public static readonly IEnumerable<Permissions> RequestModifier = new[] { Permissions.CanModifyRequest };
 

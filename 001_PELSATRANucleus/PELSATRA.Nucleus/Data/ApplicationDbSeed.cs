@@ -117,9 +117,9 @@ public static class ApplicationDbSeed
 
         AddUser(context, AdminId, AdminEmail, "Alex", "Morgan", company, features, nameof(Roles.Admin), nameof(Roles.TimesheetApprover));
         AddUser(context, LeadId, LeadEmail, "Lee", "Carter", manufacturing, features,
-            nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager), nameof(Roles.JobApprover), nameof(Roles.TimesheetApprover), nameof(Roles.ViableEmployee));
+            nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager), nameof(Roles.JobApprover), nameof(Roles.TimesheetApprover), nameof(Roles.ViableEmployee), nameof(Roles.ManufacturingMember));
         AddUser(context, EngineerId, EngineerEmail, "Erin", "Walsh", engineering, features, nameof(Roles.TaskCreator), nameof(Roles.ViableEmployee));
-        AddUser(context, RequesterId, RequesterEmail, "Riley", "Jones", company, features, nameof(Roles.ViableEmployee));
+        AddUser(context, RequesterId, RequesterEmail, "Riley", "Jones", company, features, nameof(Roles.ViableEmployee), nameof(Roles.ManufacturingMember));
         context.SaveChanges();
 
         context.Add(new ProjectTemplate { Id = ProjectTemplateId, Name = "Contoso Standard", CompanyType = ProjectConstants.Viable });
