@@ -27,6 +27,9 @@ public static class ApplicationDbSeed
     public const int EngineerId = 3;
     public const string RequesterEmail = "riley.jones@pelsatra.example";
     public const int RequesterId = 4;
+    /// <summary>A user whose account is disabled.</summary>
+    public const string DisabledEmail = "dana.cole@pelsatra.example";
+    public const int DisabledId = 5;
 
     public const int ProjectTemplateId = 1;
     public const int LaborChargeNumberId = 1;
@@ -120,6 +123,8 @@ public static class ApplicationDbSeed
             nameof(Roles.RequestModifier), nameof(Roles.TaskModifier), nameof(Roles.TaskCreator), nameof(Roles.BillingModifier), nameof(Roles.SchedulerApprover), nameof(Roles.ViableProjectManager), nameof(Roles.JobApprover), nameof(Roles.TimesheetApprover), nameof(Roles.ViableEmployee), nameof(Roles.ManufacturingMember));
         AddUser(context, EngineerId, EngineerEmail, "Erin", "Walsh", engineering, features, nameof(Roles.TaskCreator), nameof(Roles.ViableEmployee));
         AddUser(context, RequesterId, RequesterEmail, "Riley", "Jones", company, features, nameof(Roles.ViableEmployee), nameof(Roles.ManufacturingMember));
+        AddUser(context, DisabledId, DisabledEmail, "Dana", "Cole", company, features);
+        context.Users.Local.Single(u => u.Id == DisabledId).IsDisabled = true;
         context.SaveChanges();
 
         context.Add(new ProjectTemplate { Id = ProjectTemplateId, Name = "Contoso Standard", CompanyType = ProjectConstants.Viable });
