@@ -27,15 +27,15 @@ public abstract class BaseScheduler : ComponentBase
     protected virtual string GetGroupName(TableGroupData<object, Event> context) => context.Key?.ToString() ?? "";
 
     protected virtual string GetHours(TableGroupData<object, Event> context) =>
-        context.Items.Sum(e => e.Hours * (e.End - e.Start).Days).ToString("0.00");
+        context.Items.Sum(e => e.Hours * ((e.End - e.Start).Days + 1)).ToString("0.00");
 
     /// <summary>True when on some day of the range the events of the group add up to more than <see cref="MaxHoursPerDay"/>.</summary>
     protected virtual bool OverMax(string groupName, IEnumerable<Event> events)
     {
-        for (var day = StartDate.Date; day < EndDate.Date; day = day.AddDays(1))
+        for (var day = StartDate.Date; day <= EndDate.Date; day = day.AddDays(1))
         {
             var current = day;
-            if (events.Where(e => e.Start.Date <= current && current < e.End.Date).Sum(e => e.Hours) > MaxHoursPerDay)
+            if (events.Where(e => e.Start.Date <= current && current <= e.End.Date).Sum(e => e.Hours) > MaxHoursPerDay)
             {
                 return true;
             }

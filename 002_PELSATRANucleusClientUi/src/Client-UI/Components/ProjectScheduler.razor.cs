@@ -57,7 +57,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
             return context.Items.Sum(e => {
                 var start = e.Start < StartDate ? StartDate : e.Start;
                 var end = e.End > EndDate ? EndDate : e.End;
-                return e.Hours * (end - start).Days; 
+                return e.Hours * ((end - start).Days + 1); 
             }).ToString("0.00");
         }
 

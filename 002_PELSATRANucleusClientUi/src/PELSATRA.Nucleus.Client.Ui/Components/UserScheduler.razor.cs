@@ -75,7 +75,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 						 {
 							 DateTime start = e.Start < StartDate ? StartDate : e.Start;
 							 DateTime end = e.End > EndDate ? EndDate : e.End;
-							 return e.Hours * (end - start).Days;
+							 return e.Hours * ((end - start).Days + 1);
 						 }).ToString("0.00");
 		}
 		
