@@ -107,7 +107,8 @@ public class WorkOrderTaskInput : IModel
     [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
     [Required]
     public int ProjectId { get; set; }
-    public int StatusId { get; set; }
+    /// <summary>A new task starts Open: the task forms send none, and the model's own default (HubStatus.Active) is no work order status.</summary>
+    public int StatusId { get; set; } = WorkOrderStatus.OpenId;
     [PELSATRA.Client.Input(typeof(WorkOrder), FilterByProperty = "ProjectId")]
     [PELSATRA.Client.Display(Name = "Work Request", Order = 1, GridSize = 6)]
     [Required]

@@ -59,12 +59,13 @@ public class TimesheetStatus : BaseStatus<TimesheetStatus>
     public const int Locked = 50;
 }
 
+/// <summary>The client's project pickers offer the projects whose status is 40: the open ones.</summary>
 public class ProjectStatus : BaseStatus<ProjectStatus>
 {
-    public const int Open = 10;
+    public const int Open = 40;
     public const int OnHold = 20;
     public const int Cancelled = 30;
-    public const int Completed = 40;
+    public const int Completed = 50;
 }
 
 public class ProjectRecordStatus : BaseStatus<ProjectRecordStatus>

@@ -287,8 +287,8 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
     }
 
     /// <summary>
-    /// Lists of plain objects are stored as JSON in their owner's row. A batch request's specs store the
-    /// assignees' ids only: the assignee view models beside them are not stored, and come back empty.
+    /// Lists of plain objects are stored as JSON in their owner's row. A batch request's specs keep their
+    /// assignees' view models beside the ids: the job page shows them and sends the ids back from them.
     /// </summary>
     private static void ConfigureDocuments(ModelBuilder modelBuilder)
     {
@@ -300,7 +300,7 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         modelBuilder.Entity<BatchRequest>().OwnsMany(b => b.Requests, specs =>
         {
             specs.ToJson();
-            specs.Ignore(s => s.Assignees);
+            specs.OwnsMany(s => s.Assignees);
         });
     }
 

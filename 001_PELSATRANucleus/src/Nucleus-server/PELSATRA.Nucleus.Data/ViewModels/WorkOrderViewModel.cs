@@ -127,5 +127,11 @@ public class WorkOrderViewModel : BaseViewModel
 
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
 
+    public ICollection<string> LanLinks { get; set; } = new List<string>();
+
+    public ICollection<HubFileViewModel> Files { get; set; } = new List<HubFileViewModel>();
+
+    public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
+
     public ICollection<WorkOrderTaskViewModel> Tasks { get; set; } = new List<WorkOrderTaskViewModel>();
 }

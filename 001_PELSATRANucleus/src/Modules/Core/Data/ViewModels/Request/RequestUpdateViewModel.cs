@@ -26,7 +26,6 @@ namespace PELSATRA.Nucleus.Data.ViewModels
         public decimal? OTBilledHours { get => Children.Sum(t => t.OTBilledHours); }
         [Ignore()]
         public decimal? STBilledHours { get => Children.Sum(t => t.STBilledHours); }
-        [Ignore()]
         public ICollection<RequestSpecsViewModel> Requests { get; set; } = new List<RequestSpecsViewModel>();
         public ICollection<WorkOrderUpdateViewModel> Children { get; set; } = new List<WorkOrderUpdateViewModel>();
 

@@ -142,6 +142,8 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Update
                 workOrder.Id = 0;
                 workOrder.Name = req.Name;
                 workOrder.AdditionalData = req.AdditionalData;
+                workOrder.LanLinks = req.LanLinks;
+                workOrder.Files = new List<HubFile>();
                 workOrder.ParentId = item.Id;
                 workOrder.ProjectId = item.ProjectId;
                 workOrder.OwnerId = existingUser.Id;
