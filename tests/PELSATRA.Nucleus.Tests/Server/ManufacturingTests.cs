@@ -25,7 +25,7 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
     public ManufacturingTests(NucleusFactory factory) => _factory = factory;
 
     /// <summary>A job as the new-job page posts it: the job's fields (no priority, no status), fixed billing, two parts.</summary>
-    private static async Task<BatchRequestUpdateViewModel> NewJob(HttpClient client, Client.UI.Services.ModelService<BatchRequest> jobs, string name)
+    private static async Task<BatchRequestUpdateViewModel> NewJob(HttpClient client, PELSATRA.Nucleus.Client.UI.Services.ModelService<BatchRequest> jobs, string name)
     {
         var users = (await client.GetAsync("api/User").Read<List<UserViewModel>>()).Result;
         RequestInput Part(string part, params int[] assignees) => new()
@@ -49,7 +49,7 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
     public async Task A_job_from_the_new_job_page_goes_through_the_job_page_workflow_to_its_child_requests()
     {
         var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
-        var jobs = new Client.UI.Services.ModelService<BatchRequest>(lead, ClientMapper);
+        var jobs = new PELSATRA.Nucleus.Client.UI.Services.ModelService<BatchRequest>(lead, ClientMapper);
         Assert.Contains((await lead.GetAsync("api/Project").Read<List<ProjectViewModel>>()).Result, p => p.Id == ApplicationDbSeed.ProjectId && p.StatusId == 40);
         var id = (await NewJob(lead, jobs, "Bracket job")).Id;
 
@@ -75,7 +75,7 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
     public async Task The_board_the_request_page_and_the_new_task_form_keep_what_they_do_not_show()
     {
         var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
-        var jobs = new Client.UI.Services.ModelService<BatchRequest>(lead, ClientMapper);
+        var jobs = new PELSATRA.Nucleus.Client.UI.Services.ModelService<BatchRequest>(lead, ClientMapper);
         var job = await NewJob(lead, jobs, "Board job");
 
         // A card dropped on the board: the list's view model, mapped, with the column's status.
@@ -87,7 +87,7 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
         Assert.Equal((2, "http://files/job", "drawing", 2), (dropped.StatusId, dropped.LanLinks.Single(), dropped.Files.Single().Name, dropped.Requests.Count));
 
         // The request page reads a work request with its links and messages; a task made on the new-task form starts Open.
-        var requests = new Client.UI.Services.ModelService<WorkOrder>(lead, ClientMapper);
+        var requests = new PELSATRA.Nucleus.Client.UI.Services.ModelService<WorkOrder>(lead, ClientMapper);
         var request = (await requests.Create<WorkOrderInput, WorkOrderViewModel>(new ModelRequest<WorkOrderInput> { Value = new WorkOrderInput
         {
             Name = "Bracket C", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderTypeId = ApplicationDbSeed.WorkRequestTypeId, ParentId = job.Id, LanLinks = { "http://files/C" }
@@ -96,7 +96,7 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
         var page = (await requests.Get<WorkOrderUpdateViewModel>(new ModelRequest<int> { Value = request.Id })).Result;
         Assert.Equal(("http://files/C", "Stock is in"), (page.LanLinks.Single(), page.Messages.Single(m => !m.IsSystemMessage).Content));
 
-        var task = await new Client.UI.Services.ModelService<WorkOrderTask>(lead, ClientMapper).Create<WorkOrderTaskInput, WorkOrderTaskViewModel>(new ModelRequest<WorkOrderTaskInput> { Value = new WorkOrderTaskInput
+        var task = await new PELSATRA.Nucleus.Client.UI.Services.ModelService<WorkOrderTask>(lead, ClientMapper).Create<WorkOrderTaskInput, WorkOrderTaskViewModel>(new ModelRequest<WorkOrderTaskInput> { Value = new WorkOrderTaskInput
         {
             Name = "Weld", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderId = request.Id, WorkTaskTypeId = ApplicationDbSeed.WorkTaskTypeId,
             StartDate = new DateTime(2026, 12, 11), DueDate = new DateTime(2026, 12, 18), EstimatedHours = 2, AssigneesIds = { ApplicationDbSeed.LeadId }

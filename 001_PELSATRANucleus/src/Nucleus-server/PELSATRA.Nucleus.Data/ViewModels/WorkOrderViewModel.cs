@@ -134,8 +134,4 @@ public class WorkOrderViewModel : BaseViewModel
     public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
 
     public ICollection<WorkOrderTaskViewModel> Tasks { get; set; } = new List<WorkOrderTaskViewModel>();
-
-    public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
-
-    public ICollection<HubFileViewModel> Files { get; set; } = new List<HubFileViewModel>();
 }
