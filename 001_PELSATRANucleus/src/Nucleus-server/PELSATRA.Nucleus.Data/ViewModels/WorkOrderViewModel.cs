@@ -128,4 +128,8 @@ public class WorkOrderViewModel : BaseViewModel
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
 
     public ICollection<WorkOrderTaskViewModel> Tasks { get; set; } = new List<WorkOrderTaskViewModel>();
+
+    public ICollection<MessageViewModel> Messages { get; set; } = new List<MessageViewModel>();
+
+    public ICollection<HubFileViewModel> Files { get; set; } = new List<HubFileViewModel>();
 }
