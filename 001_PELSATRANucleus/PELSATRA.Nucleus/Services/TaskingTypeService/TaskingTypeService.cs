@@ -31,7 +31,22 @@ public class TaskingTypeService : ITaskingTypeService
     public async ValueTask<IEnumerable<WorkRequestTypeStatus>> GetWorkRequestTypeStatuses() =>
         await GetAll<WorkRequestTypeStatus>();
 
-    public ValueTask UpsertRequestTypePipeline(WorkRequestTypePipeline pipeline) => Upsert(pipeline);
+    /// <summary>The behaviours are owned JSON collections, which a detached pipeline can't bring along on update: the
+    /// stored pipeline takes them over.</summary>
+    public async ValueTask UpsertRequestTypePipeline(WorkRequestTypePipeline pipeline)
+    {
+        var stored = await _unitOfWork.Repository<WorkRequestTypePipeline>().Entities.FirstOrDefaultAsync(p => p.Id == pipeline.Id);
+        if (stored is null)
+        {
+            await Upsert(pipeline);
+            return;
+        }
+
+        stored.WorkRequestTypeId = pipeline.WorkRequestTypeId;
+        stored.RequestUpdateBehaviors = pipeline.RequestUpdateBehaviors;
+        stored.StatusUpdateBehaviors = pipeline.StatusUpdateBehaviors;
+        await _unitOfWork.Save();
+    }
 
     public ValueTask UpsertType<TaskingType>(TaskingType taskingType) where TaskingType : WorkOrderType => Upsert(taskingType);
 
