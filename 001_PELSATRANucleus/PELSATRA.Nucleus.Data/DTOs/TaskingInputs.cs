@@ -29,7 +29,8 @@ public class WorkOrderInput : IModel
     public decimal? EstimatedHours { get; set; }
     public int OwnerId { get; set; }
     public int? ParentId { get; set; }
-    public int PriorityId { get; set; }
+    /// <summary>No form sets a priority: a new request is Low.</summary>
+    public int PriorityId { get; set; } = Models.Constants.PriorityConstants.WorkOrderLowId;
     [PELSATRA.Client.Input(typeof(Project))]
     [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
     [Required]
@@ -107,7 +108,8 @@ public class WorkOrderTaskInput : IModel
     [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
     [Required]
     public int ProjectId { get; set; }
-    public int StatusId { get; set; }
+    /// <summary>No form sets it: a new task is Open (the model's HubStatus.Active is no work order status).</summary>
+    public int StatusId { get; set; } = WorkOrderStatus.OpenId;
     [PELSATRA.Client.Input(typeof(WorkOrder), FilterByProperty = "ProjectId")]
     [PELSATRA.Client.Display(Name = "Work Request", Order = 1, GridSize = 6)]
     [Required]

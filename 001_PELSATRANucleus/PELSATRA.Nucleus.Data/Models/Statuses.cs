@@ -28,6 +28,16 @@ public class WorkOrderStatus : BaseStatus<WorkOrderStatus>
     public const int CompletedId = 5001;
     public const int DeniedId = 6000;
     public const int CancelledId = 6001;
+
+    // The statuses a task can be given: the client lists the constants without "Id" and reads each one's "...Id" value
+    // (Mark only marks where the kept statuses start).
+    public const string New = nameof(New);
+    public const string PendingAcceptance = nameof(PendingAcceptance);
+    public const string PendingApproval = nameof(PendingApproval);
+    public const string Open = nameof(Open);
+    public const string Completed = nameof(Completed);
+    public const string Denied = nameof(Denied);
+    public const string Cancelled = nameof(Cancelled);
 }
 
 /// <summary>
@@ -59,12 +69,13 @@ public class TimesheetStatus : BaseStatus<TimesheetStatus>
     public const int Locked = 50;
 }
 
+/// <summary>Open projects are 40: the client offers projects with that status for new work.</summary>
 public class ProjectStatus : BaseStatus<ProjectStatus>
 {
-    public const int Open = 10;
+    public const int Open = 40;
     public const int OnHold = 20;
     public const int Cancelled = 30;
-    public const int Completed = 40;
+    public const int Completed = 50;
 }
 
 public class ProjectRecordStatus : BaseStatus<ProjectRecordStatus>

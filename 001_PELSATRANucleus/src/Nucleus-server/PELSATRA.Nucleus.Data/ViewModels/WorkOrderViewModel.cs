@@ -73,6 +73,9 @@ public class WorkOrderViewModel : BaseViewModel
 
     public int PriorityId { get; set; }
     public int ProjectId { get; set; }
+    public int ProjectEngineeringLeadId { get; set; }
+    public int ProjectProjectManagerId { get; set; }
+    public ICollection<string> LanLinks { get; set; } = new List<string>();
 
     [Filterable]
     [PELSATRA.Client.DataGridView]
