@@ -169,7 +169,7 @@ public class RequestTypeStatus : ComponentBase
 			cellBuilder.AddAttribute(8, "Margin", Margin.Dense);
 			cellBuilder.AddAttribute(9, "Disabled", !this.CanModify(context.Item) || context.Item.StatusId == 5000 || context.Item.StatusId == 10);
 			cellBuilder.AddAttribute(10, "Value", context.Item.StatusId);
-			cellBuilder.AddAttribute(11, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { context.Item.StatusId = value; }));
+			cellBuilder.AddAttribute(11, "ValueChanged", EventCallback.Factory.Create<int>(this, value => { context.Item.StatusId = value; this.CommittedItemChanges(context.Item); }));
 			cellBuilder.CloseComponent();
 		}));
 		builder.CloseComponent();
@@ -186,12 +186,13 @@ public class RequestTypeStatus : ComponentBase
 			cellBuilder.AddAttribute(20, "Margin", Margin.Dense);
 			cellBuilder.AddAttribute(21, "Disabled", !this.CanModify(context.Item));
 			cellBuilder.AddAttribute(22, "Value", context.Item.Name);
-			cellBuilder.AddAttribute(23, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { context.Item.Name = value; }));
+			cellBuilder.AddAttribute(23, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { context.Item.Name = value; this.CommittedItemChanges(context.Item); }));
 			cellBuilder.CloseComponent();
 		}));
 		builder.CloseComponent();
 
 		builder.OpenComponent<TemplateColumn<WorkRequestTypeStatusViewModel>>(24);
+		builder.AddAttribute(34, "Editable", false);
 		builder.AddAttribute(25, "CellTemplate", (RenderFragment<CellContext<WorkRequestTypeStatusViewModel>>)(context => cellBuilder =>
 		{
 			var description = context.Item.StatusId switch
