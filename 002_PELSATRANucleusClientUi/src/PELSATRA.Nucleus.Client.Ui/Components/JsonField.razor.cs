@@ -105,7 +105,7 @@ public partial class JsonField : ComponentBase
         }
         _logger.Trace($"Json: {Json}");
         var newFields = JsonConvert.DeserializeObject<Dictionary<string, object?>>(Json ?? "") ?? [];
-        var fieldsMatch = newFields.Keys.All(k => _fields.Keys.Contains(k));
+        var fieldsMatch = newFields.Keys.All(k => _fields.Keys.Contains(k)) && (_fields.Count > 0 || _views.Count == 0);
         if (!fieldsMatch)
         {
             _fields = newFields;
@@ -118,7 +118,7 @@ public partial class JsonField : ComponentBase
                         if (_views[viewKey] is List<string> vList)
                             _fields[viewKey] = vList.FirstOrDefault() ?? "";
                         else
-                            _fields[viewKey] = GetDefaultValue(_views[viewKey]?.GetType() ?? typeof(object));
+                            _fields[viewKey] = _views[viewKey];
                     }
                 }
                 Json = JsonConvert.SerializeObject(_fields);

@@ -524,7 +524,18 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                 return;
             }
 
-            builder.AddContent(119, Field.EditorTemplate);
+            if (Editable)
+            {
+                builder.AddContent(119, Field.EditorTemplate);
+                return;
+            }
+
+            // The field's own editor: read-only through the MudBlazor inputs' cascading ParentReadOnly.
+            builder.OpenComponent<CascadingValue<bool>>(121);
+            builder.AddAttribute(122, "Name", "ParentReadOnly");
+            builder.AddAttribute(123, "Value", true);
+            builder.AddAttribute(124, "ChildContent", Field.EditorTemplate);
+            builder.CloseComponent();
         }
 
         private void BuildLoadingIndicator(RenderTreeBuilder builder)
