@@ -80,6 +80,9 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
     [Inject]
     private IModelService<Timesheet> TimesheetService { get; set; }
 
+    [Inject]
+    private IModelService<User> UserService { get; set; }
+
     private ICollection<CheckListArea.ChecklistItem> _checkListItems = new List<CheckListArea.ChecklistItem>();
 
     private bool _loading = true;
@@ -537,7 +540,7 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
 
     public async ValueTask<string> GetOwnerName(TimesheetRecordViewModel record)
     {
-        var response = await RequestTypeService.Get<UserViewModel>(new ModelRequest<int>()
+        var response = await UserService.Get<UserViewModel>(new ModelRequest<int>()
         {
             Value = record.Timesheet.OwnerId
         });
