@@ -29,8 +29,7 @@ public class WorkOrderInput : IModel
     public decimal? EstimatedHours { get; set; }
     public int OwnerId { get; set; }
     public int? ParentId { get; set; }
-    /// <summary>No form sets a priority: a new request is Low.</summary>
-    public int PriorityId { get; set; } = Models.Constants.PriorityConstants.WorkOrderLowId;
+    public int PriorityId { get; set; }
     [PELSATRA.Client.Input(typeof(Project))]
     [PELSATRA.Client.Display(Name = "Project", Order = 0, GridSize = 6)]
     [Required]

@@ -102,6 +102,8 @@ public class WorkOrderDuplicateViewModel : BaseViewModel
 [AutoMap(typeof(WorkOrderTaskViewModel), ReverseMap = true)]
 public class WorkOrderTaskUpdateViewModel : WorkOrderTaskViewModel
 {
+    /// <summary>The duplicate form posts this as its input: a new task is Open unless copied from another.</summary>
+    public WorkOrderTaskUpdateViewModel() => StatusId = WorkOrderStatus.OpenId;
 }
 
 [GraphQLObject]

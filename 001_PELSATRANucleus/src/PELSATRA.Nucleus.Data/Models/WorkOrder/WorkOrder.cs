@@ -51,6 +51,7 @@ namespace PELSATRA.Nucleus.Data.Models
         [ForeignKey("PriorityId")]
         public WorkOrderPriority Priority { get; set; }
         [Required]
+        [System.ComponentModel.DefaultValue(Constants.PriorityConstants.WorkOrderLowId)]
         public int PriorityId { get; set; }
         [ForeignKey("ProjectId")]
         public Project Project { get; set; }
