@@ -122,7 +122,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
 
             Model.ProjectId = ProjectId ?? 0;
 
-            Model.ParentId = ParentId ?? 0;
+            Model.ParentId = ParentId;
 
 
             Model.WorkOrderTypeId = WorkOrderTypeId ?? 0;
@@ -476,7 +476,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                             formItem.AddAttribute(16, "ChildContent", (RenderFragment)(paper =>
                             {
                                 paper.OpenComponent<MudForm>(17);
-                                paper.AddAttribute(18, "IsTouchedChanged", EventCallback.Factory.Create<bool>(this, Validate));
+                                paper.AddAttribute(18, "FieldChanged", EventCallback.Factory.Create<MudBlazor.Utilities.FormFieldChangedEventArgs>(this, Validate));
                                 paper.AddAttribute(19, "ChildContent", (RenderFragment)(form =>
                                 {
                                     form.OpenComponent<MudGrid>(20);
