@@ -45,7 +45,7 @@ internal class UpdateHandler : UpdateCommandHandler<WorkTaskType, WorkTaskTypeIn
     public override async Task<IServiceResponse<WorkTaskTypeViewModel>> Handle(UpdateCommand<WorkTaskTypeInput, WorkTaskTypeViewModel> command, CancellationToken cancellationToken) {
         try {
             var entity = _mapper.Map<WorkTaskType>(command.Value);
-            IEnumerable<WorkOrderTask> tasks = await _unitOfWork.Repository<WorkOrderTask>().GetAll(true);
+            IEnumerable<WorkOrderTask> tasks = await _unitOfWork.Repository<WorkOrderTask>().GetAll();
             tasks = tasks.Where(task => task.WorkTaskTypeId == entity.Id).ToList();
             foreach (var task in tasks) {
                 await UpdateRequirements(task, entity);

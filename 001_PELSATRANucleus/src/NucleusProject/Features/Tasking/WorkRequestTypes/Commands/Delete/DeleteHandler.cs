@@ -46,7 +46,7 @@ internal class DeleteHandler :
       }
 
       // remove associated work order requirements
-      var workOrders = await _unitOfWork.Repository<WorkOrder>().GetAll(true);
+      var workOrders = await _unitOfWork.Repository<WorkOrder>().GetAll();
       workOrders = workOrders.Where(order => order.WorkOrderTypeId == entity.Id).ToList();
       foreach (var workOrder in workOrders)
       {
@@ -58,7 +58,7 @@ internal class DeleteHandler :
       var taskType = taskTypes.FirstOrDefault(t => t.WorkRequestTypeId == entity.Id);
       if (taskType is not null)
       {
-        var tasks = await _unitOfWork.Repository<WorkOrderTask>().GetAll(true);
+        var tasks = await _unitOfWork.Repository<WorkOrderTask>().GetAll();
         tasks = tasks.Where(task => task.WorkTaskTypeId == taskType.Id).ToList();
         foreach (var task in tasks)
         {

@@ -43,7 +43,7 @@ internal class UpdateHandler :
       var entity = _mapper.Map<WorkRequestType>(command.Value);
 
       // update associated work orders
-      var workOrders = await _unitOfWork.Repository<WorkOrder>().GetAll(true);
+      var workOrders = await _unitOfWork.Repository<WorkOrder>().GetAll();
       workOrders = workOrders.Where(req => req.WorkOrderTypeId == entity.Id).ToList();
       foreach (var workOrder in workOrders)
       {
