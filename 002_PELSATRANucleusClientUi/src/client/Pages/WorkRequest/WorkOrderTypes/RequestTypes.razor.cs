@@ -87,11 +87,27 @@ public class RequestTypes : ComponentBase
       header.OpenComponent<MudTh>(4);
       header.AddAttribute(5, "ChildContent", (RenderFragment)(cell => cell.AddMarkupContent(6, "Name")));
       header.CloseComponent();
+      header.OpenComponent<MudTh>(38);
+      header.CloseComponent();
     }));
     builder.AddAttribute(7, "RowTemplate", (RenderFragment<WorkRequestTypeViewModel>)(item => row =>
     {
       row.OpenComponent<MudTd>(8);
       row.AddAttribute(9, "ChildContent", (RenderFragment)(cell => cell.AddContent(10, item.Name)));
+      row.CloseComponent();
+      // The type's delete button (Delete above), which does not open the type as a click on its row does.
+      row.OpenComponent<MudTd>(30);
+      row.AddAttribute(31, "ChildContent", (RenderFragment)(cell =>
+      {
+        cell.OpenElement(32, "span");
+        cell.AddEventStopPropagationAttribute(33, "onclick", true);
+        cell.OpenComponent<MudIconButton>(34);
+        cell.AddAttribute(35, "title", "Delete");
+        cell.AddAttribute(36, "Icon", Icons.Material.Filled.Delete);
+        cell.AddAttribute(37, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Delete(item)));
+        cell.CloseComponent();
+        cell.CloseElement();
+      }));
       row.CloseComponent();
     }));
     builder.AddAttribute(11, "PagerContent", (RenderFragment)(pager =>
