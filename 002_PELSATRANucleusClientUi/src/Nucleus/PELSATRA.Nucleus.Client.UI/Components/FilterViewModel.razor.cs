@@ -613,7 +613,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                                     {
                                         end = Expression.Constant(lastValue.Value, typeof(DateTime));
                                     }
-                                    var lteCall = Expression.LessThanOrEqual(propertyExpression, end);
+                                    var lteCall = Expression.LessThan(propertyExpression, end);
                                     equalExpression = equalExpression == null ? lteCall : Expression.AndAlso(equalExpression, lteCall);
                                 }
                             }
