@@ -28,6 +28,16 @@ public class WorkOrderStatus : BaseStatus<WorkOrderStatus>
     public const int CompletedId = 5001;
     public const int DeniedId = 6000;
     public const int CancelledId = 6001;
+
+    // The statuses a task can be given: the client lists the constants without "Id" and reads each one's "...Id" value
+    // (Mark only marks where the kept statuses start).
+    public const string New = nameof(New);
+    public const string PendingAcceptance = nameof(PendingAcceptance);
+    public const string PendingApproval = nameof(PendingApproval);
+    public const string Open = nameof(Open);
+    public const string Completed = nameof(Completed);
+    public const string Denied = nameof(Denied);
+    public const string Cancelled = nameof(Cancelled);
 }
 
 /// <summary>

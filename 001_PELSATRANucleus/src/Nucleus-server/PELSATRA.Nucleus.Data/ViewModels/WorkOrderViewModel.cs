@@ -73,6 +73,9 @@ public class WorkOrderViewModel : BaseViewModel
 
     public int PriorityId { get; set; }
     public int ProjectId { get; set; }
+    public int ProjectEngineeringLeadId { get; set; }
+    public int ProjectProjectManagerId { get; set; }
+    public ICollection<string> LanLinks { get; set; } = new List<string>();
 
     [Filterable]
     [PELSATRA.Client.DataGridView]
@@ -126,8 +129,6 @@ public class WorkOrderViewModel : BaseViewModel
     public ICollection<UserViewModel> Assignees { get; set; } = new List<UserViewModel>();
 
     public ICollection<int> AssigneesIds { get; set; } = new List<int>();
-
-    public ICollection<string> LanLinks { get; set; } = new List<string>();
 
     public ICollection<HubFileViewModel> Files { get; set; } = new List<HubFileViewModel>();
 
