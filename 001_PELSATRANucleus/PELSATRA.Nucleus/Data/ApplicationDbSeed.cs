@@ -39,6 +39,9 @@ public static class ApplicationDbSeed
     public const int WorkRequestTypeId = 1;
     public const int WorkTaskTypeId = 1;
     public const int WorkRequestTypePipelineId = 1;
+    /// <summary>A request type for ordinary work requests (the new-request form leaves manufacturing to jobs).</summary>
+    public const string EngineeringRequestTypeName = "Engineering";
+    public const int EngineeringRequestTypeId = 2;
 
     public static void Seed(ApplicationDbContext context)
     {
@@ -171,10 +174,29 @@ public static class ApplicationDbSeed
             AdditionalData = "{}",
             WorkRequestTypeId = WorkRequestTypeId
         });
-        var statusId = 1;
-        foreach (var status in StatusRows<WorkOrderStatus>())
+        context.Add(new WorkRequestType
         {
-            context.Add(new WorkRequestTypeStatus { Id = statusId++, StatusId = status.Id, Name = status.Name, WorkRequestTypeId = WorkRequestTypeId });
+            Id = EngineeringRequestTypeId,
+            Name = EngineeringRequestTypeName,
+            Department = engineering.DataKey,
+            AdditionalData = "{}",
+            WorkOrderRequirements = ""
+        });
+        context.Add(new WorkTaskType
+        {
+            Id = EngineeringRequestTypeId,
+            Name = EngineeringRequestTypeName,
+            Department = engineering.DataKey,
+            AdditionalData = "{}",
+            WorkRequestTypeId = EngineeringRequestTypeId
+        });
+        var statusId = 1;
+        foreach (var typeId in new[] { WorkRequestTypeId, EngineeringRequestTypeId })
+        {
+            foreach (var status in StatusRows<WorkOrderStatus>())
+            {
+                context.Add(new WorkRequestTypeStatus { Id = statusId++, StatusId = status.Id, Name = status.Name, WorkRequestTypeId = typeId });
+            }
         }
 
         context.Add(new WorkRequestTypePipeline
