@@ -24,12 +24,6 @@ public abstract class GenericCommandHandler<TModel> where TModel : BaseModel
         _context = context;
     }
 
-    protected IUnitOfWork UnitOfWork => _unitOfWork;
-    protected IMapper Mapper => _mapper;
-    protected IZipper Zipper => _zipper;
-    protected IHttpContextAccessor Accessor => _accessor;
-    protected IApplicationDbContext Context => _context;
-
     /// <summary>The model as <typeparamref name="TResponse"/>, read back with what the response names from related rows.</summary>
     protected async Task<TResponse> ToResponse<TResponse>(TModel item, CancellationToken cancellationToken)
     {
@@ -99,10 +93,6 @@ public abstract class GenericCommandHandler<TModel> where TModel : BaseModel
         return await _unitOfWork.Repository<TRelated>().Entities.Where(e => idList.Contains(e.Id)).ToListAsync(cancellationToken);
     }
 
-    /// <summary>The Id of a request (every input carries the Id of its model).</summary>
-    protected static int IdOf<TRequest>(TRequest request) =>
-        typeof(TRequest).GetProperty(nameof(BaseModel.Id))?.GetValue(request) as int? ?? 0;
-
     protected async Task<User?> CurrentUser() =>
         _accessor.HttpContext?.User is { } user ? await user.GetCurrentUserFromUnitOfWork(_unitOfWork) : null;
 }
@@ -154,7 +144,7 @@ public class UpdateCommandHandler<TModel, TRequest, TResponse> : GenericCommandH
     {
         try
         {
-            var id = IdOf(command.Value);
+            var id = RequestId.Of(command.Value);
             var entities = RelatedNavigations<TRequest>()
                 .Aggregate(_unitOfWork.Repository<TModel>().Entities, (query, navigation) => query.Include(navigation));
             var oldItem = await entities.AsNoTracking().FirstOrDefaultAsync(m => m.Id == id, cancellationToken);
@@ -283,7 +273,7 @@ public class UpsertRangeCommandHandler<TModel, TRequest, TResponse> : GenericCom
             var items = new List<TModel>();
             foreach (var upsert in command.Upserts)
             {
-                var id = IdOf(upsert);
+                var id = RequestId.Of(upsert);
                 var item = id == 0 ? null : await _unitOfWork.Repository<TModel>().Entities.FirstOrDefaultAsync(m => m.Id == id, cancellationToken);
                 if (item == null)
                 {

@@ -15,11 +15,11 @@ public class UpdateValidator<TRequest, TResponse> : AbstractValidator<UpdateComm
     public UpdateValidator()
     {
         RuleFor(c => c.Value).NotNull();
-        RuleFor(c => typeof(TRequest).GetProperty(nameof(BaseModel.Id))!.GetValue(c.Value))
-            .Must(id => id is int value && value > 0)
+        RuleFor(c => RequestId.Of(c.Value))
+            .GreaterThan(0)
             .WithName(nameof(BaseModel.Id))
             .WithMessage("An update needs the Id of the item.")
-            .When(c => c.Value != null && typeof(TRequest).GetProperty(nameof(BaseModel.Id)) != null);
+            .When(c => c.Value != null && RequestId.Exists<TRequest>());
     }
 }
 

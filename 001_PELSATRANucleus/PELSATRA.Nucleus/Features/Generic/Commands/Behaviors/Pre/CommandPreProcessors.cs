@@ -19,9 +19,6 @@ public abstract class CommandPreProcessor
 
     protected async Task<User> CurrentUser(ClaimsPrincipal user) =>
         await user.GetCurrentUserFromUnitOfWork(_unitOfWork) ?? throw new PermissionsException();
-
-    protected static int IdOf<TRequest>(TRequest request) =>
-        typeof(TRequest).GetProperty(nameof(BaseModel.Id))?.GetValue(request) as int? ?? 0;
 }
 
 /// <summary>Checks a create request before it is handled.</summary>
@@ -52,7 +49,7 @@ public class UpdatePreProcessor<TModel, TRequest, TResponse> : CommandPreProcess
     public async Task Process(UpdateCommand<TRequest, TResponse> request, CancellationToken cancellationToken)
     {
         var user = SignedInUser();
-        var id = IdOf(request.Value);
+        var id = RequestId.Of(request.Value);
         var oldItem = await _unitOfWork.Repository<TModel>().Entities.AsNoTracking().FirstOrDefaultAsync(m => m.Id == id, cancellationToken);
         if (oldItem == null)
         {
@@ -62,9 +59,9 @@ public class UpdatePreProcessor<TModel, TRequest, TResponse> : CommandPreProcess
         await ShouldUpdate(user, request.Value, oldItem, await CurrentUser(user));
 
         // A rule may clear the request's members to keep them as they are (Shipped): it still updates the item it named.
-        if (IdOf(request.Value) != id)
+        if (RequestId.Of(request.Value) != id)
         {
-            typeof(TRequest).GetProperty(nameof(BaseModel.Id))!.SetValue(request.Value, id);
+            RequestId.Set(request.Value, id);
         }
     }
 
