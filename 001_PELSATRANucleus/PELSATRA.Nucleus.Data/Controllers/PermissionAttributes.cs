@@ -1,22 +1,23 @@
 namespace PELSATRA.Nucleus.Data.Controllers;
 
-/// <summary>The permission (a <see cref="Authorization.Permissions"/> name) that the model's generated POST route requires.</summary>
+/// <summary>The permission (a <see cref="Authorization.Permissions"/> name) that one of the model's generated routes requires.</summary>
 [AttributeUsage(AttributeTargets.Class)]
-public class PostPermissionAttribute : Attribute
+public abstract class PermissionAttribute : Attribute
 {
     public string Permission { get; set; }
+}
+
+/// <summary>The permission that the model's generated POST route requires.</summary>
+public class PostPermissionAttribute : PermissionAttribute
+{
 }
 
 /// <summary>The permission that the model's generated PUT route requires.</summary>
-[AttributeUsage(AttributeTargets.Class)]
-public class PutPermissionAttribute : Attribute
+public class PutPermissionAttribute : PermissionAttribute
 {
-    public string Permission { get; set; }
 }
 
 /// <summary>The permission that the model's generated DELETE route requires.</summary>
-[AttributeUsage(AttributeTargets.Class)]
-public class DeletePermissionAttribute : Attribute
+public class DeletePermissionAttribute : PermissionAttribute
 {
-    public string Permission { get; set; }
 }

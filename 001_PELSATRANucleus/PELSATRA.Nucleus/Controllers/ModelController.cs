@@ -69,8 +69,7 @@ public class ModelController<TModel, TCreate, TUpdate, TResponse> : ControllerBa
         try
         {
             RequestedModel.Set(HttpContext, typeof(TModel));
-            var permission = permissionAttribute == null ? null : typeof(TModel).GetCustomAttribute(permissionAttribute)?.GetType()
-                .GetProperty("Permission")!.GetValue(typeof(TModel).GetCustomAttribute(permissionAttribute)) as string;
+            var permission = permissionAttribute == null ? null : (typeof(TModel).GetCustomAttribute(permissionAttribute) as PermissionAttribute)?.Permission;
             if (permission != null && !User.HasPermission(Enum.Parse<Permissions>(permission)))
             {
                 throw new PermissionsException(Enum.Parse<Permissions>(permission));
