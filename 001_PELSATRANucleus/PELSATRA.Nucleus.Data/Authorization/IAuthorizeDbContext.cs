@@ -13,6 +13,8 @@ public interface IAuthorizeDbContext
 
     EntityEntry Add(object entity);
 
+    DbSet<TEntity> Set<TEntity>() where TEntity : class;
+
     TEntity? Find<TEntity>(params object?[]? keyValues) where TEntity : class;
 
     int SaveChanges();

@@ -40,7 +40,7 @@ public abstract class TenantBase
 
     public int ExtractCompanyId() => int.Parse(DataKey.Substring(0, DataKey.IndexOf('|')));
 
-    /// <summary>Moves this tenant under <paramref name="newParent"/>, re-keying it and everything below it.</summary>
+    /// <summary>Moves this tenant under <paramref name="newParent"/>, re-keying it, everything below it and the timesheets keyed under it.</summary>
     public void MoveToNewParent(TenantBase newParent, IAuthorizeDbContext context)
     {
         if (this is Company)
@@ -60,6 +60,11 @@ public abstract class TenantBase
         foreach (var child in context.Tenants.Where(t => t.DataKey.StartsWith(oldKey) && t.TenantItemId != TenantItemId).ToList())
         {
             child.DataKey = DataKey + child.DataKey.Substring(oldKey.Length);
+        }
+
+        foreach (var keyed in context.Set<PELSATRA.Nucleus.Data.Models.Timesheet>().Where(t => t.DataKey.StartsWith(oldKey)).ToList())
+        {
+            keyed.SetBottomLevelDataKey(DataKey + keyed.DataKey.Substring(oldKey.Length));
         }
     }
 

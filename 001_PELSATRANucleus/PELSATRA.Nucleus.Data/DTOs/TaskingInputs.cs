@@ -59,8 +59,6 @@ public class BatchRequestInput : WorkOrderInput
     public BillingType BillingType { get; set; }
     public decimal? FixedPrice { get; set; }
     public string RedirectChargeNumber { get; set; }
-    public bool IsAccepted { get; set; }
-    public bool IsApproved { get; set; }
     public ICollection<RequestInput> Requests { get; set; } = new List<RequestInput>();
 }
 

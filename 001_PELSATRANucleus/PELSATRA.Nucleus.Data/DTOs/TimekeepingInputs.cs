@@ -24,7 +24,6 @@ public class TimesheetUpdateInput
     public DateTime PayPeriodEndDate { get; set; }
     public int StatusId { get; set; }
     public DateTime? SubmittedOn { get; set; }
-    public bool? IsDeleted { get; set; } = false;
 }
 
 [AutoMap(typeof(TimesheetRecord), ReverseMap = true)]

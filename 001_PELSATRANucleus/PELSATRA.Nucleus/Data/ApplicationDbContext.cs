@@ -143,8 +143,6 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
         modelBuilder.Entity<ProjectRecord>().Navigation(r => r.Task).AutoInclude();
         modelBuilder.Entity<ProjectRecord>().Navigation(r => r.TimesheetRecord).AutoInclude();
         modelBuilder.Entity<BaseTask>().Navigation(t => t.Project).AutoInclude();
-        // An order's invoices go with it: clearing them (ClearOrderInvoicesCommand) removes them.
-        modelBuilder.Entity<Order>().HasMany(o => o.Invoices).WithOne(i => i.Order).OnDelete(DeleteBehavior.Cascade);
 
         // The companion task type a new request type gets is stored without a department.
         modelBuilder.Entity<WorkTaskType>().Property(t => t.Department).IsRequired(false);
@@ -207,7 +205,8 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
 
     /// <summary>
     /// [HasManyWithOne], [HasManyWithMany] and [HasOneWithOne] on a model: the relationship from its
-    /// NavigationProperty to Related, whose inverse navigation is AssociatedFields, deleting as DeleteBehavior.
+    /// NavigationProperty to Related, whose inverse navigation is AssociatedFields, deleting as DeleteBehavior
+    /// where the mark gives one (a join row goes with either side), else as EF's conventions have it.
     /// The foreign key is the one a [ForeignKey] names on the dependent's navigation; many-to-many
     /// relationships get a join table each, named after the model and its navigation.
     /// </summary>
@@ -226,13 +225,17 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
                         builder.HasMany(mark.Related, mark.NavigationProperty)
                             .WithMany(mark.AssociatedFields)
                             .UsingEntity($"{type.Name}_{mark.NavigationProperty}",
-                                right => right.HasOne(mark.Related).WithMany().OnDelete(mark.DeleteBehavior),
-                                left => left.HasOne(type).WithMany().OnDelete(mark.DeleteBehavior));
+                                right => right.HasOne(mark.Related).WithMany().OnDelete(mark.DeleteBehavior ?? DeleteBehavior.Cascade),
+                                left => left.HasOne(type).WithMany().OnDelete(mark.DeleteBehavior ?? DeleteBehavior.Cascade));
                         break;
                     case HasManyWithOneAttribute:
                         var many = builder.HasMany(mark.Related, mark.NavigationProperty)
-                            .WithOne(mark.AssociatedFields)
-                            .OnDelete(mark.DeleteBehavior);
+                            .WithOne(mark.AssociatedFields);
+                        if (mark.DeleteBehavior is { } manyDelete)
+                        {
+                            many.OnDelete(manyDelete);
+                        }
+
                         var manyKey = ForeignKeyName(mark.Related, mark.AssociatedFields);
                         if (manyKey != null)
                         {
@@ -242,8 +245,12 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext, IAuthorize
                         break;
                     case HasOneWithOneAttribute:
                         var one = builder.HasOne(mark.Related, mark.NavigationProperty)
-                            .WithOne(mark.AssociatedFields)
-                            .OnDelete(mark.DeleteBehavior);
+                            .WithOne(mark.AssociatedFields);
+                        if (mark.DeleteBehavior is { } oneDelete)
+                        {
+                            one.OnDelete(oneDelete);
+                        }
+
                         var ownKey = ForeignKeyName(type, mark.NavigationProperty);
                         var relatedKey = ForeignKeyName(mark.Related, mark.AssociatedFields);
                         if (ownKey != null)

@@ -293,10 +293,10 @@ namespace PELSATRA.Nucleus.Services
         }
         public async ValueTask<UserWithTenantViewModel?> GetUserWithTentants(string userEmail)
         {
-            var result = await _userService.Get<Data.Models.User>(new ModelRequest<string>() { Value = userEmail});
-            if (result?.Result!=null || result?.Result?.Count()!=1)
+            var result = await _userService.Get(new ModelRequest<string>() { Value = userEmail});
+            if (result?.Result!=null)
             {
-                var userItem = result?.Result?.First();
+                var userItem = result.Result;
                 var da = await _authContext.DataAccess.FirstOrDefaultAsync(da=>da.UserEmail==userEmail);
                 if (da != null)
                 {

@@ -44,15 +44,19 @@ public class AuthorizationRouteTests : IClassFixture<NucleusFactory>
         Assert.Equal($"1|{group.TenantItemId}|", group.DataKey);
         Assert.Equal($"1|{department.TenantItemId}*", department.DataKey);
 
+        Assert.True((await admin.PutAsync($"api/Tenant/{department.TenantItemId}/Member/{ApplicationDbSeed.RequesterId}", null).Read<object>()).Succeeded);
+        var sheet = (await admin.PostValue("api/Timesheet", new { OwnerId = ApplicationDbSeed.RequesterId, PayPeriodStartDate = new DateTime(2025, 2, 2), PayPeriodEndDate = new DateTime(2025, 2, 15) }).Read<TimesheetViewModel>()).Result;
+
         var moved = (await admin.PutAsync($"api/Tenant/{department.TenantItemId}/Parent/{group.TenantItemId}", null).Read<TenantViewModel>()).Result;
         Assert.Equal($"{group.DataKey}{department.TenantItemId}*", moved.DataKey);
         var company = (await admin.GetAsync("api/Tenant/Tree").Read<List<TenantViewModel>>()).Result.Single(t => t.Name == ApplicationDbSeed.CompanyName);
         Assert.Contains(company.Children.Single(c => c.Name == "Plant 2").Children!, c => c.Name == "Quality");
 
-        Assert.True((await admin.PutAsync($"api/Tenant/{department.TenantItemId}/Member/{ApplicationDbSeed.RequesterId}", null).Read<object>()).Succeeded);
         var requester = await _factory.SignedIn(ApplicationDbSeed.RequesterEmail);
         Assert.Equal(moved.DataKey, (await requester.GetAsync("api/Account/GetCurrentUser").Read<UserViewModel>()).Result.DataKey);
-        Assert.Equal("Department", (await admin.GetAsync($"api/Tenant/User/{ApplicationDbSeed.RequesterEmail}").Read<UserWithTenantViewModel>()).Result.TenantType);
+        Assert.Contains((await requester.GetAsync("api/Timesheet").Read<List<TimesheetViewModel>>()).Result, t => t.Id == sheet.Id);
+        var found = (await admin.GetAsync($"api/Tenant/User/{ApplicationDbSeed.RequesterEmail}").Read<UserWithTenantViewModel>()).Result;
+        Assert.Equal(("Department", ApplicationDbSeed.RequesterEmail), (found.TenantType, found.User.Email));
     }
 
     [Fact]

@@ -66,6 +66,10 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
         }
 
         var approved = (await jobs.Get<BatchRequestUpdateViewModel>(new ModelRequest<int> { Value = id })).Result;
+        Assert.True(approved.IsAccepted);
+        Assert.Contains((await lead.GetAsync("api/WorkOrderMessage").Read<List<MessageViewModel>>()).Result, m => m.ItemId == id && m.Content.Contains("Job was approved."));
+        var createdMail = File.ReadAllText(Directory.GetFiles(_factory.MailFolder).Single(f => File.ReadAllText(f).Contains("Subject: Job created: Bracket job")));
+        Assert.DoesNotContain("/archive/0", createdMail.Replace("=\r\n", ""));
         Assert.Equal(new[] { "drawing" }, approved.Files.Select(f => f.Name));
         Assert.Equal(new[] { ("A", "http://files/A", 2), ("B", "http://files/B", 1) },
             approved.Children.OrderBy(c => c.Name).Select(c => (c.Name, c.LanLinks.Single(), c.AssigneesIds.Count)));

@@ -143,7 +143,7 @@ public class ProcurementRouteTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task A_comment_on_an_order_is_mailed_to_its_purchaser_and_owner_but_not_to_the_commenter()
+    public async Task A_comment_on_an_order_is_mailed_to_its_purchaser_and_owner_but_not_to_the_commenter_and_goes_with_the_order()
     {
         var requester = await Requester;
         var admin = await Admin;
@@ -156,6 +156,7 @@ public class ProcurementRouteTests : IClassFixture<NucleusFactory>
         Assert.Contains($"To: {ApplicationDbSeed.AdminEmail}, {ApplicationDbSeed.RequesterEmail}", mail);
         Assert.DoesNotContain(ApplicationDbSeed.LeadEmail, mail);
         Assert.Contains("Is the supplier confirmed?", mail);
+        Assert.True((await admin.DeleteAsync($"api/Order/{order.Id}").Read<OrderViewModel>()).Succeeded);
     }
 
     [Fact]

@@ -23,8 +23,8 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
         return created.Result;
     }
 
-    private static Task<HttpResponseMessage> Move(HttpClient client, TimesheetViewModel sheet, int statusId, bool isDeleted = false) =>
-        client.PutValue("api/Timesheet", new { sheet.Id, sheet.OwnerId, sheet.PayPeriodStartDate, sheet.PayPeriodEndDate, StatusId = statusId, IsDeleted = isDeleted });
+    private static Task<HttpResponseMessage> Move(HttpClient client, TimesheetViewModel sheet, int statusId) =>
+        client.PutValue("api/Timesheet", new { sheet.Id, sheet.OwnerId, sheet.PayPeriodStartDate, sheet.PayPeriodEndDate, StatusId = statusId });
 
     /// <summary>A new project of the company.</summary>
     private async Task<int> NewProject()
@@ -92,7 +92,7 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task The_status_rules_refuse_a_submit_by_another_a_skipped_status_a_deletion_an_own_approval_and_any_change_once_locked()
+    public async Task The_status_rules_refuse_a_submit_by_another_a_skipped_status_an_own_approval_and_any_change_once_locked()
     {
         var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
         var requester = await _factory.SignedIn(ApplicationDbSeed.RequesterEmail);
@@ -102,7 +102,6 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
 
         Assert.Equal(HttpStatusCode.Forbidden, (await Move(requester, engineers, TimesheetStatus.AwaitingApproval)).StatusCode);
         Assert.Contains("Can't change status from PendingSubmission to Approved", (await Move(engineer, engineers, TimesheetStatus.Approved).Read<object>()).Messages);
-        Assert.Contains("Cannot delete a timesheet", (await Move(engineer, engineers, TimesheetStatus.PendingSubmission, isDeleted: true).Read<object>()).Messages);
 
         Assert.True((await Move(lead, leads, TimesheetStatus.AwaitingApproval).Read<object>()).Succeeded);
         Assert.Contains("Owner cannot approve their own Timesheet", (await Move(lead, leads, TimesheetStatus.Approved).Read<object>()).Messages);
@@ -145,7 +144,7 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task Hours_on_a_task_of_a_fixed_price_job_are_charged_to_the_jobs_redirect_number()
+    public async Task Hours_on_a_task_of_a_fixed_price_job_are_charged_to_the_jobs_redirect_number_and_read_by_their_owner()
     {
         var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
         var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
@@ -158,6 +157,8 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
         var record = (await engineer.PostValue("api/TimesheetRecord/UpsertRange", new[] { Record(sheet.Id, task.Result.Id, 6, 3) }).Read<List<TimesheetRecordViewModel>>()).Result.Single();
 
         Assert.Equal("RD-77", Stored(db => db.TimesheetRecords.Find(record.Id)!.ChargeNumber));
+        Assert.Equal(record.Id, (await engineer.GetAsync($"api/TimesheetRecord/{record.Id}").Read<TimesheetRecordViewModel>()).Result.Id);
+        Assert.Contains((await engineer.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>()).Result, r => r.Id == record.Id);
     }
 
     [Fact]

@@ -71,7 +71,11 @@ public class EmailService : IEmailService
             lines.Add(request.Message);
         }
 
-        lines.Add($"{_settings.BaseUrl.TrimEnd('/')}/{path}/{request.Id}");
+        if (request.Id != 0)
+        {
+            lines.Add($"{_settings.BaseUrl.TrimEnd('/')}/{path}/{request.Id}");
+        }
+
         return string.Join("\n\n", lines);
     }
 

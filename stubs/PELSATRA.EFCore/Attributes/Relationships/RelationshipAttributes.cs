@@ -12,13 +12,14 @@ public enum Relationship
 
 /// <summary>
 /// A relationship from the marked class through <see cref="NavigationProperty"/> to <see cref="Related"/>,
-/// whose inverse navigation is <see cref="AssociatedFields"/>.
+/// whose inverse navigation is <see cref="AssociatedFields"/>. Without a <see cref="DeleteBehavior"/>, the
+/// relationship deletes as EF Core's convention gives it.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public abstract class RelationshipAttribute : Attribute
 {
     protected RelationshipAttribute(Type related, string navigationProperty, string associatedFields,
-        Relationship relationship, DeleteBehavior deleteBehavior)
+        Relationship relationship, DeleteBehavior? deleteBehavior)
     {
         Related = related;
         NavigationProperty = navigationProperty;
@@ -31,14 +32,19 @@ public abstract class RelationshipAttribute : Attribute
     public string NavigationProperty { get; }
     public string AssociatedFields { get; }
     public Relationship Relationship { get; }
-    public DeleteBehavior DeleteBehavior { get; }
+    public DeleteBehavior? DeleteBehavior { get; }
 }
 
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public class HasManyWithOneAttribute : RelationshipAttribute
 {
+    public HasManyWithOneAttribute(Type related, string navigationProperty, string associatedFields)
+        : base(related, navigationProperty, associatedFields, Relationship.OneToMany, null)
+    {
+    }
+
     public HasManyWithOneAttribute(Type related, string navigationProperty, string associatedFields,
-        Relationship relationship = Relationship.OneToMany, DeleteBehavior deleteBehavior = DeleteBehavior.ClientSetNull)
+        Relationship relationship, DeleteBehavior deleteBehavior)
         : base(related, navigationProperty, associatedFields, relationship, deleteBehavior)
     {
     }
@@ -47,8 +53,13 @@ public class HasManyWithOneAttribute : RelationshipAttribute
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public class HasManyWithManyAttribute : RelationshipAttribute
 {
+    public HasManyWithManyAttribute(Type related, string navigationProperty, string associatedFields)
+        : base(related, navigationProperty, associatedFields, Relationship.ManyToMany, null)
+    {
+    }
+
     public HasManyWithManyAttribute(Type related, string navigationProperty, string associatedFields,
-        Relationship relationship = Relationship.ManyToMany, DeleteBehavior deleteBehavior = DeleteBehavior.Cascade)
+        Relationship relationship, DeleteBehavior deleteBehavior)
         : base(related, navigationProperty, associatedFields, relationship, deleteBehavior)
     {
     }
@@ -57,8 +68,13 @@ public class HasManyWithManyAttribute : RelationshipAttribute
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
 public class HasOneWithOneAttribute : RelationshipAttribute
 {
+    public HasOneWithOneAttribute(Type related, string navigationProperty, string associatedFields)
+        : base(related, navigationProperty, associatedFields, Relationship.OneToOne, null)
+    {
+    }
+
     public HasOneWithOneAttribute(Type related, string navigationProperty, string associatedFields,
-        Relationship relationship = Relationship.OneToOne, DeleteBehavior deleteBehavior = DeleteBehavior.ClientSetNull)
+        Relationship relationship, DeleteBehavior deleteBehavior)
         : base(related, navigationProperty, associatedFields, relationship, deleteBehavior)
     {
     }

@@ -81,6 +81,7 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Update
                     case 2:
                         if (principal?.HasPermission(CanAcceptBatchRequest) ?? false)
                         {
+                            item.IsAccepted = true;
                             if (requestType.BatchRequiresApprover)
                             {
                                 item.StatusId = 3;
@@ -96,6 +97,7 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Update
                         if (principal?.HasPermission(CanApproveBatchRequest) == true || item.Project.ProjectManagerId == user?.Id)
                         {
                             item.StatusId = 10;
+                            item.IsApproved = true;
                             await CreateWorkRequests(request, item, cancellationToken);
                             return await UpdateRequest(request, item, oldItem, cancellationToken);
                         }
