@@ -17,9 +17,6 @@ public class ObjectStorageSettings
 
     /// <summary>The path under which the server answers the storage's URLs.</summary>
     public string RoutePrefix { get; set; } = "/objects";
-
-    /// <summary>How long a URL the storage hands out stays valid.</summary>
-    public TimeSpan UrlLifetime { get; set; } = TimeSpan.FromHours(1);
 }
 
 public class LocalObjectStorage
@@ -90,7 +87,8 @@ public class LocalObjectStorage
 
     private string SignedUrl(string verb, string key)
     {
-        var expires = DateTimeOffset.UtcNow.Add(_settings.UrlLifetime).ToUnixTimeSeconds();
+        // A URL the storage hands out stays valid for an hour.
+        var expires = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
         var encodedKey = string.Join('/', key.Split('/').Select(Uri.EscapeDataString));
         return $"{_settings.RoutePrefix.TrimEnd('/')}/{encodedKey}?expires={expires}&signature={Sign(verb, key, expires)}";
     }

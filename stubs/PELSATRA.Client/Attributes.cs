@@ -2,16 +2,9 @@
 // view models carry and the generic grid, card and form components read.
 namespace PELSATRA.Client;
 
+/// <summary>The colour of a card; no view model names one.</summary>
 public enum ViewColor
 {
-    Default,
-    Primary,
-    Secondary,
-    Info,
-    Success,
-    Warning,
-    Error,
-    Dark
 }
 
 /// <summary>Display metadata; the same as <see cref="PELSATRA.DisplayAttribute"/>, under the client library's name.</summary>

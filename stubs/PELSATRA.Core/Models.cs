@@ -34,7 +34,6 @@ public abstract class BaseModel : IModel
 public interface IAuditableModel : IModel
 {
     DateTime CreatedOn { get; set; }
-    int? CreatedById { get; set; }
     DateTime UpdatedOn { get; set; }
     int? UpdatedById { get; set; }
     bool? IsArchived { get; set; }
@@ -44,7 +43,6 @@ public interface IAuditableModel : IModel
 public abstract class BaseAuditableModel : BaseModel, IAuditableModel
 {
     public DateTime CreatedOn { get; set; }
-    public int? CreatedById { get; set; }
     public DateTime UpdatedOn { get; set; }
     public int? UpdatedById { get; set; }
     public bool? IsArchived { get; set; } = false;

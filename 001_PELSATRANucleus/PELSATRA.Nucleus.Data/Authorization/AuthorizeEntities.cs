@@ -24,9 +24,6 @@ public class RoleToPermissions
     public string Description { get; set; }
 
     public string PackedPermissions { get; set; }
-
-    [NotMapped]
-    public IEnumerable<Permissions> PermissionsInRole => PermissionPackers.UnpackPermissionsFromString(PackedPermissions);
 }
 
 /// <summary>A role given to a user (by email).</summary>

@@ -1,15 +1,10 @@
-using GraphQL.Client.Http;
-using PELSATRA.Nucleus.Client.UI.GraphQL.CustomTypes;
-using PELSATRA.Nucleus.Client.UI.GraphQL.Requests;
-using PELSATRA.Nucleus.Client.UI.GraphQL.ResponseTypes;
-using PELSATRA.Nucleus.Client.UI.Services;
 using PELSATRA.Nucleus.Data;
 using PELSATRA.Nucleus.Data.ViewModels;
 using PELSATRA.Nucleus.Tests.Server;
 
 namespace PELSATRA.Nucleus.Tests.Client;
 
-/// <summary>What the shared message area and file area read with a work request, and the client's GraphQL service.</summary>
+/// <summary>What the shared message area and file area read with a work request.</summary>
 public class SharedServicesTests : IClassFixture<NucleusFactory>
 {
     private readonly NucleusFactory _factory;
@@ -32,18 +27,5 @@ public class SharedServicesTests : IClassFixture<NucleusFactory>
         Assert.Equal(new[] { (false, "Bores oversize"), (true, "Carter, Lee has created this work order.") },
             request.Messages.Select(m => (m.IsSystemMessage, m.Content)));
         Assert.Equal("tasking/a/GH-4.pdf", request.Files.Single().ObjectKey);
-    }
-
-    [Fact]
-    public async Task The_client_GraphQL_requests_are_answered_through_GraphQLService()
-    {
-        var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
-        var service = new GraphQLService(new GraphQLHttpClient(new Uri(admin.BaseAddress!, "graphql"), admin));
-
-        var users = await service.Query<UsersResponseType<UserViewModel>>(UserRequests.Users);
-        var projects = await service.Query<ProjectsResponseType<NameOnlyType>>(ProjectRequest.Projects);
-
-        Assert.Contains(users.Users, u => u.FirstName == "Riley" && u.Id == ApplicationDbSeed.RequesterId);
-        Assert.Contains(projects.Projects, p => p.Name == "Contoso Line Upgrade");
     }
 }

@@ -43,12 +43,13 @@ public class TaskingScreenRouteTests : IClassFixture<NucleusFactory>
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
         var type = (await admin.PostValue("api/WorkRequestType", new { Name = "Welding" }).Read<WorkRequestTypeViewModel>()).Result;
         var taskType = (await admin.GetAsync("api/WorkTaskType").Read<List<WorkTaskTypeViewModel>>()).Result.Single(t => t.WorkRequestTypeId == type.Id);
-        var request = (await admin.PostValue("api/WorkOrder", new { Name = "Frame", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderTypeId = type.Id, AssigneesIds = new[] { ApplicationDbSeed.EngineerId } }).Read<WorkOrderViewModel>()).Result;
+        var request = (await admin.PostValue("api/WorkOrder", new { Name = "Frame", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderTypeId = type.Id, AdditionalData = "{\"Rod\":\"E6013\",\"Amps\":\"90\"}", AssigneesIds = new[] { ApplicationDbSeed.EngineerId } }).Read<WorkOrderViewModel>()).Result;
         var task = (await admin.PostValue("api/WorkOrderTask", new { Name = "Tack", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderId = request.Id, WorkTaskTypeId = taskType.Id, AssigneesIds = new[] { ApplicationDbSeed.EngineerId } }).Read<WorkOrderTaskViewModel>()).Result;
 
-        Assert.True((await admin.PutValue("api/WorkRequestType", new { type.Id, type.Name, AdditionalData = "{\"Rod\":\"E7018\"}" }).Read<object>()).Succeeded);
+        // A request keeps its values of the fields the type still has, and gets the type's new fields.
+        Assert.True((await admin.PutValue("api/WorkRequestType", new { type.Id, type.Name, AdditionalData = "{\"Rod\":\"E7018\",\"Passes\":\"\"}" }).Read<object>()).Succeeded);
         Assert.True((await admin.PutValue("api/WorkTaskType", new { taskType.Id, taskType.Name, WorkRequestTypeId = type.Id, AdditionalData = "{\"Passes\":2}" }).Read<object>()).Succeeded);
-        Assert.Equal("{\"Rod\":\"E7018\"}", (await admin.GetAsync($"api/WorkOrder/{request.Id}").Read<WorkOrderViewModel>()).Result.AdditionalData);
+        Assert.Equal("{\"Rod\":\"E6013\",\"Passes\":\"\"}", (await admin.GetAsync($"api/WorkOrder/{request.Id}").Read<WorkOrderViewModel>()).Result.AdditionalData);
         Assert.Equal("{\"Passes\":2}", (await admin.GetAsync($"api/WorkOrderTask/{task.Id}").Read<WorkOrderTaskViewModel>()).Result.AdditionalData);
 
         var pipeline = (await admin.PostValue("api/WorkRequestTypePipeline", new { WorkRequestTypeId = type.Id }).Read<WorkRequestTypePipelineViewModel>()).Result;

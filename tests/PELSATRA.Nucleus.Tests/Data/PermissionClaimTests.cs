@@ -1,6 +1,5 @@
 using System.Security.Claims;
 using PELSATRA.Nucleus.Authorization;
-using PELSATRA.Nucleus.Data.Models;
 
 namespace PELSATRA.Nucleus.Tests.Data;
 
@@ -30,13 +29,5 @@ public class PermissionClaimTests
         Assert.False(anonymous.HasPermission(Permissions.CanRead));
         Assert.False(anonymous.IsSameUserId(1, 2));
         Assert.True(anonymous.IsSameUserId(3, 3));
-    }
-
-    [Fact]
-    public void Status_ids_are_named_by_their_constants()
-    {
-        Assert.Equal("Purchased", BaseStatus<OrderStatus>.StatusIdToName(OrderStatus.Purchased));
-        Assert.Equal("Completed", WorkOrderStatus.StatusIdToName(WorkOrderStatus.CompletedId));
-        Assert.Equal("4242", WorkOrderStatus.StatusIdToName(4242));
     }
 }

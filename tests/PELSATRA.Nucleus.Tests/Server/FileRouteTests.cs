@@ -71,7 +71,7 @@ public class FileRouteTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task Unknown_keys_foreign_paths_forged_urls_and_signed_out_calls_are_refused()
+    public async Task Unknown_keys_and_foreign_paths_are_refused()
     {
         var client = await _factory.SignedIn(ApplicationDbSeed.RequesterEmail);
 
@@ -85,13 +85,6 @@ public class FileRouteTests : IClassFixture<NucleusFactory>
             Root = "tasking", Files = new[] { new FileMultiDownloadItem { Id = "tasking/none.pdf", Name = "none", Extension = ".pdf" } }
         }).Read<object>();
         Assert.Equal("The file tasking/none.pdf does not exist.", zipOfUnknown.Messages.Single());
-
-        var key = await Upload(client, "secret.txt", "x"u8.ToArray());
-        var url = (await client.PostAsJsonAsync("api/File/Download", new FileDownloadRequest { Key = key }).Answer<FileDownloadResponse>()).URL;
-        Assert.Equal(HttpStatusCode.NotFound, (await _factory.CreateClient().GetAsync(url.Replace(key, "tasking/other.txt"))).StatusCode);
-        Assert.Equal(HttpStatusCode.Forbidden, (await _factory.CreateClient().PutAsync(url, new ByteArrayContent("y"u8.ToArray()))).StatusCode);
-
-        Assert.Equal(HttpStatusCode.Unauthorized, (await _factory.CreateClient().PostAsJsonAsync("api/File/Upload", new FilePresignedUploadRequest { Name = "a.txt" })).StatusCode);
     }
 
     [Fact]

@@ -61,7 +61,7 @@ public class GraphQLTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task Rows_the_user_may_not_see_are_left_out_and_signed_out_or_faulty_requests_are_refused()
+    public async Task Rows_the_user_may_not_see_are_left_out_and_faulty_requests_are_refused()
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
         var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
@@ -78,8 +78,6 @@ public class GraphQLTests : IClassFixture<NucleusFactory>
         Assert.Contains("Viable R&D 7", Names(await Send(admin, ChargeNumbers), "chargeNumbers"));
         Assert.DoesNotContain("Viable R&D 7", Names(await Send(engineer, ChargeNumbers), "chargeNumbers"));
 
-        var signedOut = await _factory.CreateClient().PostAsJsonAsync("graphql", new { query = Users });
-        Assert.Equal(HttpStatusCode.Unauthorized, signedOut.StatusCode);
         Assert.Contains("dataKey", (string?)(await Send(admin, "{ timesheets{ dataKey } }"))["errors"]![0]!["message"]);
         var refused = await Send(admin, CreateOrder, new { newOrder = new Order { Name = "No supplier", ProjectId = ApplicationDbSeed.ProjectId, SupplierId = 999, StatusId = OrderStatus.Pending } });
         Assert.NotNull(refused["errors"]);

@@ -49,17 +49,23 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
     public async Task A_job_from_the_new_job_page_goes_through_the_job_page_workflow_to_its_child_requests()
     {
         var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
+        var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
         var jobs = new PELSATRA.Nucleus.Client.UI.Services.ModelService<BatchRequest>(lead, ClientMapper);
         Assert.Contains((await lead.GetAsync("api/Project").Read<List<ProjectViewModel>>()).Result, p => p.Id == ApplicationDbSeed.ProjectId && p.StatusId == 40);
         var id = (await NewJob(lead, jobs, "Bracket job")).Id;
 
-        // The job page reads the job, maps it to its input and sends it back with the next status: Review, Accept, Approve.
+        // The job page reads the job, maps it to its input and sends it back with the next status: Review, Accept (not an engineer's to do), Approve.
         foreach (var (status, expected) in new[] { (2, 2), (3, 3), (10, 10) })
         {
             var job = (await jobs.Get<BatchRequestUpdateViewModel>(new ModelRequest<int> { Value = id })).Result;
             Assert.Equal(new[] { "Carter, Lee", "Jones, Riley" }, job.Requests.First(r => r.Name == "A").Assignees.Select(a => a.FullName).OrderBy(n => n));
             var input = ClientMapper.Map<BatchRequestInput>(job);
             input.StatusId = status;
+            if (status == 3)
+            {
+                Assert.Equal("User doesn't have the correct permissions.", (await engineer.PutValue("api/BatchRequest", input).Read<object>()).Messages.Single());
+            }
+
             var moved = await jobs.Update<BatchRequestInput, BatchRequestViewModel>(new ModelRequest<BatchRequestInput> { Value = input });
             Assert.True(moved.Succeeded, string.Join(" ", moved.Messages));
             Assert.Equal(expected, moved.Result.StatusId);

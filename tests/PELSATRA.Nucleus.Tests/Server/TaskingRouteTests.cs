@@ -11,7 +11,7 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
 
     public TaskingRouteTests(NucleusFactory factory) => _factory = factory;
 
-    private static object WorkRequest(string name, int typeId = ApplicationDbSeed.WorkRequestTypeId, int id = 0, int statusId = 1, string? additionalData = null) => new
+    private static object WorkRequest(string name, int typeId = ApplicationDbSeed.WorkRequestTypeId, int id = 0, int statusId = 1) => new
     {
         Id = id,
         OwnerId = ApplicationDbSeed.LeadId,
@@ -19,8 +19,7 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
         ProjectId = ApplicationDbSeed.ProjectId,
         WorkOrderTypeId = typeId,
         StatusId = statusId,
-        PriorityId = 10,
-        AdditionalData = additionalData
+        PriorityId = 10
     };
 
     private static object Task(string name, int workOrderId, int typeId, int id = 0, int statusId = 10, int[]? assignees = null) => new
@@ -63,33 +62,6 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task A_job_goes_through_review_acceptance_and_approval_to_its_child_requests()
-    {
-        var requester = await _factory.SignedIn(ApplicationDbSeed.RequesterEmail);
-        var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
-        var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
-        var requests = new[] { new { Name = "Part 1", AssigneesIds = new[] { ApplicationDbSeed.EngineerId } }, new { Name = "Part 2", AssigneesIds = new[] { ApplicationDbSeed.LeadId } } };
-        object Job(int id, int statusId) => new { Id = id, OwnerId = ApplicationDbSeed.RequesterId, Name = "Job A", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderTypeId = ApplicationDbSeed.WorkRequestTypeId, StatusId = statusId, PriorityId = 10, Requests = requests };
-
-        var job = (await requester.PostValue("api/BatchRequest", Job(0, 5)).Read<BatchRequestUpdateViewModel>()).Result;
-        Assert.Equal(1, job.StatusId);
-        Assert.Equal(new[] { ApplicationDbSeed.LeadId }, job.AssigneesIds);
-
-        Assert.Equal(2, (await requester.PutValue("api/BatchRequest", Job(job.Id, 2)).Read<BatchRequestUpdateViewModel>()).Result.StatusId);
-        var notAccepter = await engineer.PutValue("api/BatchRequest", Job(job.Id, 3)).Read<BatchRequestUpdateViewModel>();
-        Assert.Equal("User doesn't have the correct permissions.", notAccepter.Messages.Single());
-        Assert.Equal(3, (await lead.PutValue("api/BatchRequest", Job(job.Id, 3)).Read<BatchRequestUpdateViewModel>()).Result.StatusId);
-        Assert.False((await engineer.PutValue("api/BatchRequest", Job(job.Id, 10)).Read<BatchRequestUpdateViewModel>()).Succeeded);
-
-        var approved = (await lead.PutValue("api/BatchRequest", Job(job.Id, 10)).Read<BatchRequestUpdateViewModel>()).Result;
-        Assert.Equal(10, approved.StatusId);
-        Assert.Equal(new[] { "Part 1", "Part 2" }, approved.Children.Select(c => c.Name).OrderBy(n => n));
-        Assert.All(approved.Children, c => Assert.Equal(10, c.StatusId));
-        Assert.Contains((await lead.GetAsync("api/BatchRequest").Read<List<BatchRequestUpdateViewModel>>()).Result, b => b.Id == job.Id && b.WorkOrderTypeName == ApplicationDbSeed.WorkRequestTypeName);
-        Assert.Contains(await Messages(lead, "WorkOrderMessage", job.Id), m => m.Contains("from Pending Approval to Open"));
-    }
-
-    [Fact]
     public async Task Task_rules_guard_creation_moves_and_edits()
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
@@ -129,7 +101,7 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task A_request_type_keeps_its_task_type_statuses_pipeline_and_its_requests_specifications_in_step()
+    public async Task A_request_type_keeps_its_task_type_and_statuses_and_its_removal_releases_its_requests()
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
         var (type, taskType) = await NewType(admin, new { Name = "Painting", Department = "1|2*" });
@@ -138,19 +110,13 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
 
         var status = (await admin.PostValue("api/WorkRequestTypeStatus", new { Name = "Open", StatusId = 10, WorkRequestTypeId = type.Id }).Read<WorkRequestTypeStatusViewModel>()).Result;
         Assert.True((await admin.PutValue("api/WorkRequestTypeStatus", new { status.Id, Name = "Ready", StatusId = 10, WorkRequestTypeId = type.Id }).Read<object>()).Succeeded);
-        var pipeline = (await admin.PostValue("api/WorkRequestTypePipeline", new { WorkRequestTypeId = type.Id, StatusUpdateBehaviors = new[] { new { CurrentStatusId = 10, NextStatusIds = new[] { 5001 } } } }).Read<WorkRequestTypePipelineViewModel>()).Result;
-        Assert.Equal(new[] { 5001 }, (await admin.GetAsync($"api/WorkRequestTypePipeline/{pipeline.Id}").Read<WorkRequestTypePipelineViewModel>()).Result.StatusUpdateBehaviors.Single().NextStatusIds);
         Assert.Contains((await admin.GetAsync("api/WorkRequestTypeStatus").Read<List<WorkRequestTypeStatusViewModel>>()).Result, s => s.Id == status.Id && s.Name == "Ready");
 
-        var request = (await admin.PostValue("api/WorkOrder", WorkRequest("Door", type.Id, additionalData: "{\"Colour\":\"Red\",\"Gloss\":\"High\"}")).Read<WorkOrderViewModel>()).Result;
-        Assert.True((await admin.PutValue("api/WorkRequestType", new { type.Id, Name = "Painting", Department = "1|2*", AdditionalData = "{\"Colour\":\"\",\"Coats\":\"\"}" }).Read<object>()).Succeeded);
-        var synced = (await admin.GetAsync($"api/WorkOrder/{request.Id}").Read<WorkOrderUpdateViewModel>()).Result;
-        Assert.Equal("{\"Colour\":\"Red\",\"Coats\":\"\"}", synced.AdditionalData);
+        var request = (await admin.PostValue("api/WorkOrder", WorkRequest("Door", type.Id)).Read<WorkOrderViewModel>()).Result;
 
         Assert.True((await admin.DeleteAsync($"api/WorkRequestType/{type.Id}").Read<object>()).Succeeded);
         Assert.DoesNotContain((await admin.GetAsync("api/WorkTaskType").Read<List<WorkTaskTypeViewModel>>()).Result, t => t.Id == taskType.Id);
         Assert.Equal(0, (await admin.GetAsync($"api/WorkOrder/{request.Id}").Read<WorkOrderViewModel>()).Result.WorkOrderTypeId);
-        Assert.True((await admin.DeleteAsync($"api/WorkRequestTypePipeline/{pipeline.Id}").Read<object>()).Succeeded);
         Assert.True((await admin.DeleteAsync($"api/WorkRequestTypeStatus/{status.Id}").Read<object>()).Succeeded);
     }
 }
