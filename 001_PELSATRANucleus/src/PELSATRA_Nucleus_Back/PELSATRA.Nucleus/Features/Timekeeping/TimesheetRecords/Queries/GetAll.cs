@@ -48,7 +48,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Queries
                         .FirstOrDefaultAsync(t => t.Id == record.TimesheetId);
 
                     var task = await _unitOfWork
-                        .Repository<Data.Models.TimesheetTask>()
+                        .Repository<Data.Models.BaseTask>()
                         .Entities
                         .AsNoTracking()
                         .FirstOrDefaultAsync(t => t.Id == record.TaskId);

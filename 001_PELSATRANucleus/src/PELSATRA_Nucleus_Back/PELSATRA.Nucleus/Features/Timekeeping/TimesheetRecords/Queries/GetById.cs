@@ -34,8 +34,8 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Queries
                 Data.Models.TimesheetRecord? record = await _unitOfWork
                     .Repository<Data.Models.TimesheetRecord>()
                     .GetById(request.Id);
-                Data.Models.TimesheetTask? task = await _unitOfWork
-                    .Repository<Data.Models.TimesheetTask>()
+                Data.Models.BaseTask? task = await _unitOfWork
+                    .Repository<Data.Models.BaseTask>()
                     .GetById(record?.TaskId ?? 0, true);
                 if (task != null)
                 {
