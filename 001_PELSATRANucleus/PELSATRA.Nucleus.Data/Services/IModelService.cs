@@ -18,4 +18,7 @@ public interface IModelService<TObj> where TObj : class, IModel
     ValueTask<IServiceResponse<TResponse>> Update<TRequest, TResponse>(IModelRequest<TRequest> request)
         where TRequest : class
         where TResponse : class;
+
+    /// <summary>Adds or changes several models at once, each by the range rules of its model (POST <c>{route}/UpsertRange</c> on the client).</summary>
+    ValueTask<IServiceResponse<IEnumerable<TResponse>>> UpsertRange<TRequest, TResponse>(IServiceRequest<IEnumerable<TRequest>> request);
 }

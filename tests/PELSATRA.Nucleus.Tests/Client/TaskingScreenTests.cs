@@ -38,6 +38,24 @@ public class TaskingScreenRouteTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
+    public async Task A_task_pages_record_is_added_through_the_owners_range_route_and_lands_on_his_own_timesheet_only()
+    {
+        var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
+        var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
+        var request = (await lead.PostValue("api/WorkOrder", new { Name = "Hub", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderTypeId = ApplicationDbSeed.WorkRequestTypeId }).Read<WorkOrderViewModel>()).Result;
+        var task = (await lead.PostValue("api/WorkOrderTask", new { Name = "Bore", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderId = request.Id, WorkTaskTypeId = ApplicationDbSeed.WorkTaskTypeId, AssigneesIds = new[] { ApplicationDbSeed.LeadId } }).Read<WorkOrderTaskViewModel>()).Result;
+        async Task<int> Sheet(int ownerId) => (await admin.PostValue("api/Timesheet", new { OwnerId = ownerId, PayPeriodStartDate = new DateTime(2025, 1, 5), PayPeriodEndDate = new DateTime(2025, 1, 18) }).Read<TimesheetViewModel>()).Result.Id;
+        var records = new PELSATRA.Nucleus.Client.UI.Services.ModelService<TimesheetRecord>(lead, null!);
+        async Task<IEnumerable<TimesheetRecordViewModel>> Add(int sheetId) => (await records.UpsertRange<TimesheetRecordInput, TimesheetRecordViewModel>(
+            new ServiceRequest<IEnumerable<TimesheetRecordInput>>(new[] { new TimesheetRecordInput { Date = new DateTime(2025, 1, 6), RegularHours = 6, TaskId = task.Id, TimesheetId = sheetId } }))).Result;
+
+        var added = (await Add(await Sheet(ApplicationDbSeed.LeadId))).Single();
+        Assert.Contains((await lead.GetAsync($"api/WorkOrderTask/{task.Id}").Read<WorkOrderTaskUpdateViewModel>()).Result.Records, r => r.Id == added.Id && r.RegularHours == 6);
+        Assert.Contains((await lead.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>()).Result, r => r.Id == added.Id);
+        Assert.Empty(await Add(await Sheet(ApplicationDbSeed.EngineerId)));
+    }
+
+    [Fact]
     public async Task A_type_edited_on_its_tabs_reaches_its_assigned_requests_and_tasks_and_its_pipeline_keeps_the_behaviours()
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
@@ -83,6 +101,7 @@ public class TaskingClientRuleTests
         public ValueTask<IServiceResponse<TResponse>> Create<TRequest, TResponse>(IModelRequest<TRequest> request) where TRequest : class where TResponse : class => throw new NotSupportedException();
         public ValueTask<IServiceResponse<TResponse>> Update<TRequest, TResponse>(IModelRequest<TRequest> request) where TRequest : class where TResponse : class => throw new NotSupportedException();
         public ValueTask<IServiceResponse<TResponse>> Delete<TResponse>(IModelRequest<int> request) where TResponse : class => throw new NotSupportedException();
+        public ValueTask<IServiceResponse<IEnumerable<TResponse>>> UpsertRange<TRequest, TResponse>(IServiceRequest<IEnumerable<TRequest>> request) => throw new NotSupportedException();
     }
 
     private static WorkRequestPipelineService Pipeline(int userId, string dataKey, WorkRequestTypeViewModel type, params Permissions[] permissions)

@@ -125,5 +125,19 @@ namespace PELSATRA.Nucleus.Client.UI.Services
             return await Put<TRequest, TResponse>(apiPath, request);
         }
 
+        /// <inheritdoc/>
+        public async ValueTask<IServiceResponse<IEnumerable<TResponse>>> UpsertRange<TRequest, TResponse>(IServiceRequest<IEnumerable<TRequest>> request)
+        {
+            var apiPath =
+                typeof(TObj).GetCustomAttributes<GenerateControllerAttribute>()
+                    .Where(a => a.UpdateInput == typeof(TRequest) || (a.UpdateInput == null && (typeof(TObj) == typeof(TRequest))))
+                    .Where(a => a.Response == typeof(TResponse) || (a.Response == null && (typeof(TObj) == typeof(TResponse))))
+                    .FirstOrDefault()?.Route
+                    ?? $"api/{typeof(TObj).Name}";
+
+            _logger.Debug("Sending UpsertRange Request.");
+            return await Post<IEnumerable<TRequest>, IEnumerable<TResponse>>($"{apiPath}/{nameof(UpsertRange)}", new ModelRequest<IEnumerable<TRequest>> { Value = request.Value });
+        }
+
     }
 }

@@ -407,9 +407,9 @@ public partial class ManTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
         var dialogResult = await dialog.Result;
         if (dialogResult.Data is TimesheetRecordInput input)
         {
-            var response = await TimesheetRecordService.Create<TimesheetRecordInput, TimesheetRecordViewModel>(new ModelRequest<TimesheetRecordInput>() { Value = input });
+            var response = await TimesheetRecordService.UpsertRange<TimesheetRecordInput, TimesheetRecordViewModel>(new ServiceRequest<IEnumerable<TimesheetRecordInput>>(new[] { input }));
 
-            if (response?.Result != null)
+            if (response?.Result?.Any() == true)
             {
                 Snackbar.Add("Timesheet Record Added", Severity.Success);
                 await GetViewModel();

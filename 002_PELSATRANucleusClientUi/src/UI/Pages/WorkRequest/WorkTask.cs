@@ -474,13 +474,10 @@ public partial class WorkTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
         var dialog = await DialogService.ShowAsync<AddTimesheetRecord>("Add Record", parameters);
         if ((await dialog.Result).Data is TimesheetRecordInput input)
         {
-            var response = await TimesheetRecordService.Create<TimesheetRecordInput, TimesheetRecordViewModel>(
-                new ModelRequest<TimesheetRecordInput>
-                {
-                    Value = input
-                });
+            var response = await TimesheetRecordService.UpsertRange<TimesheetRecordInput, TimesheetRecordViewModel>(
+                new ServiceRequest<IEnumerable<TimesheetRecordInput>>(new[] { input }));
             
-            if (response?.Result is not null)
+            if (response?.Result?.Any() == true)
             {
                 Snackbar.Add("Timesheet Record Added", Severity.Success);
                 
