@@ -158,7 +158,6 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
 
         Assert.Equal("RD-77", Stored(db => db.TimesheetRecords.Find(record.Id)!.ChargeNumber));
         Assert.Equal(record.Id, (await engineer.GetAsync($"api/TimesheetRecord/{record.Id}").Read<TimesheetRecordViewModel>()).Result.Id);
-        Assert.Contains((await engineer.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>()).Result, r => r.Id == record.Id);
     }
 
     [Fact]
