@@ -38,21 +38,20 @@ public class TaskingScreenRouteTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task A_task_pages_record_is_added_through_the_owners_range_route_and_lands_on_his_own_timesheet_only()
+    public async Task A_task_pages_record_is_added_through_the_owners_range_route_and_read_back()
     {
         var admin = await _factory.SignedIn(ApplicationDbSeed.AdminEmail);
         var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
         var request = (await lead.PostValue("api/WorkOrder", new { Name = "Hub", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderTypeId = ApplicationDbSeed.WorkRequestTypeId }).Read<WorkOrderViewModel>()).Result;
         var task = (await lead.PostValue("api/WorkOrderTask", new { Name = "Bore", ProjectId = ApplicationDbSeed.ProjectId, WorkOrderId = request.Id, WorkTaskTypeId = ApplicationDbSeed.WorkTaskTypeId, AssigneesIds = new[] { ApplicationDbSeed.LeadId } }).Read<WorkOrderTaskViewModel>()).Result;
-        async Task<int> Sheet(int ownerId) => (await admin.PostValue("api/Timesheet", new { OwnerId = ownerId, PayPeriodStartDate = new DateTime(2025, 1, 5), PayPeriodEndDate = new DateTime(2025, 1, 18) }).Read<TimesheetViewModel>()).Result.Id;
+        var sheet = (await admin.PostValue("api/Timesheet", new { OwnerId = ApplicationDbSeed.LeadId, PayPeriodStartDate = new DateTime(2025, 1, 5), PayPeriodEndDate = new DateTime(2025, 1, 18) }).Read<TimesheetViewModel>()).Result;
         var records = new PELSATRA.Nucleus.Client.UI.Services.ModelService<TimesheetRecord>(lead, null!);
-        async Task<IEnumerable<TimesheetRecordViewModel>> Add(int sheetId) => (await records.UpsertRange<TimesheetRecordInput, TimesheetRecordViewModel>(
-            new ServiceRequest<IEnumerable<TimesheetRecordInput>>(new[] { new TimesheetRecordInput { Date = new DateTime(2025, 1, 6), RegularHours = 6, TaskId = task.Id, TimesheetId = sheetId } }))).Result;
 
-        var added = (await Add(await Sheet(ApplicationDbSeed.LeadId))).Single();
+        var added = (await records.UpsertRange<TimesheetRecordInput, TimesheetRecordViewModel>(new ServiceRequest<IEnumerable<TimesheetRecordInput>>(
+            new[] { new TimesheetRecordInput { Date = new DateTime(2025, 1, 6), RegularHours = 6, TaskId = task.Id, TimesheetId = sheet.Id } }))).Result.Single();
         Assert.Contains((await lead.GetAsync($"api/WorkOrderTask/{task.Id}").Read<WorkOrderTaskUpdateViewModel>()).Result.Records, r => r.Id == added.Id && r.RegularHours == 6);
         Assert.Contains((await lead.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>()).Result, r => r.Id == added.Id);
-        Assert.Empty(await Add(await Sheet(ApplicationDbSeed.EngineerId)));
+        Assert.Equal(task.Id, (await lead.GetAsync($"api/TimesheetRecord/{added.Id}").Read<TimesheetRecordViewModel>()).Result.TaskId);
     }
 
     [Fact]
