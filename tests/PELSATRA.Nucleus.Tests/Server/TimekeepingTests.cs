@@ -144,7 +144,7 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
     }
 
     [Fact]
-    public async Task Hours_on_a_task_of_a_fixed_price_job_are_charged_to_the_jobs_redirect_number()
+    public async Task Hours_on_a_task_of_a_fixed_price_job_are_charged_to_the_jobs_redirect_number_and_deleted_by_their_owner()
     {
         var lead = await _factory.SignedIn(ApplicationDbSeed.LeadEmail);
         var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
@@ -157,6 +157,7 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
         var record = (await engineer.PostValue("api/TimesheetRecord/UpsertRange", new[] { Record(sheet.Id, task.Result.Id, 6, 3) }).Read<List<TimesheetRecordViewModel>>()).Result.Single();
 
         Assert.Equal("RD-77", Stored(db => db.TimesheetRecords.Find(record.Id)!.ChargeNumber));
+        Assert.Single((await engineer.PostValue("api/TimesheetRecord/DeleteRange", new[] { record.Id }).Read<List<TimesheetRecordViewModel>>()).Result);
     }
 
     [Fact]

@@ -45,7 +45,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Commands
                 foreach(Data.Models.TimesheetRecord oldItem in oldItems)
                 {
                     Timesheet? timesheet = timesheets.FirstOrDefault(t => t.Id == oldItem.TimesheetId);
-                    TimesheetTask? task = await _unitOfWork.Repository<Data.Models.TimesheetTask>().Entities.AsNoTracking().FirstOrDefaultAsync(t => t.Id == oldItem.TaskId);
+                    BaseTask? task = await _unitOfWork.Repository<Data.Models.BaseTask>().Entities.AsNoTracking().FirstOrDefaultAsync(t => t.Id == oldItem.TaskId);
                     if (task != null)
                     {
                         Project? project = await _unitOfWork.Repository<Data.Models.Project>().Entities.AsNoTracking().FirstOrDefaultAsync(p => p.Id == task.ProjectId);
