@@ -195,7 +195,8 @@ public class ModelGraphTypes
             return value;
         }
 
-        var db = context.RequestServices!.GetRequiredService<ApplicationDbContext>();
+        using var scope = context.RequestServices!.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         var entityType = db.Model.FindEntityType(model.GetType());
         if (entityType == null || (entityType.FindNavigation(property.Name) == null && entityType.FindSkipNavigation(property.Name) == null))
         {
@@ -240,15 +241,23 @@ public class ModelInputGraphType : InputObjectGraphType
     /// <summary>A parsed field value as the property's type: lists become lists of the element type.</summary>
     private static object? Convert(object? value, Type type)
     {
-        if (value is not IEnumerable items || value is string || !type.IsGenericType)
+        if (value is not IEnumerable items || value is string || (!type.IsGenericType && !type.IsArray))
         {
             return value;
         }
 
-        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(type.GetGenericArguments()[0]))!;
+        var elementType = type.IsArray ? type.GetElementType()! : type.GetGenericArguments()[0];
+        var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType))!;
         foreach (var item in items)
         {
             list.Add(item);
+        }
+
+        if (type.IsArray)
+        {
+            var array = Array.CreateInstance(elementType, list.Count);
+            list.CopyTo(array, 0);
+            return array;
         }
 
         return type.IsAssignableFrom(list.GetType()) ? list : value;
