@@ -43,7 +43,7 @@ internal class DeleteHandler : DeleteCommandHandler<WorkRequestTypeStatus, WorkR
             var statuses = await _taskingTypeService.GetWorkRequestTypeStatuses();
             var entity = statuses.FirstOrDefault(x => x.Id == request.Id);
             await _taskingTypeService.DeleteWorkRequestTypeStatus(request.Id);
-            return ServiceResponse<WorkRequestTypeStatusViewModel>.Created<WorkRequestTypeStatus>(_mapper.Map<WorkRequestTypeStatusViewModel>(entity));
+            return ServiceResponse<WorkRequestTypeStatusViewModel>.Deleted<WorkRequestTypeStatus>(_mapper.Map<WorkRequestTypeStatusViewModel>(entity));
         }
         catch (Exception e) {
             return ServiceResponse<WorkRequestTypeStatusViewModel>.Failure(e);
