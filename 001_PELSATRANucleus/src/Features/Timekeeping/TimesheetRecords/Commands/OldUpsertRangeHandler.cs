@@ -69,7 +69,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Commands
 
                     if (parentWorkOrder?.ParentId != null)
                     {
-                        parentRequest = (await _unitOfWork.Repository<WorkOrder>().Entities.AsNoTracking().Where(wr => wr.RequestType.Equals("BatchRequest")).FirstAsync(wr => wr.Id == parentWorkOrder.ParentId)) as BatchRequest;
+                        parentRequest = (await _unitOfWork.Repository<WorkOrder>().Entities.AsNoTracking().Where(wr => wr.RequestType.Equals("BatchRequest")).FirstOrDefaultAsync(wr => wr.Id == parentWorkOrder.ParentId)) as BatchRequest;
                     }
 
                     if(task?.ProjectId != null)
