@@ -19,6 +19,5 @@ public class OrderedKey : IComparable<OrderedKey>, IEqualityComparer<OrderedKey>
 
     public bool Equals(OrderedKey? x, OrderedKey? y) => x.Name.Equals(y.Name);
 
-    public int GetHashCode([DisallowNull] OrderedKey obj) => obj.Name.GetHashCode() +
-                                                   obj.Order.GetHashCode();
+    public int GetHashCode([DisallowNull] OrderedKey obj) => obj.Name.GetHashCode();
 }
