@@ -64,7 +64,9 @@ public partial class DataManipulationService : IDataManipulationService
                 if (filterExpression is null)
                     filterExpression = expression;
                 else
-                    filterExpression = Expression.OrElse(expression, filterExpression);
+                    filterExpression = data.FilterAction is FilterAction.NotEqual or FilterAction.NotContains
+                        ? Expression.AndAlso(expression, filterExpression)
+                        : Expression.OrElse(expression, filterExpression);
             }
         }
         if (filterExpression is not null)
