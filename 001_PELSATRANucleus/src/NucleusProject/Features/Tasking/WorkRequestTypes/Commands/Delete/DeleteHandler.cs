@@ -87,6 +87,7 @@ internal class DeleteHandler :
     depreciatedData = additionalData
       .UnionByKey(depreciatedData)
       .ToDictionary(kv => kv.Key, kv => kv.Value);
+    additionalData.Clear();
     task.AdditionalData = JsonConvert.SerializeObject(additionalData);
     task.DepreciatedData = JsonConvert.SerializeObject(depreciatedData);
     await _unitOfWork.Repository<WorkOrderTask>().Update(task);
@@ -103,6 +104,7 @@ internal class DeleteHandler :
     depreciatedData = additionalData
       .UnionByKey(depreciatedData)
       .ToDictionary(kv => kv.Key, kv => kv.Value);
+    additionalData.Clear();
     workOrder.AdditionalData = JsonConvert.SerializeObject(additionalData);
     workOrder.DepreciatedData = JsonConvert.SerializeObject(depreciatedData);
     workOrder.WorkOrderTypeId = 0;
