@@ -40,7 +40,7 @@ internal class GetByIdHandler : GetByIdQueryHandler<Timesheet, TimesheetViewMode
                 {
                     if (datakeyClaim is not null)
                     {
-                        if (entity.DataKey?.Contains(datakeyClaim.Value) ?? false)
+                        if (entity.DataKey?.StartsWith(datakeyClaim.Value, StringComparison.Ordinal) ?? false)
                             return ServiceResponse<TimesheetViewModel>.Success(_mapper.Map<TimesheetViewModel>(entity));
                     }
                 }
