@@ -152,9 +152,10 @@ namespace PELSATRA.Nucleus.Services
                     });
                     var result = await resultTask;
                     var user2 = result.Result;
+                    var user2Email = user2?.Email ?? "";
                     var roles = await _authContext.UserToRoles
                         .AsNoTracking()
-                        .Where(u2r => u2r.UserEmail == user2.Email)
+                        .Where(u2r => u2r.UserEmail == user2Email)
                         .Select(u2r => u2r.RoleName)
                         .ToListAsync();
                     var response = new ServiceResponse<IEnumerable<string>>()
