@@ -75,6 +75,14 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrderTasks.Commands.Update
                                 _mapper.Map(request, item);
                                 item = await UpdateRequirements(item, type);
                             }
+                            else
+                            {
+                                return ServiceResponse<WorkOrderTaskViewModel>.NotFound<WorkTaskType>();
+                            }
+                        }
+                        else
+                        {
+                            return ServiceResponse<WorkOrderTaskViewModel>.NotFound<WorkOrder>();
                         }
                     }
                     else
