@@ -110,7 +110,7 @@ internal class TaskUpdateEventHandler : BaseUpdateEventHandler<WorkOrderTask, Wo
 
                 }
             }            
-            else if (!newValue.Equals(oldValue))
+            else if (!object.Equals(newValue, oldValue))
             {
                
 
@@ -119,7 +119,7 @@ internal class TaskUpdateEventHandler : BaseUpdateEventHandler<WorkOrderTask, Wo
                     var oldDateValue = oldValue as DateTime?;
                     var oldDateString = oldDateValue.Value.ToString("d");
 
-                    newValue = (newValue as DateTime?).Value.ToString("d");
+                    newValue = (newValue as DateTime?)?.ToString("d");
                     oldValue = oldDateString;
                 }
                 else if (propInfo.PropertyType.Equals(typeof(Decimal)) || propInfo.PropertyType.Equals(typeof(decimal?)))
