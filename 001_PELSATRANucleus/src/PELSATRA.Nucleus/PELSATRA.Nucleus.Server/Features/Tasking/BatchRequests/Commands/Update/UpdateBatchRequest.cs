@@ -39,7 +39,6 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Update
             try
             {
                 var request = command.Value;
-                var requestType = await _taskingTypeService.GetType<WorkRequestType>(request.WorkOrderTypeId);
 
                 var oldItem = _unitOfWork.Repository<BatchRequest>().Entities.AsNoTracking().FirstOrDefault(x => x.Id == request.Id);
                 var item = _unitOfWork.Repository<BatchRequest>().Entities.AsTracking().FirstOrDefault(x => x.Id == request.Id);
@@ -49,6 +48,8 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Commands.Update
                     return ServiceResponse<BatchRequestUpdateViewModel>.NotFound<BatchRequest>();
                 }
 
+
+                var requestType = await _taskingTypeService.GetType<WorkRequestType>(oldItem.WorkOrderTypeId);
 
                 var principal = _accessor.HttpContext?.User;
                 var user = await principal.GetCurrentUserFromUnitOfWork(_unitOfWork);
