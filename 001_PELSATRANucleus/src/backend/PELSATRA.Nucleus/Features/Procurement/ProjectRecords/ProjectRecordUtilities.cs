@@ -46,6 +46,11 @@ public static class ProjectRecordUtilities
     {
         var laborRateForDay = laborRates.FirstOrDefault(l => l.StartDate <= projectRecord.TimesheetRecord.Date && l.EndDate >= projectRecord.TimesheetRecord.Date);
 
+        if (laborRateForDay == null)
+        {
+            return;
+        }
+
         projectRecord.LaborRate = laborRateForDay.Rate;
         projectRecord.LaborOvertimeRate = laborRateForDay.OvertimeRate;
     }
