@@ -241,6 +241,8 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Notifications;
                 }
                 var newAssignees = notification.NewItem.Assignees.Select(a => a.Email);
                 var oldAssignees = notification.OldItem.Assignees.Select(a => a.Email);
+                var addedAssignees = newAssignees.Except(oldAssignees);
+                var removedAssignees = oldAssignees.Except(newAssignees);
 
                 if (!newAssignees.SequenceEqual(oldAssignees))
                 {
@@ -250,14 +252,14 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Notifications;
                         DueDate = notification.NewItem.DueDate != null ? (TimeZoneInfo.ConvertTimeFromUtc(((DateTime)notification.NewItem.DueDate), timeZone)) : null,
                         Name = notification.NewItem.Name,
                         Type = (worktypename).Humanize().ToLower(),
-                        ToAddresses = newAssignees.Distinct()
+                        ToAddresses = addedAssignees.Distinct()
                     };
 
                     var unassignedEmailRequest = new EmailWorkOrderRequest
                     {
                         Name = notification.NewItem.Name,
                         Type = (worktypename).Humanize().ToLower(),
-                        ToAddresses = oldAssignees.Distinct()
+                        ToAddresses = removedAssignees.Distinct()
                     };
                     
                     await _emailService.WorkRequestAssigned(assignedEmailRequest, true);
