@@ -309,6 +309,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components
         private ICollection<IViewModel> _selectedViewModels = new List<IViewModel>();
         private void ValueAdded(IViewModel viewModel)
         {
+            if (viewModel == null) return;
             _selectedViewModels.Add(viewModel);
             UpdateListFieldValue();
         }
