@@ -95,6 +95,9 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
             if (_dialogPage?.TryClose(DialogResult.Ok(Model)) != true)
             {
                 _fileLinks.Clear();
+                _messagesInputs.Clear();
+                _messages.Clear();
+                _checkListItems.Clear();
                 await _form.ResetAsync();
                 Model = new WorkOrderTaskUpdateViewModel();
                 await InvokeAsync(StateHasChanged);
