@@ -204,7 +204,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
 
                 foreach (var field in Fields)
                 {
-                    if (field is IGenericFormField<WorkOrderViewModel> formField)
+                    if (field is IGenericFormField<WorkOrderDuplicateViewModel> formField)
                     {
                         var value = formField.Value;
                         if (value is DateTime dateValue)
