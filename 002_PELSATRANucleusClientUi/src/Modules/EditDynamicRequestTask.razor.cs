@@ -96,8 +96,8 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
                         AdditionalInfo item = new()
                         {
                             Name = data.Key,
-                            Value = data.Value.ToString() ?? string.Empty,
-                            ValueType = data.Value.GetType()
+                            Value = data.Value?.ToString() ?? string.Empty,
+                            ValueType = data.Value?.GetType() ?? typeof(string)
                         };
 
                         if (data.Value is List<string> dropDownValues)
@@ -137,6 +137,8 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
         private async ValueTask EditAdditionalInfo(AdditionalInfo info)
         {
             var index = _additionalInfos.IndexOf(info);
+            if (index < 0)
+                return;
             DialogParameters dialogParameters = new() { { "Model", info } };
 
             var dialog = await DialogService.ShowAsync<AdditionalInfoDialog>("Edit",
