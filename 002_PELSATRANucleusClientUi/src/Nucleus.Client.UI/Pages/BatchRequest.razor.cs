@@ -426,9 +426,9 @@ public class BatchRequest : BaseGenericForm<BatchRequestUpdateViewModel>
 
     bool CanApprove()
     {
-        if (!(_requestType?.BatchRequiresApprover ?? false))
+        if (_requestType?.BatchRequiresApprover ?? false)
         {
-            if (Model.ProjectProjectManagerId != SessionState.CurrentUser?.Id)
+            if (Model.ProjectProjectManagerId != SessionState.CurrentUser?.Id && !SessionState.HasPermission(Permissions.CanApproveBatchRequest))
                 return false;
         }
 
