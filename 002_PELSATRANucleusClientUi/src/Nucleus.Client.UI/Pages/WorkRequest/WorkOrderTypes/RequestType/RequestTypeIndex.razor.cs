@@ -19,6 +19,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest.WorkOrderTypes
         private int _activePanel;
         private WorkRequestTypeViewModel _workRequestType;
         private WorkTaskTypeViewModel _workTaskType;
+        private int? _loadedId;
         private readonly ILogger _logger = LogManager.GetCurrentClassLogger();
         
         [Inject] private NavigationManager NavigationManager { get; set; }
@@ -29,8 +30,11 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest.WorkOrderTypes
         {
             await base.OnParametersSetAsync();
 
-            if (_workRequestType == null)
+            if (_workRequestType == null || _loadedId != Id)
+            {
+                _loadedId = Id;
                 await GetData();
+            }
         }
 
         private async ValueTask GetData()
