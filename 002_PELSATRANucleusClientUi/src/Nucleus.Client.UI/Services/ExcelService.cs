@@ -47,9 +47,10 @@ namespace PELSATRA.Nucleus.Client.UI.Services
                         {
                             if (field is IMultiGenericField<TViewModel> genField)
                             {
-                                ws.Cell(row, col++).Value = genField.GetStringValue(viewModel) ?? "";
+                                ws.Cell(row, col).Value = genField.GetStringValue(viewModel) ?? "";
                             }
                         }
+                        col++;
                     }
 
                     row++;
