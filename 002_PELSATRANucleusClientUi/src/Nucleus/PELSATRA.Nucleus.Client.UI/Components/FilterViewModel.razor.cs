@@ -627,13 +627,13 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 
                                 if (firstValue != null)
                                 {
-                                    var start = Expression.Constant(Convert.ToDecimal(firstValue), typeof(decimal));
+                                    var start = Expression.Constant(Convert.ChangeType(Convert.ToDecimal(firstValue), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType), property.PropertyType);
                                     equalExpression = Expression.GreaterThanOrEqual(propertyExpression, start);
                                 }
 
                                 if (lastValue != null)
                                 {
-                                    var end = Expression.Constant(Convert.ToDecimal(lastValue), typeof(decimal));
+                                    var end = Expression.Constant(Convert.ChangeType(Convert.ToDecimal(lastValue), Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType), property.PropertyType);
                                     var call = Expression.LessThanOrEqual(propertyExpression, end);
                                     equalExpression = equalExpression == null ? call : Expression.AndAlso(equalExpression, call);
                                 }
@@ -656,7 +656,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components
                                 {
                                     if (val != null)
                                     {
-                                        var constant = Expression.Constant(val, property.PropertyType);
+                                        var typedValue = val is string s
+                                            ? System.ComponentModel.TypeDescriptor.GetConverter(property.PropertyType).ConvertFromString(s)
+                                            : Convert.ChangeType(val, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
+                                        var constant = Expression.Constant(typedValue, property.PropertyType);
                                         var call = Expression.Equal(propertyExpression, constant);
                                         equalExpression = equalExpression == null ? call : Expression.OrElse(equalExpression, call);
                                     }
