@@ -81,7 +81,10 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 	    _fileLinks.Clear();
 	    _requests.Clear();
 	    Model = new WorkOrderInput();
-	    _requestType = null;
+	    if (_requestType != null)
+	    {
+		    Model.WorkOrderTypeId = _requestType.Id;
+	    }
 	    if (_form != null)
 	    {
 		    await _form.ResetAsync();
@@ -182,7 +185,7 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
     {
         if (CustomValidate(true))
         {
-            FileLinks.AddLink();
+            FileLinks?.AddLink();
             Model.LanLinks = _fileLinks.Select(l => l.Link).ToList();
             
             _logger.Debug($"WorkOrder is null {Model == null}");
@@ -471,7 +474,7 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 				    continue;
 			    }
 		    }
-		    else if (group.Name == "Lan Links")
+		    if (group.Name == "Lan Links")
 		    {
 			    builder.OpenComponent<FileLinks>(0);
 			    builder.AddAttribute(1, "Links", _fileLinks);
