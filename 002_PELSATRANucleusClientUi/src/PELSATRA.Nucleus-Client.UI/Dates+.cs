@@ -18,6 +18,8 @@ namespace System
             {
                 if (numOfDay == 0)
                     numOfDay = 6;
+                else
+                    numOfDay--;
 
                 if (numOfDay == 7)
                     numOfDay = 0;
