@@ -11,6 +11,7 @@ using PELSATRA.Nucleus.Data.ViewModels;
 using PELSATRA.Nucleus.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -38,7 +39,7 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
         {
             var regex = new Regex("^(?!0\\d)\\d+(?:[\\.](?:25|5|75|0)0*)?$", RegexOptions.IgnoreCase);
             Console.WriteLine(v.ToString());
-            var match = regex.Match(v.ToString());
+            var match = regex.Match(v.ToString(CultureInfo.InvariantCulture));
             Console.WriteLine(match.Captures.Count);
             Console.WriteLine(match.Success);
             return match.Success;
