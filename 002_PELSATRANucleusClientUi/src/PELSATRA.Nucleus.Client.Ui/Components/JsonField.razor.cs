@@ -105,7 +105,7 @@ public partial class JsonField : ComponentBase
         }
         _logger.Trace($"Json: {Json}");
         var newFields = JsonConvert.DeserializeObject<Dictionary<string, object?>>(Json ?? "") ?? [];
-        var fieldsMatch = newFields.Keys.All(k => _fields.Keys.Contains(k)) && (_fields.Count > 0 || _views.Count == 0);
+        var fieldsMatch = newFields.All(f => _fields.TryGetValue(f.Key, out var current) && JsonConvert.SerializeObject(current) == JsonConvert.SerializeObject(f.Value)) && (_fields.Count > 0 || _views.Count == 0);
         if (!fieldsMatch)
         {
             _fields = newFields;
