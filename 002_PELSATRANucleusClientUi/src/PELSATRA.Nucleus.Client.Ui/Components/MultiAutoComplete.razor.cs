@@ -137,6 +137,8 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 
         private async void ValueAdded(TViewModel viewModel)
         {
+            if (viewModel == null)
+                return;
             SelectedViewModels.Add(viewModel);
             await SelectedViewModelsChanged.InvokeAsync(SelectedViewModels);
         }
