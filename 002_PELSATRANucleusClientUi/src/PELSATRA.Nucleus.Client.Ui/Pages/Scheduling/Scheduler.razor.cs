@@ -104,7 +104,21 @@ public class Scheduler : ComponentBase, IDisposable
 
         if (_timer == null)
         {
-            _timer = new System.Threading.Timer(async _ => await GetViewModels(), null, 0, (int)TimeSpan.FromMinutes(1).TotalMilliseconds);
+            _timer = new System.Threading.Timer(async _ =>
+            {
+                try
+                {
+                    await InvokeAsync(async () =>
+                    {
+                        await GetViewModels();
+                        StateHasChanged();
+                    });
+                }
+                catch (Exception ex)
+                {
+                    _logger.Error(ex, "Failed to load scheduled events");
+                }
+            }, null, 0, (int)TimeSpan.FromMinutes(1).TotalMilliseconds);
         }
     }
 
