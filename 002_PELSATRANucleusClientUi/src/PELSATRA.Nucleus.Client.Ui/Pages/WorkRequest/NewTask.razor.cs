@@ -86,6 +86,8 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
             if ( _dialogPage?.TryClose( DialogResult.Ok( Model ) ) != true )
             {
                 _fileLinks.Clear();
+                _messagesInputs.Clear();
+                _messages.Clear();
                 await _form.ResetAsync();
                 Model = new WorkOrderTaskInput() { };
                 await InvokeAsync( StateHasChanged );
