@@ -11,6 +11,7 @@ using PELSATRA.Nucleus.Services;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -148,8 +149,8 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
         {
             base.OnInitialized();
 
-            ValidateStandard = (v) => _positiveQuarterHourRegex.Match(v.ToString()).Success;
-            ValidateOvertime = (v) => v == null ? true : _positiveQuarterHourRegex.Match(v.ToString()).Success && v >= 0;
+            ValidateStandard = (v) => _positiveQuarterHourRegex.Match(v.ToString(CultureInfo.InvariantCulture)).Success;
+            ValidateOvertime = (v) => v == null ? true : _positiveQuarterHourRegex.Match(v.Value.ToString(CultureInfo.InvariantCulture)).Success && v >= 0;
             
             ValidateDate = (v) =>
             {
