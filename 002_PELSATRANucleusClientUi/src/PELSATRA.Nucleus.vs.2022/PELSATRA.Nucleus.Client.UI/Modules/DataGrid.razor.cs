@@ -130,7 +130,7 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
                 _additionalData.Any() &&
                 model != null)
             {
-                var json = JsonConvert.DeserializeObject<Dictionary<string, object?>>(_additionalDataField.GetStringValue(model)) ?? new();
+                var json = JsonConvert.DeserializeObject<Dictionary<string, object?>>(_additionalDataField.GetStringValue(model) ?? "") ?? new();
                 if (json.TryGetValue(key, out var value))
                     return value;
             }
@@ -152,12 +152,12 @@ namespace PELSATRA.Nucleus.Client.UI.Modules
                         if (field is not IMultiGenericField<TViewModel> genericField) continue;
 
                         if (field.DisplayName == "Status")
-                            result = GetStatusName(m).Contains(_globalSearch, StringComparison.OrdinalIgnoreCase);
+                            result = GetStatusName?.Invoke(m)?.Contains(_globalSearch, StringComparison.OrdinalIgnoreCase) == true;
                         else if (field.DisplayName == "Requestor")
                         {
                             var fullNameWithComma = genericField.GetValue(m)?.ToString();
 
-                            return _globalSearch.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+                            result = _globalSearch.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                                             .All(str => fullNameWithComma?.Contains(str, StringComparison.OrdinalIgnoreCase) == true);
                         }
                         else
