@@ -202,30 +202,40 @@ namespace PELSATRA.Nucleus.Client.UI.Components
 
         private async void OnInputFileChanged(InputFileChangeEventArgs e)
         {
-            var files = e.GetMultipleFiles(10);
-            this.PendingUploads = true;
-            await this.PendingUploadsChanged.InvokeAsync(this.PendingUploads);
-            var tasks = new List<Task>();
-            foreach (var file in files)
+            try
             {
-                if (!this.Files.Any(f => f.Name + f.Extension == file.Name))
+                var files = e.GetMultipleFiles(10);
+                this.PendingUploads = true;
+                await this.PendingUploadsChanged.InvokeAsync(this.PendingUploads);
+                var tasks = new List<Task>();
+                foreach (var file in files)
                 {
-                    var newHubFile = new HubFileInput
+                    if (!this.Files.Any(f => f.Name + f.Extension == file.Name))
                     {
-                        Name = Path.GetFileNameWithoutExtension(file.Name), Extension = Path.GetExtension(file.Name), ObjectKey = ""
-                    };
-                    this.Files.Add(newHubFile);
-                    await this.FilesChanged.InvokeAsync(this.Files);
+                        var newHubFile = new HubFileInput
+                        {
+                            Name = Path.GetFileNameWithoutExtension(file.Name), Extension = Path.GetExtension(file.Name), ObjectKey = ""
+                        };
+                        this.Files.Add(newHubFile);
+                        await this.FilesChanged.InvokeAsync(this.Files);
 
-                    tasks.Add(this.Upload(file, newHubFile));
+                        tasks.Add(this.Upload(file, newHubFile));
+                    }
                 }
-            }
 
-            this.StateHasChanged();
-            await Task.WhenAll(tasks);
-            this.PendingUploads = false;
-            await this.PendingUploadsChanged.InvokeAsync(this.PendingUploads);
-            this.StateHasChanged();
+                this.StateHasChanged();
+                await Task.WhenAll(tasks);
+            }
+            catch (Exception ex)
+            {
+                this._logger.Error(ex);
+            }
+            finally
+            {
+                this.PendingUploads = false;
+                await this.PendingUploadsChanged.InvokeAsync(this.PendingUploads);
+                this.StateHasChanged();
+            }
         }
 
         private async void RemoveFile(HubFileInput file)
