@@ -172,18 +172,26 @@ public partial class NewWorkRequest : AddModel<Data.Models.WorkOrder, WorkOrderI
 
             _uploadedFiles.ForEach(f => f.WorkOrderId = workOrder.Id);
 
+            var allSaved = true;
             foreach (var file in _uploadedFiles)
             {
                 var hubFileResponse = await HubFileService.Create<HubFileInput, HubFile>(new ModelRequest<HubFileInput> {Value = file});
+                if (hubFileResponse?.Result is null)
+                    allSaved = false;
             }
 
             _messagesInputs.ForEach(m => m.ItemId = workOrder.Id);
             foreach (var message in _messagesInputs)
             {
                 var messageResponse = await MessageService.Create<WorkOrderMessageInput, MessageViewModel>(new ModelRequest<WorkOrderMessageInput> {Value = message});
+                if (messageResponse?.Result is null)
+                    allSaved = false;
             }
 
-            Snackbar.Add("Request Created", Severity.Success);
+            if (allSaved)
+                Snackbar.Add("Request Created", Severity.Success);
+            else
+                Snackbar.Add("Request Created, but some files or messages could not be saved", Severity.Warning);
 
             if (!duplicate)
             {
@@ -250,6 +258,7 @@ public partial class NewWorkRequest : AddModel<Data.Models.WorkOrder, WorkOrderI
                     }
                     else if (string.IsNullOrEmpty(_requestType.WorkOrderRequirements))
                     {
+                        _customization = CustomWorkOrder.CreateDefault();
                         _requestType.WorkOrderRequirements = Newtonsoft.Json.JsonConvert.SerializeObject(
                             _customization);
                         _customCreateProperties = _customization.GetCreateProperties();
