@@ -103,7 +103,7 @@ public class NucleusForm<TModel, TInput, TViewModel>: BaseGeneric<TInput>, IGene
         {
             foreach (var field in Fields)
             {
-                if (field is IGenericFormField<TModel> formField)
+                if (field is IGenericFormField<TInput> formField)
                 {
                     formField.ValueChanged -= OnValueChanged;
                 }
@@ -120,7 +120,7 @@ public class NucleusForm<TModel, TInput, TViewModel>: BaseGeneric<TInput>, IGene
 
         foreach (var field in Fields)
         {
-            var formField = field as IGenericFormField<TModel>;
+            var formField = field as IGenericFormField<TInput>;
             if (formField != null)
             {
                 formField.ValueChanged += OnValueChanged;
@@ -139,7 +139,7 @@ public class NucleusForm<TModel, TInput, TViewModel>: BaseGeneric<TInput>, IGene
     {
     }
 
-    protected virtual void OnValueChanged(object? sender, IGenericFormField<TModel> field)
+    protected virtual void OnValueChanged(object? sender, IGenericFormField<TInput> field)
     {
         InvokeAsync(() => ModelChanged.InvokeAsync(Model));
         InvokeAsync(StateHasChanged);
@@ -272,7 +272,7 @@ public class NucleusForm<TModel, TInput, TViewModel>: BaseGeneric<TInput>, IGene
             if (formField != null)
             {
                 var dependsOn = field.Attributes.FirstOrDefault(a => a is DependsOnAttribute) as DependsOnAttribute;
-                if (dependsOn == null || Fields.FirstOrDefault(f => f.Property.Name == dependsOn.PropertyName) == null || formField.Value != null)
+                if (dependsOn == null || Fields.FirstOrDefault(f => f.Property.Name == dependsOn.PropertyName) is not IGenericFormField<TInput> dependee || dependee.Value != null)
                 {
                     if (field.Attributes.FirstOrDefault(a => a is JsonAttribute) is JsonAttribute)
                     {
