@@ -43,7 +43,7 @@ public class DefaultPage : ComponentBase
             return;
         }
 
-        if (Regex.Match(pageRoute, @"^\w+[/]\d$").Success)
+        if (Regex.Match(pageRoute, @"^\w+[/]\d+$").Success)
         {
             CreateSingleType();
 
