@@ -45,13 +45,16 @@ public class RequestTypes : ComponentBase
   private async void Delete(WorkRequestTypeViewModel request)
   {
     var typeResponse = await ModelService.Delete<WorkRequestTypeViewModel>(new ModelRequest<int> {Value = request.Id});
-    var deletedStatuses = (await StatusService.Get<WorkRequestTypeStatusViewModel>(
-                             new ModelRequest())).Result!
-                         .Where(s => s.WorkRequestTypeId == request.Id)
-                         .ToList();
-    foreach (var status in deletedStatuses)
+    if (typeResponse?.Succeeded == true)
     {
-      await StatusService.Delete<WorkRequestTypeStatusViewModel>(new ModelRequest<int> {Value = status.Id});
+      var deletedStatuses = ((await StatusService.Get<WorkRequestTypeStatusViewModel>(
+                               new ModelRequest()))?.Result ?? Enumerable.Empty<WorkRequestTypeStatusViewModel>())
+                           .Where(s => s.WorkRequestTypeId == request.Id)
+                           .ToList();
+      foreach (var status in deletedStatuses)
+      {
+        await StatusService.Delete<WorkRequestTypeStatusViewModel>(new ModelRequest<int> {Value = status.Id});
+      }
     }
 
 
