@@ -231,7 +231,9 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
 
         private bool Validate()
         {
-            return this.newRequest.Name != "" && _jsonValid;
+            return !string.IsNullOrEmpty(this.newRequest.Name)
+                && (_jsonValid || RequestType?.AdditionalData == null)
+                && (!_assigneesRequired || this.newRequest.Assignees.Any());
         }
 
         private void Add()
@@ -251,9 +253,12 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
                 return m.GetType().GetProperty("IsDisabled")?.GetValue(m)?.Equals(false) == true
                     && m.GetType().GetProperty("StatusId")?.GetValue(m)?.Equals(10) == true;
             });
-            var currentUser = models.First(m => m.GetType().GetProperty("Id").GetValue(m).Equals(SessionState.CurrentUser.Id));
+            var currentUser = models.FirstOrDefault(m => m.GetType().GetProperty("Id").GetValue(m).Equals(SessionState.CurrentUser.Id));
             models = models.Where(m => !m.GetType().GetProperty("Id").GetValue(m).Equals(SessionState.CurrentUser.Id));
-            models = models.Prepend(currentUser);
+            if (currentUser != null)
+            {
+                models = models.Prepend(currentUser);
+            }
 
             //filter where the search string contains first or last name
             if (!string.IsNullOrEmpty(s))
@@ -302,7 +307,10 @@ namespace PELSATRA.Nucleus.Client.UI.Components.Dialogs
         /// </summary>
         private void ValueAdded(IViewModel viewModel)
         {
-            this.newRequest.Assignees.Add(viewModel as UserViewModel);
+            if (viewModel is UserViewModel user)
+            {
+                this.newRequest.Assignees.Add(user);
+            }
         }
         
     }
