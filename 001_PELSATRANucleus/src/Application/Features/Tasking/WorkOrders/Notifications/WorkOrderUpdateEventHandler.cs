@@ -235,7 +235,7 @@ namespace PELSATRA.Nucleus.Features.Tasking.WorkOrders.Notifications
                         DueDate = notification.NewItem.DueDate.HasValue ? TimeZoneInfo.ConvertTimeFromUtc((DateTime)notification.NewItem.DueDate!, timeZone) : null,
                         Name = notification.NewItem.Name,
                         Type = typename.Humanize().ToLower(),
-                        ToAddresses = newAssignees
+                        ToAddresses = newAssignees.Except(oldAssignees)
                     };
 
                     var unassignedEmailRequest = new EmailWorkOrderRequest

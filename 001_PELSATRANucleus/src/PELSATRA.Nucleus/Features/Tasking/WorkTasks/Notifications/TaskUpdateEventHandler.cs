@@ -169,7 +169,7 @@ internal class TaskUpdateEventHandler : BaseUpdateEventHandler<WorkOrderTask, Wo
                 DueDate = notification.NewItem.DueDate == null ? null : TimeZoneInfo.ConvertTimeFromUtc(notification.NewItem.DueDate.Value, timeZoneInfo),
                 Name = notification.NewItem.Name,
                 Type = requestItemTypeName.Humanize().ToLower(),
-                ToAddresses = newAssigneeEmails
+                ToAddresses = newAssigneeEmails.Except(oldAssigneeEmails)
             };
 
             var unassignedEmailRequest = new EmailWorkOrderRequest()
