@@ -65,6 +65,8 @@ public partial class NewWorkRequest : AddModel<Data.Models.WorkOrder, WorkOrderI
         {
             _uploadedFiles.Clear();
             _fileLinks.Clear();
+            _messagesInputs.Clear();
+            _messages.Clear();
             Model = new WorkOrderInput();
             _requestType = null;
             if (_form != null)

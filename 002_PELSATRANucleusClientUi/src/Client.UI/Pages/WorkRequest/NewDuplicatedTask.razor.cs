@@ -184,13 +184,16 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
 
                         _messagesInputs.ForEach(m => m.ItemId = createdRequest.Id);
 
+                        var allSaved = true;
                         foreach (var message in _messagesInputs)
                         {
-                            await MessageService.Create<WorkOrderTaskMessageInput, MessageViewModel>(
+                            var messageResponse = await MessageService.Create<WorkOrderTaskMessageInput, MessageViewModel>(
                                 new ModelRequest<WorkOrderTaskMessageInput>()
                                 {
                                     Value = message
                                 });
+                            if (messageResponse?.Result is null)
+                                allSaved = false;
                         }
 
                         CheckListArea.AddItem();
@@ -222,7 +225,10 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                         }
 
 
-                        Snackbar.Add("Task Created", Severity.Success);
+                        if (allSaved)
+                            Snackbar.Add("Task Created", Severity.Success);
+                        else
+                            Snackbar.Add("Task Created, but some messages could not be saved", Severity.Warning);
                         if (!duplicate)
                         {
                             if (_dialogPage?.TryClose(DialogResult.Ok(Model)) != true)

@@ -106,6 +106,8 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
             {
                 _uploadedFiles.Clear();
                 _fileLinks.Clear();
+                _messagesInputs.Clear();
+                _messages.Clear();
                 Model = new WorkOrderDuplicateViewModel();
                 _requestType = null;
                 await (_form?.ResetAsync() ?? Task.CompletedTask);
@@ -224,18 +226,26 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
 
                     _uploadedFiles.ForEach(f => f.WorkOrderId = workOrder.Id);
 
+                    var allSaved = true;
                     foreach (var file in _uploadedFiles)
                     {
-                        await HubFileService.Create<HubFileInput, Data.Models.HubFile>(new ModelRequest<HubFileInput> { Value = file });
+                        var hubFileResponse = await HubFileService.Create<HubFileInput, Data.Models.HubFile>(new ModelRequest<HubFileInput> { Value = file });
+                        if (hubFileResponse?.Result is null)
+                            allSaved = false;
                     }
                     _messagesInputs.ForEach(m => m.ItemId = workOrder.Id);
 
                     foreach (var message in _messagesInputs)
                     {
-                        await MessageService.Create<WorkOrderMessageInput, MessageViewModel>(new ModelRequest<WorkOrderMessageInput> { Value = message });
+                        var messageResponse = await MessageService.Create<WorkOrderMessageInput, MessageViewModel>(new ModelRequest<WorkOrderMessageInput> { Value = message });
+                        if (messageResponse?.Result is null)
+                            allSaved = false;
                     }
 
-                    Snackbar.Add("Request Created", Severity.Success);
+                    if (allSaved)
+                        Snackbar.Add("Request Created", Severity.Success);
+                    else
+                        Snackbar.Add("Request Created, but some files or messages could not be saved", Severity.Warning);
 
                     if (!duplicate)
                     {
@@ -298,6 +308,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                                 {
                                     if (string.IsNullOrEmpty(_requestType.WorkOrderRequirements))
                                     {
+                                        _customization = CustomWorkOrder.CreateDefault();
                                         _requestType.WorkOrderRequirements = JsonConvert.SerializeObject(_customization);
                                         _customCreateProperties = _customization.GetCreateProperties();
                                     }

@@ -76,6 +76,8 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
             if (_dialogPage?.TryClose(DialogResult.Ok(Model)) != true)
             {
                 _fileLinks?.Clear();
+                _messagesInputs.Clear();
+                _messages.Clear();
                 await _form?.ResetAsync()!;
                 Model = new();
                 await InvokeAsync(StateHasChanged);
@@ -124,11 +126,17 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
                         {
                             m.ItemId = item.Id;
                         });
+                        var allSaved = true;
                         foreach (var message in _messagesInputs)
                         {
-                            await MessageService.Create<WorkOrderTaskMessageInput, MessageViewModel>(new ModelRequest<WorkOrderTaskMessageInput> { Value = message });
+                            var messageResponse = await MessageService.Create<WorkOrderTaskMessageInput, MessageViewModel>(new ModelRequest<WorkOrderTaskMessageInput> { Value = message });
+                            if (messageResponse?.Result is null)
+                                allSaved = false;
                         }
-                        Snackbar.Add("Task Created", Severity.Success);
+                        if (allSaved)
+                            Snackbar.Add("Task Created", Severity.Success);
+                        else
+                            Snackbar.Add("Task Created, but some messages could not be saved", Severity.Warning);
                         if (!duplicate)
                             if (_dialogPage?.TryClose(DialogResult.Ok(Model)) != true)
                                 NavigationManager.NavigateTo(Routes.Task(response.Result.Id));

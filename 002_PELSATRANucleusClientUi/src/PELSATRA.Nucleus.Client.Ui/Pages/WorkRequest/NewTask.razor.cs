@@ -144,15 +144,21 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                     {
 						var data = response.Result;
 						_messagesInputs.ForEach( m => m.ItemId = data.Id );
+                        var allSaved = true;
                         foreach ( var item in _messagesInputs )
                         {
                             var r2 = await MessageService.Create<WorkOrderTaskMessageInput, MessageViewModel>( new ModelRequest<WorkOrderTaskMessageInput>
                                                                                                                {
                                                                                                                    Value = item
                                                                                                                } );
+                            if ( r2?.Result is null )
+                                allSaved = false;
                         }
 
-                        Snackbar.Add( "Task Created", Severity.Success );
+                        if ( allSaved )
+                            Snackbar.Add( "Task Created", Severity.Success );
+                        else
+                            Snackbar.Add( "Task Created, but some messages could not be saved", Severity.Warning );
                         if ( !duplicate )
                         {
                             if ( _dialogPage?.TryClose( DialogResult.Ok( Model ) ) != true )

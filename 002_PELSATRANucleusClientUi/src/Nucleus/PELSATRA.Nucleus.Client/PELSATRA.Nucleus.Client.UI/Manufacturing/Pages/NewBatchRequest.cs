@@ -80,6 +80,8 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
 	    _uploadedFiles.Clear();
 	    _fileLinks.Clear();
 	    _requests.Clear();
+	    _messagesInputs.Clear();
+	    _messages.Clear();
 	    Model = new WorkOrderInput();
 	    if (_requestType != null)
 	    {
@@ -222,19 +224,27 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
             {
                 var batchJob = result.Result;
                 _uploadedFiles.ForEach((f) => f.WorkOrderId = batchJob.Id);
+                var allSaved = true;
                 foreach (var file in _uploadedFiles)
                 {
-                    await HubFileService.Create<HubFileInput, HubFile>(new ModelRequest<HubFileInput>{Value = file});
+                    var hubFileResponse = await HubFileService.Create<HubFileInput, HubFile>(new ModelRequest<HubFileInput>{Value = file});
+                    if (hubFileResponse?.Result is null)
+                        allSaved = false;
                 }
                 _messagesInputs.ForEach((m) => m.ItemId = batchJob.Id);
                 foreach (var message in _messagesInputs)
                 {
-                    await MessageService.Create<WorkOrderMessageInput, MessageViewModel>(new ModelRequest<WorkOrderMessageInput>
+                    var messageResponse = await MessageService.Create<WorkOrderMessageInput, MessageViewModel>(new ModelRequest<WorkOrderMessageInput>
                     {
                         Value = message
                     });
+                    if (messageResponse?.Result is null)
+                        allSaved = false;
                 }
-                Snackbar.Add("Request Created", Severity.Success);
+                if (allSaved)
+                    Snackbar.Add("Request Created", Severity.Success);
+                else
+                    Snackbar.Add("Request Created, but some files or messages could not be saved", Severity.Warning);
                 NavigationManager.NavigateTo(Routes.BatchRequest(batchJob.Id), false, false);
             }
             else if (result != null && result.Messages.Count == 1)
