@@ -79,6 +79,14 @@ public class ManufacturingTests : IClassFixture<NucleusFactory>
         Assert.Equal(new[] { "drawing" }, approved.Files.Select(f => f.Name));
         Assert.Equal(new[] { ("A", "http://files/A", 2), ("B", "http://files/B", 1) },
             approved.Children.OrderBy(c => c.Name).Select(c => (c.Name, c.LanLinks.Single(), c.AssigneesIds.Count)));
+
+        // An engineer added to the job's assignees: the lead, still assigned, is not told they are unassigned.
+        var assign = ClientMapper.Map<BatchRequestInput>(approved);
+        assign.AssigneesIds = new[] { ApplicationDbSeed.LeadId, ApplicationDbSeed.EngineerId };
+        Assert.True((await jobs.Update<BatchRequestInput, BatchRequestViewModel>(new ModelRequest<BatchRequestInput> { Value = assign })).Succeeded);
+        var mails = Directory.GetFiles(_factory.MailFolder).Select(File.ReadAllText).ToList();
+        Assert.Contains(mails, m => m.Contains("Subject: Job assigned: Bracket job") && m.Contains(ApplicationDbSeed.EngineerEmail));
+        Assert.DoesNotContain(mails, m => m.Contains("Subject: Job unassigned: Bracket job"));
     }
 
     [Fact]

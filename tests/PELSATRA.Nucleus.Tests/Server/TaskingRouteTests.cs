@@ -22,7 +22,7 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
         PriorityId = 10
     };
 
-    private static object Task(string name, int workOrderId, int typeId, int id = 0, int statusId = 10, int[]? assignees = null) => new
+    private static object Task(string name, int workOrderId, int typeId, int id = 0, int statusId = 10, int[]? assignees = null, DateTime? dueDate = null) => new
     {
         Id = id,
         OwnerId = ApplicationDbSeed.LeadId,
@@ -33,6 +33,7 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
         StatusId = statusId,
         EstimatedHours = 2m,
         StartDate = new DateTime(2026, 12, 11),
+        DueDate = dueDate,
         AssigneesIds = assignees ?? new[] { ApplicationDbSeed.EngineerId }
     };
 
@@ -81,6 +82,12 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
         var engineer = await _factory.SignedIn(ApplicationDbSeed.EngineerEmail);
         Assert.True((await engineer.PutValue("api/WorkOrderTask", Task("Cut", request.Id, strictTasks.Id, task.Id, statusId: 5001)).Read<WorkOrderTaskViewModel>()).Succeeded);
         Assert.Contains(await Messages(lead, "WorkOrderTaskMessage", task.Id), m => m.Contains("Status has changed from Open to Completed"));
+
+        // A due date set and then cleared: the change is told in the task's messages.
+        Assert.True((await lead.PutValue("api/WorkOrderTask", Task("Cut", request.Id, strictTasks.Id, task.Id, statusId: 5001, dueDate: new DateTime(2026, 12, 20))).Read<object>()).Succeeded);
+        var cleared = await lead.PutValue("api/WorkOrderTask", Task("Cut", request.Id, strictTasks.Id, task.Id, statusId: 5001)).Read<WorkOrderTaskViewModel>();
+        Assert.True(cleared.Succeeded, string.Join(" ", cleared.Messages));
+        Assert.Contains(await Messages(lead, "WorkOrderTaskMessage", task.Id), m => m.Contains("Due Date has changed from"));
     }
 
     [Fact]
@@ -113,10 +120,14 @@ public class TaskingRouteTests : IClassFixture<NucleusFactory>
         Assert.Contains((await admin.GetAsync("api/WorkRequestTypeStatus").Read<List<WorkRequestTypeStatusViewModel>>()).Result, s => s.Id == status.Id && s.Name == "Ready");
 
         var request = (await admin.PostValue("api/WorkOrder", WorkRequest("Door", type.Id)).Read<WorkOrderViewModel>()).Result;
+        request.AdditionalData = "{\"Color\":\"Red\"}";
+        Assert.True((await admin.PutValue("api/WorkOrder", request).Read<object>()).Succeeded);
 
         Assert.True((await admin.DeleteAsync($"api/WorkRequestType/{type.Id}").Read<object>()).Succeeded);
         Assert.DoesNotContain((await admin.GetAsync("api/WorkTaskType").Read<List<WorkTaskTypeViewModel>>()).Result, t => t.Id == taskType.Id);
-        Assert.Equal(0, (await admin.GetAsync($"api/WorkOrder/{request.Id}").Read<WorkOrderViewModel>()).Result.WorkOrderTypeId);
-        Assert.True((await admin.DeleteAsync($"api/WorkRequestTypeStatus/{status.Id}").Read<object>()).Succeeded);
+        var released = (await admin.GetAsync($"api/WorkOrder/{request.Id}").Read<WorkOrderViewModel>()).Result;
+        Assert.Equal(0, released.WorkOrderTypeId);
+        Assert.Equal("{}", released.AdditionalData);
+        Assert.Equal("WorkRequestTypeStatus was deleted.", (await admin.DeleteAsync($"api/WorkRequestTypeStatus/{status.Id}").Read<object>()).Messages.Single());
     }
 }
