@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using MudBlazor;
 using PELSATRA.Blazor.UI.Generic;
 using PELSATRA.Nucleus.Client.UI.Models;
 
@@ -49,6 +50,15 @@ public class AddModel<TModel, TInput> : BaseGenericForm<TInput>, IDisposable
     {
         Model = new TInput();
         InvokeAsync(StateHasChanged);
+    }
+
+    /// <summary>Tells that the item was created, with a warning where some of its <paramref name="parts"/> were not saved.</summary>
+    protected static void ReportCreated(ISnackbar snackbar, string created, string parts, bool allSaved)
+    {
+        if (allSaved)
+            snackbar.Add(created, Severity.Success);
+        else
+            snackbar.Add($"{created}, but some {parts} could not be saved", Severity.Warning);
     }
 
     public virtual void Dispose()

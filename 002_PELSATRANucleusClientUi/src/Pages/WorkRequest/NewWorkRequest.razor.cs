@@ -190,10 +190,7 @@ public partial class NewWorkRequest : AddModel<Data.Models.WorkOrder, WorkOrderI
                     allSaved = false;
             }
 
-            if (allSaved)
-                Snackbar.Add("Request Created", Severity.Success);
-            else
-                Snackbar.Add("Request Created, but some files or messages could not be saved", Severity.Warning);
+            ReportCreated(Snackbar, "Request Created", "files or messages", allSaved);
 
             if (!duplicate)
             {

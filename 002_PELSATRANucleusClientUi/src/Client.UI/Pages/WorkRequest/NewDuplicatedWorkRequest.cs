@@ -242,10 +242,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                             allSaved = false;
                     }
 
-                    if (allSaved)
-                        Snackbar.Add("Request Created", Severity.Success);
-                    else
-                        Snackbar.Add("Request Created, but some files or messages could not be saved", Severity.Warning);
+                    ReportCreated(Snackbar, "Request Created", "files or messages", allSaved);
 
                     if (!duplicate)
                     {

@@ -133,10 +133,7 @@ namespace PELSATRA.Nucleus.Client.UI.Manufacturing.Pages
                             if (messageResponse?.Result is null)
                                 allSaved = false;
                         }
-                        if (allSaved)
-                            Snackbar.Add("Task Created", Severity.Success);
-                        else
-                            Snackbar.Add("Task Created, but some messages could not be saved", Severity.Warning);
+                        ReportCreated(Snackbar, "Task Created", "messages", allSaved);
                         if (!duplicate)
                             if (_dialogPage?.TryClose(DialogResult.Ok(Model)) != true)
                                 NavigationManager.NavigateTo(Routes.Task(response.Result.Id));

@@ -155,10 +155,7 @@ namespace PELSATRA.Nucleus.Client.UI.Pages.WorkRequest
                                 allSaved = false;
                         }
 
-                        if ( allSaved )
-                            Snackbar.Add( "Task Created", Severity.Success );
-                        else
-                            Snackbar.Add( "Task Created, but some messages could not be saved", Severity.Warning );
+                        ReportCreated( Snackbar, "Task Created", "messages", allSaved );
                         if ( !duplicate )
                         {
                             if ( _dialogPage?.TryClose( DialogResult.Ok( Model ) ) != true )

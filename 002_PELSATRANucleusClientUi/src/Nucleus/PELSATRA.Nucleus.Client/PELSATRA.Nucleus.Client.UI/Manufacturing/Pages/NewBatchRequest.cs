@@ -241,10 +241,7 @@ public class NewBatchRequest : AddModel<WorkOrder, WorkOrderInput>
                     if (messageResponse?.Result is null)
                         allSaved = false;
                 }
-                if (allSaved)
-                    Snackbar.Add("Request Created", Severity.Success);
-                else
-                    Snackbar.Add("Request Created, but some files or messages could not be saved", Severity.Warning);
+                ReportCreated(Snackbar, "Request Created", "files or messages", allSaved);
                 NavigationManager.NavigateTo(Routes.BatchRequest(batchJob.Id), false, false);
             }
             else if (result != null && result.Messages.Count == 1)
