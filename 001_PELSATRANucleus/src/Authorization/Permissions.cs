@@ -125,7 +125,7 @@ public enum Permissions : short
     CanApproveScheduling = 0b_0000_0011_0010_0000,
 
     //Asset Inventory
-    CanArchive = 0b_0000_0011_0010_0000,
+    CanArchive = 0b_0000_0011_1000_0100,
 
     CanBypassPipeline = 0b_0000_0011_0010_0001,
 

@@ -32,6 +32,10 @@ public class AuthorizationRouteTests : IClassFixture<NucleusFactory>
         Assert.True((await admin.PutAsJsonAsync("api/Permissions/Roles", set).Read<object>()).Succeeded);
         Assert.Equal(new[] { nameof(Roles.Employee) }, (await admin.GetAsync($"api/Permissions/Roles/{ApplicationDbSeed.EngineerEmail}").Read<List<string>>()).Result);
         Assert.DoesNotContain(Permissions.CanModifyRequest, (await engineer.GetAsync($"api/Permissions/{ApplicationDbSeed.EngineerEmail}").Read<List<Permissions>>()).Result);
+
+        var schedulerApprover = (await admin.GetAsync($"api/Permissions/{ApplicationDbSeed.LeadEmail}").Read<List<Permissions>>()).Result;
+        Assert.Contains(Permissions.CanApproveScheduling, schedulerApprover);
+        Assert.DoesNotContain(Permissions.CanArchive, schedulerApprover);
     }
 
     [Fact]

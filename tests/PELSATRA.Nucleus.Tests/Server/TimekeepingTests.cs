@@ -132,8 +132,10 @@ public class TimekeepingTests : IClassFixture<NucleusFactory>
         Assert.Empty((await requester.PostValue("api/TimesheetRecord/UpsertRange", new[] { Record(engineers.Id, task, 6, 1, first) }).Read<List<TimesheetRecordViewModel>>()).Result);
         Assert.Equal(7.5m, (await engineer.PostValue("api/TimesheetRecord/UpsertRange", new[] { Record(engineers.Id, task, 6, 7.5m, first) }).Read<List<TimesheetRecordViewModel>>()).Result.Single().RegularHours);
 
-        Assert.Equal(2, (await engineer.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>()).Result.Count(r => r.TaskId == task));
-        Assert.Single((await engineer.GetAsync("api/TimesheetRecord?CurrentPage=2&PageSize=1").Read<List<TimesheetRecordViewModel>>()).Result);
+        var all = await engineer.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>();
+        Assert.Equal((2, 0), (all.Result.Count(r => r.TaskId == task), all.Messages.Count));
+        var page = await engineer.GetAsync("api/TimesheetRecord?CurrentPage=2&PageSize=1").Read<List<TimesheetRecordViewModel>>();
+        Assert.Equal((1, 0), (page.Result.Count, page.Messages.Count));
         Assert.Equal(Engineer, (await engineer.GetAsync($"api/TimesheetRecord/{first}").Read<TimesheetRecordViewModel>()).Result.Timesheet.OwnerId);
         Assert.Equal(HttpStatusCode.Forbidden, (await requester.GetAsync($"api/TimesheetRecord/{first}")).StatusCode);
         Assert.DoesNotContain((await requester.GetAsync("api/TimesheetRecord").Read<List<TimesheetRecordViewModel>>()).Result, r => r.Id == first);

@@ -67,6 +67,9 @@ public partial class ManTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
     private IModelService<TimesheetRecord> TimesheetRecordService { get; set; }
 
     [Inject]
+    private IModelService<User> UserService { get; set; }
+
+    [Inject]
     private IModelService<WorkOrderTaskCheckListItem> WorkOrderTaskCheckListItemService { get; set; }
 
     protected List<ExpansionGroup> groups = new();
@@ -466,7 +469,7 @@ public partial class ManTask : BaseGenericForm<WorkOrderTaskUpdateViewModel>
 
     public async ValueTask<string> GetOwnerName(TimesheetRecordViewModel record)
     {
-        var response = await RequestTypeService.Get<UserViewModel>(new ModelRequest<int>() { Value = record.Timesheet.OwnerId });
+        var response = await UserService.Get<UserViewModel>(new ModelRequest<int>() { Value = record.Timesheet.OwnerId });
 
         return response.Result?.FullName ?? "";
     }

@@ -71,7 +71,7 @@ namespace PELSATRA.Nucleus.Features.Timekeeping.TimesheetRecords.Queries
                     recordsToReturn.Add(record);
                 }
 
-                return ServiceResponse<IEnumerable<Data.ViewModels.TimesheetRecordViewModel>>.Deleted<Data.Models.TimesheetRecord>(
+                return ServiceResponse<IEnumerable<Data.ViewModels.TimesheetRecordViewModel>>.Success(
                     _mapper.ProjectTo<Data.ViewModels.TimesheetRecordViewModel>(recordsToReturn.AsQueryable()).ToPaginatedList(request.CurrentPage, request.PageSize.GetValueOrDefault()));
             }
             catch (Exception ex)
